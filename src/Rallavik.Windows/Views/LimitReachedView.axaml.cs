@@ -1,0 +1,20 @@
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Media;
+using Avalonia.Markup.Xaml;
+using Avalonia.Styling;
+
+namespace Rallavik.Windows.Views;
+
+public class LimitReachedView : UserControl
+{
+    public LimitReachedView()
+    {
+        InitializeComponent();
+    }
+
+    private void InitializeComponent()
+    {
+        AvaloniaXamlLoader.Load(this);
+    }
+}
