@@ -82,7 +82,7 @@ namespace Rallavik.Windows
                 {
                     AppState.MeetingRecordingId = recordingId;
                     AppState.MeetingMessage = error;
-                    AppState.MeetingPhase = recordingId != null ? MeetingPhase.Done : MeetingPhase.Failed;
+                    AppState.MeetingPhase = recordingId != null ? MeetingPhase.Saved : MeetingPhase.Failed;
                 });
             });
         }

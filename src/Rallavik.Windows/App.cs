@@ -281,7 +281,7 @@ public partial class App : Application
 			{
 				await Task.Delay(500);
 				var phase = AppState.MeetingPhase;
-				if (i % 4 == 0 && AppState.BridgePhase != BridgePhase.Idle)
+				if (i % 4 == 0 && AppState.BridgePhase != BridgePhase.Off)
 					Console.WriteLine($"[MeetingTest] line: {AppState.BridgePhase} {AppState.BridgeMessage}");
 				if (phase == MeetingPhase.Saved)
 				{
@@ -563,7 +563,7 @@ public partial class App : Application
 		if (!AppState.IsAuthenticated || AppState.IsRecording || AppState.IsConnecting) return;
 
 		var phase = AppState.MeetingPhase;
-		if (phase is not (MeetingPhase.Idle or MeetingPhase.Ended)) return;
+		if (phase is not (MeetingPhase.Idle or MeetingPhase.Saved)) return;
 
 		AppState.ShowDemoExpired = false;
 		AppState.ShowLoginPrompt = false;

@@ -520,7 +520,7 @@ public partial class AppState : ObservableObject
 
     public bool CallHasParticipants => CallParticipants.Count > 0;
 
-    public bool CallIsActive => CallPhase != CallPhase.None;
+    public bool CallIsActive => CallPhase != CallPhase.Idle;
 
     public bool CallIsLive => CallPhase == CallPhase.Live;
 
