@@ -234,7 +234,7 @@ public partial class App : Application
 		AppState.LastDictationWasLocal = false;
 		AppState.IsDemoMode = false;
 		_cloudStopRunning = true;
-		Task.Run(() => StopCloudWorkAsync(wasDemoMode, inputMode));
+		Task.Run(() => FinishOnCloudMode(inputMode, wasDemoMode));
 	}
 
 	private void CancelRecording()
@@ -261,7 +261,7 @@ public partial class App : Application
 		AppState.LastDictationWasLocal = true;
 		var inputMode = AppState.InputMode;
 
-		Task.Run(() => FinishLocalRecordingAsync(inputMode));
+		Task.Run(() => HandleStopLocalAsync(inputMode));
 	}
 
 	private void StartMeetingTestIfRequested()

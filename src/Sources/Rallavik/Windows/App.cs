@@ -28,7 +28,7 @@ namespace Rallavik.Windows;
 
 public partial class App : Avalonia.Application
 {
-    private async System.Threading.Tasks.Task HandleStopLocalAsync(DictationInputMode inputMode)
+    private async System.Threading.Tasks.Task HandleStopLocalAsync(InputMode inputMode)
     {
         try
         {
@@ -87,12 +87,12 @@ public partial class App : Avalonia.Application
             {
                 SyncLocalDictation(rawText, cleaned);
                 Console.WriteLine($"[App] DRY RUN, not inserting: {cleaned}");
-                FinishWithSuggestions(cleaned, pasted: false, copied: false,
-                    message: pasteDelta ? "Inserted, cleaned up" : "Inserted",
+                FinishWithSuggestions(cleaned, usedTemplate: false, wasDemoMode: false,
+                    title: pasteDelta ? "Inserted, cleaned up" : "Inserted",
                     cleanupAttempted: cleanupAttempted);
                 return;
             }
-            if (inputMode == DictationInputMode.Clipboard)
+            if (inputMode == InputMode.Paste)
             {
                 await _pasteService.PasteTextAsync(cleaned);
             }
@@ -111,9 +111,9 @@ public partial class App : Avalonia.Application
             SyncLocalDictation(rawText, cleaned);
             FinishWithSuggestions(
                 cleaned,
-                pasted: false,
-                copied: false,
-                message: pasteDelta ? "Inserted, cleaned up" : "Inserted",
+                usedTemplate: false,
+                wasDemoMode: false,
+                title: pasteDelta ? "Inserted, cleaned up" : "Inserted",
                 cleanupAttempted: cleanupAttempted);
         }
         catch (Exception ex)
@@ -129,23 +129,20 @@ public partial class App : Avalonia.Application
         }
     }
 
-    internal async System.Threading.Tasks.Task RunMeetingFileTestAsync(
-        string[] args, double seconds)
+    private static double? MeetingFileTestSeconds(string[] args, string flag)
     {
-        double? SecondsAfter(string flag)
-        {
-            int index = Array.IndexOf(args, flag);
-            if (index < 0 || index + 1 >= args.Length ||
-                !TryParseSeconds(args[index + 1], out double value))
-                return null;
-            return value;
-        }
+        int index = Array.IndexOf(args, flag);
+        if (index < 0 || index + 1 >= args.Length ||
+            !TryParseSeconds(args[index + 1], out double value))
+            return null;
+        return value;
+    }
 
-        var steps = new System.Collections.Generic.List<(double At, bool Muted)>();
-        if (SecondsAfter("--meeting-mute-at") is double muteAt) steps.Add((muteAt, true));
-        if (SecondsAfter("--meeting-unmute-at") is double unmuteAt) steps.Add((unmuteAt, false));
-        steps = steps.Where(s => s.At < seconds).ToList();
+    private static bool IsMeetingFileTestStepInRange((double At, bool Mute) step, double seconds) => step.At < seconds;
 
+    internal async System.Threading.Tasks.Task RunMeetingFileTestAsync(
+        string[] args, double seconds, System.Collections.Generic.List<(double At, bool Mute)> steps)
+    {
         await Task.Delay(TimeSpan.FromSeconds(3));
         if (await Dispatcher.UIThread.InvokeAsync(() =>
         {
@@ -178,7 +175,7 @@ public partial class App : Avalonia.Application
             foreach (var step in steps)
             {
                 await GoTo(step.At);
-                bool muted = step.Muted;
+                bool muted = step.Mute;
                 await Dispatcher.UIThread.InvokeAsync(() => SetMeetingMuted(muted));
             }
             await GoTo(seconds);

@@ -52,12 +52,6 @@ public partial class App : Application
     private DateTime _lastFollow = DateTime.MinValue;
     private VoiceEngines _voiceEngines = VoiceEngines.TwilioOnly;
 
-    public override void Initialize()
-    {
-        RequestedThemeVariant = ThemeVariant.Dark;
-        Styles.Add(new FluentTheme());
-    }
-
     /// <summary>Watches the field that a dictation was just inserted into and
     /// reports a word the user corrected there, so it can be offered for the
     /// word list.</summary>

@@ -561,33 +561,20 @@ namespace Rallavik.Windows
                                 null, false);
                             break;
                         case "wordfix":
-                            ResetSuggestionState();
-                            var examples = new[]
-                            {
-                                new DictionaryEntry("ChapGBT", DictionaryCategory.Names, "Heard as: ChapGBT"),
-                                new DictionaryEntry("TypeSuper", DictionaryCategory.Products, "Heard as: TypeSuper")
-                            };
-                            AppState.RecentEntries = examples;
-                            AppState.WordFixAsk = new WordFix
-                            {
-                                Heard = AppState.AISuggestions.ContainsKey("wordfix.heard")
-                                    ? AppState.SuggestionTitle
-                                    : "ChapGBT",
-                                Intended = AppState.AISuggestions.ContainsKey("wordfix.intended")
-                                    ? AppState.SuggestionDescription ?? "ChatGPT"
-                                    : "ChatGPT",
-                                Suggested = AppState.AISuggestions.ContainsKey("wordfix.suggested")
-                                    ? AppState.SuggestionSubtitle ?? "A heard word becomes the better word."
-                                    : "Keep this correction for future dictation.",
-                                Example = $"In {examples[0].Word}"
-                            };
-                            AppState.FloaterExpanded = false;
-                            AppState.IsRecording = false;
-                            AppState.IsConnecting = false;
-                            AppState.IsProcessingTemplate = false;
-                            AppState.IsError = false;
-                            ShowFloaterAtCaret();
-                            _floatingWindow?.PlaceForRecording();
+                        case "wordfixadded":
+                        case "wordfixcase":
+                            PreviewWordFix(which);
+                            break;
+                        case "meetingask":
+                        case "callask":
+                        case "meetingfree":
+                        case "meetingfreesaved":
+                        case "meetingend":
+                            PreviewMeetingAsk(which);
+                            break;
+                        case "result":
+                        case "compact":
+                            PreviewResultAnchor(which == "compact");
                             break;
                     }
                 });
