@@ -22,6 +22,7 @@ if (!string.IsNullOrEmpty(statePath))
 
 Gql.Map(app);
 Core.Map(app);
+Transcription.Map(app);
 
 foreach (var type in typeof(Store).Assembly.GetTypes()
              .Where(t => t.IsAbstract && t.IsSealed && t.Name.EndsWith("Area", StringComparison.Ordinal))
