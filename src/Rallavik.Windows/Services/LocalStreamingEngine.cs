@@ -134,7 +134,7 @@ public sealed class LocalStreamingEngine : IDictationEngine, IDisposable
 
             if (prefix.Length > 0)
                 PartialTranscriptionReceived?.Invoke(
-                    this, new DictationPartial(prefix, ConductorBusy: true));
+                    this, new DictationPartial(prefix, IsCommitted: true));
 
             Console.WriteLine(
                 $"[LocalStreamingEngine] Switched to {model.Id}, keeping {prefix.Length} characters");
@@ -353,7 +353,7 @@ public sealed class LocalStreamingEngine : IDictationEngine, IDisposable
         }
 
         PartialTranscriptionReceived?.Invoke(this, new DictationPartial(
-            text, ConductorBusy: endpoint));
+            text, IsCommitted: endpoint));
     }
 
     private void Finish(OnlineStream stream)

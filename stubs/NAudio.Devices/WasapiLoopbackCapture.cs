@@ -1,0 +1,59 @@
+// Stands in for NAudio.Wasapi's WasapiLoopbackCapture: what the machine plays, which here is the file
+// RALLAVIK_LOOPBACK_WAV names, delivered in real time in the shared-mode mix format (48 kHz stereo float).
+// As on Windows, nothing is delivered while nothing plays (see StandIn.cs).
+using NAudio.CoreAudioApi;
+
+namespace NAudio.Wave;
+
+public class WasapiLoopbackCapture : IWaveIn
+{
+    // WASAPI's shared-mode engine period.
+    private const int PeriodMilliseconds = 10;
+
+    private readonly SynchronizationContext? _context = SynchronizationContext.Current;
+    private Thread? _thread;
+    private volatile bool _stopping;
+
+    public event EventHandler<WaveInEventArgs>? DataAvailable;
+    public event EventHandler<StoppedEventArgs>? RecordingStopped;
+
+    public WaveFormat WaveFormat { get; set; } = new WaveFormatExtensible(48000, 32, 2);
+    public CaptureState CaptureState { get; private set; } = CaptureState.Stopped;
+
+    public void StartRecording()
+    {
+        if (CaptureState != CaptureState.Stopped) throw new InvalidOperationException("Previous recording still in progress");
+
+        var format = WaveFormat;
+        var source = StandIn.LoadMono("RALLAVIK_LOOPBACK_WAV", format.SampleRate);
+        var frames = format.SampleRate * PeriodMilliseconds / 1000;
+        long position = 0;
+        _stopping = false;
+        CaptureState = CaptureState.Capturing;
+        _thread = StandIn.Every("WasapiLoopbackCapture", PeriodMilliseconds, () => _stopping, () =>
+        {
+            var playing = position < source.Length;
+            var start = position;
+            position += frames;
+            if (!playing) return;
+            var buffer = new byte[frames * format.BlockAlign];
+            StandIn.Write(source, start, frames, format, buffer);
+            DataAvailable?.Invoke(this, new WaveInEventArgs(buffer, buffer.Length));
+        }, error =>
+        {
+            CaptureState = CaptureState.Stopped;
+            StandIn.Raise(_context, () => RecordingStopped?.Invoke(this, new StoppedEventArgs(error)));
+        });
+    }
+
+    public void StopRecording()
+    {
+        if (CaptureState == CaptureState.Capturing) CaptureState = CaptureState.Stopping;
+        _stopping = true;
+        var thread = _thread;
+        _thread = null;
+        StandIn.Join(thread);
+    }
+
+    public void Dispose() => StopRecording();
+}
