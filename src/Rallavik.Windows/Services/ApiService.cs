@@ -433,7 +433,7 @@ namespace Rallavik.Windows.Services
 
         public record RecentCall(string Number, bool Outgoing, bool Missed, DateTime CreatedAt, bool OpenCallBack);
 
-        public record MeetingParticipant(string CallSid, string PhoneNumber, string? ContactName, string Status)
+        public record MeetingParticipant(string CallSid, string PhoneNumber, string? ContactName, string Status = "in-progress")
         {
             public string Label => string.IsNullOrEmpty(ContactName) ? PhoneNumber : ContactName!;
 

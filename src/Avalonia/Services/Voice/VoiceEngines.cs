@@ -53,6 +53,13 @@ public sealed class VoiceEngines
     /// <summary>Whether the Twilio engine is registered.</summary>
     public bool HasTwilio => RegistersWith(Twilio);
 
+    /// <summary>
+    /// Whether another reading names the same engines in the same order with the same outgoing
+    /// one. <see cref="Present"/> is left out: it only describes how the reading came about.
+    /// </summary>
+    public bool SameAs(VoiceEngines other) =>
+        Outgoing == other.Outgoing && Incoming.SequenceEqual(other.Incoming);
+
     public override string ToString() =>
         $"incoming {string.Join("+", Incoming)}, outgoing {Outgoing}{(Present ? "" : " (no voice block)")}";
 

@@ -276,7 +276,7 @@ public partial class App : Application
         public bool DebugBuild => false;
 
         private ApiService Api =>
-            _app._apiService ?? throw new VoiceRegistrationException(20101, null, null, "signed out");
+            _app._apiService ?? throw new VoiceRegistrationException(VoiceRegistrationError.SignedOut, "signed out");
 
         public async Task<RegistrationReply> RegisterAsync(string sdkVersion, CancellationToken ct)
         {

@@ -213,14 +213,14 @@ public sealed class VoiceClient
     {
         VoicePageKind wanted = WantedPageKind;
         VoicePageSwap swap = VoicePagePolicy.SwapFor(
-            hasPage: _web is not null || _loading,
+            pageExists: _web is not null || _loading,
             loaded: _pageKind,
             wanted,
             loading: _loading,
-            busy: IsOnCall || Current.Phase is Phase.Incoming,
+            callOnPage: IsOnCall || Current.Phase is Phase.Incoming,
             // A connect queued before the swap could have asked for anything: the Twilio page never
             // says no to a queued connect, so letting one through would dial there while P=1.
-            hasPendingConnect: _pendingParams.Count > 0);
+            dialQueued: _pendingParams.Count > 0);
 
         if (swap == VoicePageSwap.None)
         {
