@@ -82,9 +82,9 @@ public sealed class Ringer
 public sealed class RingtonePreview
 {
     private WaveOutEvent? _output;
-    private SynchronizationContext? _context;
 
-    /// <summary>Raised on the thread that started the preview, when one starts or stops.</summary>
+    /// <summary>Raised when a preview starts or stops; an output raises its end on the thread that
+    /// made it, so this comes on the thread that started the preview.</summary>
     public event EventHandler? Changed;
 
     public string? PlayingId { get; private set; }
@@ -103,8 +103,7 @@ public sealed class RingtonePreview
             var (format, data) = tone.Sound();
             var output = new WaveOutEvent();
             output.Init(new RingSound(format, data, loop: false));
-            _context = SynchronizationContext.Current;
-            output.PlaybackStopped += (_, _) => Post(() => Finished(output));
+            output.PlaybackStopped += (_, _) => Finished(output);
             _output = output;
             PlayingId = id;
             output.Play();
@@ -146,18 +145,6 @@ public sealed class RingtonePreview
         PlayingId = null;
         output.Dispose();
         Changed?.Invoke(this, EventArgs.Empty);
-    }
-
-    private void Post(Action action)
-    {
-        if (_context is null)
-        {
-            action();
-        }
-        else
-        {
-            _context.Post(_ => action(), null);
-        }
     }
 }
 
