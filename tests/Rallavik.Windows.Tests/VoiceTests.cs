@@ -1,3 +1,4 @@
+using Avalonia;
 using Rallavik.Windows.Services;
 using Rallavik.Windows.Services.Voice;
 using Xunit;
@@ -257,5 +258,116 @@ public class PresenceKeeperTests
 
         Assert.Equal(2, _page.Calls.Count(c => c == "wake"));
         Assert.Single(_page.Calls, c => c.StartsWith("register"));
+    }
+}
+
+/// <summary>
+/// A call placed through VoiceClient, the WebView2 stand-in and the cloud stand-in's Twilio side.
+/// VoiceClient needs a real window handle for the webview, so this runs on Avalonia's X11 platform
+/// (the README runs the tests under Xvfb) and does nothing without a display, or when the headless
+/// test platform already owns this process.
+/// </summary>
+public sealed class VoiceCallTests : IDisposable
+{
+    private static readonly Lazy<bool> Ui = new(StartUi);
+    private readonly System.Diagnostics.Process? _server;
+    private readonly HttpClient _http = new();
+    private const string Email = "caller@calls.test";
+
+    public VoiceCallTests()
+    {
+        if (!Ui.Value) return;
+        var root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "Rallavik.sln"))) root = Path.GetDirectoryName(root)!;
+        var dll = Directory.GetFiles(Path.Combine(root, "stubs", "server", "bin"), "Rallavik.StubServer.dll", SearchOption.AllDirectories).First();
+        var port = 5300 + Random.Shared.Next(600);
+        _http.BaseAddress = new Uri($"http://127.0.0.1:{port}");
+        _server = System.Diagnostics.Process.Start("dotnet", $"\"{dll}\" --urls {_http.BaseAddress}");
+        Environment.SetEnvironmentVariable("RALLAVIK_API_URL", _http.BaseAddress.ToString().TrimEnd('/'));
+        var started = System.Diagnostics.Stopwatch.StartNew();
+        while (started.Elapsed.TotalSeconds < 60 && !Healthy()) Thread.Sleep(100);
+    }
+
+    private bool Healthy()
+    {
+        try { return _http.GetAsync("/health").Result.IsSuccessStatusCode; }
+        catch (AggregateException) { return false; }
+    }
+
+    private static bool StartUi()
+    {
+        if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")) ||
+            AppDomain.CurrentDomain.GetAssemblies().Any(a => a.GetName().Name == "Avalonia.Headless.XUnit"))
+        {
+            return false;
+        }
+
+        using var ready = new ManualResetEventSlim();
+        var started = false;
+        new Thread(() =>
+        {
+            try
+            {
+                AppBuilder.Configure<Application>().UsePlatformDetect().SetupWithoutStarting();
+                started = true;
+            }
+            finally
+            {
+                ready.Set();
+            }
+            Avalonia.Threading.Dispatcher.UIThread.MainLoop(CancellationToken.None);
+        }) { IsBackground = true }.Start();
+        ready.Wait();
+        return started;
+    }
+
+    [Fact]
+    public async Task A_call_goes_live_hangs_up_and_a_bad_number_fails_with_the_reason()
+    {
+        if (!Ui.Value) return;
+        var session = await Json(await _http.PostAsync($"/test/accounts/{Email}", null));
+        await _http.PostAsync($"/test/accounts/{Email}/phone?verified=true", null);
+        using var tokenRequest = new HttpRequestMessage(HttpMethod.Post, "/api/twilio/token");
+        tokenRequest.Headers.Authorization = new("Bearer", session.GetProperty("token").GetString());
+        var token = (await Json(await _http.SendAsync(tokenRequest))).GetProperty("token").GetString()!;
+
+        var voice = await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => new VoiceClient());
+        var phases = new System.Collections.Concurrent.ConcurrentQueue<VoiceClient.State>();
+        voice.StateChanged += (_, state) => phases.Enqueue(state);
+
+        await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => voice.Call("+447700900123", token));
+        await Until(() => voice.Current.Phase == VoiceClient.Phase.Live);
+        var call = (await Json(await _http.GetAsync($"/test/accounts/{Email}/calls")))[0];
+        Assert.Equal(voice.CallSid, call.GetProperty("sid").GetString());
+        Assert.Equal("+447700900123", call.GetProperty("to").GetString());
+
+        await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(voice.HangUp);
+        await Until(() => voice.Current.Phase == VoiceClient.Phase.Ready);
+        Assert.Equal("completed", (await Json(await _http.GetAsync($"/test/accounts/{Email}/calls")))[0].GetProperty("status").GetString());
+        Assert.Equal(new[] { VoiceClient.Phase.Loading, VoiceClient.Phase.Connecting, VoiceClient.Phase.Live, VoiceClient.Phase.Ready },
+            phases.Select(s => s.Phase).Distinct());
+
+        await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => voice.Call("07700 900123", token));
+        await Until(() => voice.Current.Phase == VoiceClient.Phase.Failed);
+        Assert.StartsWith("13224 07700 900123 is not a valid phone number", voice.Current.Detail);
+        await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(voice.Teardown);
+    }
+
+    private static async Task Until(Func<bool> condition)
+    {
+        // Generous: a loaded machine takes seconds to bring up a window and a page.
+        var waited = System.Diagnostics.Stopwatch.StartNew();
+        while (waited.Elapsed.TotalSeconds < 30 && !condition()) await Task.Delay(100);
+        Assert.True(condition());
+    }
+
+    private static async Task<System.Text.Json.JsonElement> Json(HttpResponseMessage response) =>
+        System.Text.Json.JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
+
+    public void Dispose()
+    {
+        _server?.Kill();
+        _server?.Dispose();
+        _http.Dispose();
     }
 }
