@@ -151,9 +151,9 @@ public sealed class CleanupService
         return provider switch
         {
             CleanupProvider.OpenAI => await OpenAICompatibleAsync(
-                "https://api.openai.com/v1/chat/completions", text, systemPrompt, model, apiKey, guardAsCleanup),
+                At("https://api.openai.com/v1/chat/completions", "openai"), text, systemPrompt, model, apiKey, guardAsCleanup),
             CleanupProvider.XAI => await OpenAICompatibleAsync(
-                "https://api.x.ai/v1/chat/completions", text, systemPrompt, model, apiKey, guardAsCleanup),
+                At("https://api.x.ai/v1/chat/completions", "xai"), text, systemPrompt, model, apiKey, guardAsCleanup),
             CleanupProvider.Google => await GeminiAsync(text, systemPrompt, model, apiKey, guardAsCleanup),
             _ => await AnthropicAsync(text, systemPrompt, model, apiKey, guardAsCleanup),
         };
@@ -173,7 +173,7 @@ public sealed class CleanupService
         string responseBody = "";
         for (int attempt = 0; attempt < 3; attempt++)
         {
-            using var request = new HttpRequestMessage(HttpMethod.Post, "https://api.anthropic.com/v1/messages");
+            using var request = new HttpRequestMessage(HttpMethod.Post, At("https://api.anthropic.com/v1/messages", "anthropic"));
             request.Headers.TryAddWithoutValidation("x-api-key", apiKey);
             request.Headers.TryAddWithoutValidation("anthropic-version", "2023-06-01");
             request.Content = new StringContent(body, Encoding.UTF8, "application/json");
@@ -272,8 +272,8 @@ public sealed class CleanupService
             generationConfig = new { maxOutputTokens = 2048 },
         });
 
-        var endpoint = "https://generativelanguage.googleapis.com/v1beta/models/"
-            + Uri.EscapeDataString(model) + ":generateContent?key=" + Uri.EscapeDataString(apiKey);
+        var endpoint = At("https://generativelanguage.googleapis.com/v1beta/models/"
+            + Uri.EscapeDataString(model) + ":generateContent?key=" + Uri.EscapeDataString(apiKey), "google");
 
         var responseBody = await PostAsync(() =>
         {
@@ -349,6 +349,9 @@ public sealed class CleanupService
         if (current.Length > 0) words.Add(current.ToString());
         return words;
     }
+
+    // RALLAVIK_PROVIDER_URL, when set, takes every provider request to <url>/<provider> with the same path.
+    private static string At(string url, string provider) => Environment.GetEnvironmentVariable("RALLAVIK_PROVIDER_URL") is { Length: > 0 } root ? root.TrimEnd('/') + "/" + provider + new Uri(url).PathAndQuery : url;
 
     private static string Truncate(string value, int max) => value.Length <= max ? value : value[..max];
 }
