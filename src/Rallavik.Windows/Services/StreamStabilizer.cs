@@ -9,25 +9,15 @@ namespace Rallavik.Windows.Services;
 public sealed class StreamStabilizer
 {
     private string _previous = "";
-    private string _shown = "";
 
     public string Display(string text, bool committed)
     {
-        var agreed = committed ? text : AgreedWords(text, _previous);
-        // Words already on screen that the new hypothesis still begins with stay there, even
-        // when the previous hypothesis had a different ending.
-        if (!committed && agreed.Length < _shown.Length && text.StartsWith(_shown, StringComparison.Ordinal))
-            agreed = _shown;
+        var shown = committed ? text : AgreedWords(text, _previous);
         _previous = text;
-        _shown = agreed;
-        return agreed;
+        return shown;
     }
 
-    public void Reset()
-    {
-        _previous = "";
-        _shown = "";
-    }
+    public void Reset() => _previous = "";
 
     // The longest common beginning of both texts that ends on a word boundary of the new text.
     private static string AgreedWords(string text, string previous)

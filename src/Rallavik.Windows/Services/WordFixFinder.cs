@@ -72,6 +72,10 @@ public static partial class WordFixFinder
             var wordLetters = word.Count(char.IsLetterOrDigit);
             if (wordLetters * 2 < heardLetters || heardLetters * 2 < wordLetters) continue;
 
+            // A lower-case word a letter or two away from what was there is a slip of the
+            // keyboard, not a name.
+            if (!word.Any(char.IsUpper) && EditDistance(heardAs.ToLowerInvariant(), word) <= 2) continue;
+
             // Only the capitals changed: the word itself is what to learn.
             if (string.Equals(heardAs, word, StringComparison.OrdinalIgnoreCase)) heardAs = "";
             if (IsKnown(words, word, heardAs)) continue;
@@ -83,6 +87,23 @@ public static partial class WordFixFinder
     private static bool IsKnown(IReadOnlyList<CustomWord> words, string word, string heardAs) =>
         words.Any(w => w.Word == word &&
             (heardAs.Length == 0 || w.HeardAs.Any(h => string.Equals(h, heardAs, StringComparison.OrdinalIgnoreCase))));
+
+    private static int EditDistance(string a, string b)
+    {
+        var row = Enumerable.Range(0, b.Length + 1).ToArray();
+        for (var i = 1; i <= a.Length; i++)
+        {
+            var diagonal = row[0];
+            row[0] = i;
+            for (var j = 1; j <= b.Length; j++)
+            {
+                var above = row[j];
+                row[j] = Math.Min(Math.Min(row[j] + 1, row[j - 1] + 1), diagonal + (a[i - 1] == b[j - 1] ? 0 : 1));
+                diagonal = above;
+            }
+        }
+        return row[b.Length];
+    }
 
     /// <summary>
     /// The runs where the typed words replace heard words, as (heard start, heard count, typed
