@@ -162,6 +162,16 @@ namespace Rallavik.Windows.Services
             [JsonPropertyName("transformText")] public string? TransformText { get; set; }
         }
 
+        private class SubscriptionResponse
+        {
+            [JsonPropertyName("userSubscription")] public UserSubscriptionInfo? UserSubscription { get; set; }
+
+            public class UserSubscriptionInfo
+            {
+                [JsonPropertyName("tier")] public string? Tier { get; set; }
+            }
+        }
+
         // --- Custom words glossary --------------------------------------
 
         public async Task<List<CustomWord>> FetchCustomWordsAsync()

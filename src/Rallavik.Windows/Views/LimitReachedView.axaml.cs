@@ -6,7 +6,7 @@ using Avalonia.Styling;
 
 namespace Rallavik.Windows.Views;
 
-public class LimitReachedView : UserControl
+public partial class LimitReachedView : UserControl
 {
     public LimitReachedView()
     {

@@ -398,7 +398,7 @@ namespace Rallavik.Windows.Views
         /// Places the floater for a new recording, below the caret when known,
         /// and makes that point the strip origin.
         /// </summary>
-        public void PlaceForRecording((int x, int y, int w, int h)? caret)
+        public void PlaceForRecording((int x, int y, int w, int h)? caret = null)
         {
             var origin = ComputePosition(caret);
             _stripOrigin = origin;
@@ -515,11 +515,11 @@ namespace Rallavik.Windows.Views
                 double endScale = endScreen?.Scaling ?? 1;
                 var endWorkingArea = endScreen?.WorkingArea ?? new PixelRect(0, 0, 1920, 1080);
                 // At least 160 DIPs wide, one 30-DIP line tall.
-                var target = new PixelSize(
+                var anchorSize = new PixelSize(
                     (int)Math.Round(Math.Max(160, GlassSize.Width) * endScale),
                     (int)Math.Round(30 * endScale));
                 MoveGlassTo(ResultAnchorPlacement.Place(
-                    _resultTextEnd, end, target, endWorkingArea, endScale), endScale);
+                    _resultTextEnd, end, anchorSize, endWorkingArea, endScale), endScale);
                 return;
             }
             if (!_isDictationLayout || _stripOrigin is not { } origin || GlassSize.Height <= 0) return;

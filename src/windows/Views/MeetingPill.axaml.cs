@@ -7,7 +7,7 @@ using Avalonia.Threading;
 
 namespace Rallavik.Windows.Views;
 
-public class MeetingPill : UserControl
+public partial class MeetingPill : UserControl
 {
     private TextBlock? _elapsed;
     private Avalonia.Controls.Border? _level;

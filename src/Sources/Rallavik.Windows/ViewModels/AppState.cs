@@ -63,6 +63,7 @@ public partial class AppState : ObservableObject
     public AppState()
     {
         AvailableModes.CollectionChanged += (_, _) => OnPropertyChanged(nameof(HasTemplateModes));
+        AudioLevels.CollectionChanged += (_, _) => OnAudioLevelsChanged();
     }
 
     partial void OnIsRecordingChanged(bool value)
@@ -236,11 +237,18 @@ public partial class AppState : ObservableObject
         OnPropertyChanged(nameof(MeetingLabel));
         OnPropertyChanged(nameof(ShowsParticipantsButton));
         OnPropertyChanged(nameof(CanCall));
+        OnPropertyChanged(nameof(MeetingIsBusy));
+        OnPropertyChanged(nameof(MeetingResultTitle));
+        OnPropertyChanged(nameof(MeetingResultBody));
     }
 
     partial void OnMeetingAudioHintChanged(string? value) => OnPropertyChanged(nameof(HasMeetingAudioHint));
 
-    partial void OnMeetingStoppedAtFreeLimitChanged(bool value) => OnPropertyChanged(nameof(MeetingSavedText));
+    partial void OnMeetingStoppedAtFreeLimitChanged(bool value)
+    {
+        OnPropertyChanged(nameof(MeetingSavedText));
+        OnPropertyChanged(nameof(MeetingResultBody));
+    }
 
     partial void OnMeetingMutedChanged(bool value)
     {
@@ -537,7 +545,7 @@ public partial class AppState : ObservableObject
     /// </summary>
     public string CallResultTitle => CallPhase == CallPhase.Ended
         ? "Call with " + CallLabel + " ended"
-        : "Call not made";
+        : CallPhase == CallPhase.Dialing ? "Calling " + CallLabel + "…" : "Call not made";
 
     public string CallResultBody => CallPhase == CallPhase.Ended
         ? $"{CallSeconds / 60}:{CallSeconds % 60:D2}. The transcript, summary and follow-ups land in your account in a few minutes."
