@@ -501,6 +501,26 @@ namespace Rallavik.Windows.Views
             AlignToStrip();
         }
 
+        private IntPtr _anchorTarget;
+
+        /// <summary>
+        /// Follows the text the result belongs to: next to the caret when the target
+        /// window reports one, else where the strip was. An anchor for another window
+        /// than before starts afresh, so it never points at text in the old one.
+        /// </summary>
+        public void TrackResultAnchor(IntPtr targetWindow, (int X, int Y, int Width, int Height)? caret)
+        {
+            if (targetWindow != _anchorTarget)
+            {
+                _anchorTarget = targetWindow;
+                ResetResultAnchor();
+            }
+            if (caret is { } c)
+                PlaceResultAnchor((c.X, c.Y, c.Width, c.Height));
+            else
+                AlignToStrip();
+        }
+
         /// <summary>
         /// Places the result anchor next to the text end, or re-pins the
         /// dictation strip to its origin so cards of different sizes keep
