@@ -398,7 +398,7 @@ namespace Rallavik.Windows.Views
         /// Places the floater for a new recording, below the caret when known,
         /// and makes that point the strip origin.
         /// </summary>
-        public void PlaceForRecording((int x, int y, int w, int h)? caret)
+        public void PlaceForRecording((int x, int y, int w, int h)? caret = null)
         {
             var origin = ComputePosition(caret);
             _stripOrigin = origin;
@@ -501,6 +501,26 @@ namespace Rallavik.Windows.Views
             AlignToStrip();
         }
 
+        private IntPtr _anchorTarget;
+
+        /// <summary>
+        /// Follows the text the result belongs to: next to the caret when the target
+        /// window reports one, else where the strip was. An anchor for another window
+        /// than before starts afresh, so it never points at text in the old one.
+        /// </summary>
+        public void TrackResultAnchor(IntPtr targetWindow, (int X, int Y, int Width, int Height)? caret)
+        {
+            if (targetWindow != _anchorTarget)
+            {
+                _anchorTarget = targetWindow;
+                ResetResultAnchor();
+            }
+            if (caret is { } c)
+                PlaceResultAnchor((c.X, c.Y, c.Width, c.Height));
+            else
+                AlignToStrip();
+        }
+
         /// <summary>
         /// Places the result anchor next to the text end, or re-pins the
         /// dictation strip to its origin so cards of different sizes keep
@@ -515,11 +535,11 @@ namespace Rallavik.Windows.Views
                 double endScale = endScreen?.Scaling ?? 1;
                 var endWorkingArea = endScreen?.WorkingArea ?? new PixelRect(0, 0, 1920, 1080);
                 // At least 160 DIPs wide, one 30-DIP line tall.
-                var target = new PixelSize(
+                var anchorSize = new PixelSize(
                     (int)Math.Round(Math.Max(160, GlassSize.Width) * endScale),
                     (int)Math.Round(30 * endScale));
                 MoveGlassTo(ResultAnchorPlacement.Place(
-                    _resultTextEnd, end, target, endWorkingArea, endScale), endScale);
+                    _resultTextEnd, end, anchorSize, endWorkingArea, endScale), endScale);
                 return;
             }
             if (!_isDictationLayout || _stripOrigin is not { } origin || GlassSize.Height <= 0) return;
