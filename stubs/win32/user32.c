@@ -245,3 +245,12 @@ BOOL FlashWindow(HWND hwnd, BOOL invert)
     leave();
     return was;
 }
+
+BOOL IsWindow(HWND hwnd)
+{
+    XWindowAttributes attributes;
+    if (!hwnd || !enter()) return 0;
+    int ok = XGetWindowAttributes(display, (Window)(uintptr_t)hwnd, &attributes);
+    leave();
+    return ok && !failed;
+}
