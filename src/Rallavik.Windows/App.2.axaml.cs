@@ -4,7 +4,6 @@ using Avalonia.Markup.Xaml;
 using Rallavik.Windows.ViewModels;
 using Rallavik.Windows.Views;
 using Rallavik.Windows.Services;
-using Rallavik.Windows.Hooks;
 using System;
 using System.Threading.Tasks;
 using NAudio.Wave;

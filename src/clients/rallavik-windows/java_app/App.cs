@@ -9,7 +9,6 @@ using Avalonia.Threading;
 using Avalonia.Themes.Fluent;
 using SharpHook;
 using SharpHook.Data;
-using Rallavik.Windows.Models;
 using Rallavik.Windows.Services;
 using Rallavik.Windows.Services.Voice;
 using Rallavik.Windows.ViewModels;
