@@ -13,18 +13,12 @@ public enum CoreWebView2HostResourceAccessKind
 {
     Deny,
     Allow,
-    DenyCors,
 }
 
 public enum CoreWebView2PermissionKind
 {
     UnknownPermission,
     Microphone,
-    Camera,
-    Geolocation,
-    Notifications,
-    OtherSensors,
-    ClipboardRead,
 }
 
 public enum CoreWebView2PermissionState

@@ -23,8 +23,6 @@ public sealed class Ringer
     /// </summary>
     public bool IsAvailable => _tone is not null && !_failed;
 
-    public bool IsRinging => _output is not null;
-
     public void Start()
     {
         if (_output is not null || _tone is null)

@@ -41,22 +41,16 @@ public sealed class VoiceRegistrationException : Exception
         VoiceRegistrationError error, string? detail = null, int? status = null, int? serverCode = null)
         : base($"{(int)error} {detail ?? error.ToString()}" + (status is null ? "" : $" (HTTP {status})"))
     {
-        Error = error;
+        Code = (int)error;
         Text = detail ?? error.ToString();
-        Status = status;
         ServerCode = serverCode;
     }
 
-    public VoiceRegistrationError Error { get; }
-
     /// <summary>The SDK error code the page raises.</summary>
-    public int Code => (int)Error;
+    public int Code { get; }
 
     /// <summary>The server's own code from its error body, when it gave one.</summary>
     public int? ServerCode { get; }
-
-    /// <summary>The HTTP status, when there was an answer at all.</summary>
-    public int? Status { get; }
 
     public string Text { get; }
 }
