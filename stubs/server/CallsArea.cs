@@ -425,7 +425,7 @@ public static class CallsArea
 
         app.MapPost("/test/accounts/{email}/contacts", (string email, string number, string? name) => WithAccount(email, line =>
         {
-            var contact = ("ct_" + NewSid(), number, name);
+            var contact = ("ct_" + NewSid()[2..], number, name);
             line.Contacts.Add(contact);
             return new { id = contact.Item1, phoneNumber = number, name };
         }));
