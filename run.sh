@@ -1,0 +1,45 @@
+#!/usr/bin/env bash
+# Starts Rallavik on this Linux machine with its stand-ins (see README.md):
+#   ./run.sh [program flags]
+# With no display it starts Xvfb on :77, a DBus session, openbox and xfce4-panel (whose tray hosts
+# the program's icon); then the cloud stand-in on 127.0.0.1:5199, TextTarget (the application that
+# is dictated into), and the program with the RALLAVIK_ variables pointing at the stand-in.
+# Logs and TextTarget's file go to $RALLAVIK_RUN_DIR (default /tmp/rallavik-run).
+set -euo pipefail
+cd "$(dirname "$0")"
+root=$PWD
+run=${RALLAVIK_RUN_DIR:-/tmp/rallavik-run}
+port=${RALLAVIK_PORT:-5199}
+mkdir -p "$run"
+
+dotnet build Rallavik.sln -v q -nologo >"$run/build.log" || { cat "$run/build.log"; exit 1; }
+
+pids=()
+trap 'kill "${pids[@]}" 2>/dev/null || true' EXIT
+
+if [ -z "${DISPLAY:-}" ]; then
+  export DISPLAY=:77
+  Xvfb :77 -screen 0 1280x800x24 -nolisten tcp >"$run/xvfb.log" 2>&1 & pids+=($!)
+  sleep 1
+  eval "$(dbus-launch --sh-syntax)"
+  pids+=("$DBUS_SESSION_BUS_PID")
+  openbox >"$run/openbox.log" 2>&1 & pids+=($!)
+  xfce4-panel >"$run/panel.log" 2>&1 & pids+=($!)
+fi
+
+dotnet stubs/server/bin/Debug/net10.0/Rallavik.StubServer.dll --urls "http://127.0.0.1:$port" \
+  >"$run/server.log" 2>&1 & pids+=($!)
+for _ in $(seq 50); do curl -s -o /dev/null "http://127.0.0.1:$port/" && break; sleep 0.2; done
+
+export RALLAVIK_API_URL="http://127.0.0.1:$port"
+export RALLAVIK_WEB_URL="http://127.0.0.1:$port"
+export RALLAVIK_WS_URL="ws://127.0.0.1:$port/transcription"
+export RALLAVIK_PROVIDER_URL="http://127.0.0.1:$port/providers"
+export RALLAVIK_TEXTTARGET_FILE="${RALLAVIK_TEXTTARGET_FILE:-$run/texttarget.json}"
+export PATH="$root/stubs/bin:$PATH"
+
+dotnet stubs/TextTarget/bin/Debug/net10.0/TextTarget.dll >"$run/texttarget.log" 2>&1 & pids+=($!)
+sleep 2
+
+echo "Rallavik is starting on $DISPLAY; its log is src/bin/Debug/net10.0/rallavik.log"
+dotnet src/bin/Debug/net10.0/Rallavik.Windows.dll "$@"
