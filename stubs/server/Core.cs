@@ -1,6 +1,7 @@
 // The core endpoints of the cloud stand-in (sign-in, account, text, update feed) and their test
 // hooks. The transcription socket is in Transcription.cs; other areas live in *Area.cs files.
 //
+//   GET  /health   answers {ok:true} once the server is up.
 // Sign-in (under RALLAVIK_WEB_URL):
 //   GET  /auth/desktop?provider=github|google&redirect_uri=http://127.0.0.1:PORT/...&state=S[&email=E]
 //        The provider's sign-in page, stood in: it makes or loads the account for the provider
@@ -49,6 +50,8 @@ public static class Core
 
     public static void Map(WebApplication app)
     {
+        app.MapGet("/health", () => Results.Ok(new { ok = true }));
+
         app.MapGet("/auth/desktop", (string? provider, string? redirect_uri, string? state, string? email) =>
         {
             if (!Uri.TryCreate(redirect_uri, UriKind.Absolute, out var callback) || !callback.IsLoopback)
