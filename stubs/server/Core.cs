@@ -12,7 +12,8 @@
 //   userSubscription    { tier }                     "free" unless a test hook set another tier
 //   updateUserSettings(filterFillerWords, cleanRumbles, structuredOutputModeId) -> the settings as in me;
 //                       an unknown structuredOutputModeId is refused (BAD_USER_INPUT)
-//   modes               [{ id name description slug }] the templates (no sign-in needed)
+//   modes               [{ id name description slug }] the templates (no sign-in needed); id "" is
+//                       "None", builtin-* and slug "super" are not offered as templates by the app
 //   transformText(text, style, modeId, targetLanguage) -> string; style improve|shorten|formal|
 //                       friendly|cleanup|translate (targetLanguage: a language name) or template
 //                       (modeId: an id from modes); rule work in TextRules
@@ -35,8 +36,10 @@ public static class Core
     private static string _newestVersion = "1.0.0";
     private static bool _newestRequired;
 
+    // The mode with the empty id is "no template": choosing it clears structuredOutputModeId.
     public static readonly Mode[] Modes =
     [
+        new("", "None", "Plain dictation without a template", "none"),
         new("builtin-cleanup", "Clean up", "Removes fillers and repeats and fixes punctuation", "cleanup"),
         new("mode-super", "Super", "The former all-in-one mode", "super"),
         new("tpl-email", "Email", "Turns the dictation into an email with a greeting and a sign-off", "email"),
@@ -46,7 +49,7 @@ public static class Core
 
     public sealed record Mode(string Id, string Name, string Description, string Slug);
 
-    public static Mode? ModeById(string? id) => Modes.FirstOrDefault(m => m.Id == id);
+    public static Mode? ModeById(string? id) => string.IsNullOrEmpty(id) ? null : Modes.FirstOrDefault(m => m.Id == id);
 
     public static void Map(WebApplication app)
     {

@@ -3,6 +3,7 @@
 // to the JSON file given with --state. Every read or write of shared state holds Store.Gate.
 using System.Security.Cryptography;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace Rallavik.StubServer;
 
@@ -24,8 +25,8 @@ public sealed class Account
     // Areas keep their own per-account state here (or in their own dictionaries keyed by Id).
     public Dictionary<string, object?> Extra { get; set; } = new();
 
-    public bool IsPaid => !string.Equals(Tier, "free", StringComparison.OrdinalIgnoreCase);
-    public double RemainingMinutes => IsPaid ? double.PositiveInfinity : Math.Max(0, FreeDictationMinutes - DictationMinutesUsed);
+    [JsonIgnore] public bool IsPaid => !string.Equals(Tier, "free", StringComparison.OrdinalIgnoreCase);
+    [JsonIgnore] public double RemainingMinutes => IsPaid ? double.PositiveInfinity : Math.Max(0, FreeDictationMinutes - DictationMinutesUsed);
 }
 
 public static class Store

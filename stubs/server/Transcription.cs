@@ -59,6 +59,9 @@ public static class Transcription
             await session.RunAsync(http.RequestAborted);
             return;
         }
+        // An expired demo says so even while another connection of the id is still closing.
+        session.InstallId = installId;
+        if (Guid.TryParse(installId, out _) && !await session.DemoStatusAsync()) return;
         bool taken;
         lock (Store.Gate) taken = !Guid.TryParse(installId, out _) || !StreamingInstallIds.Add(installId);
         if (taken)
@@ -68,7 +71,6 @@ public static class Transcription
         }
         try
         {
-            session.InstallId = installId;
             await session.RunAsync(http.RequestAborted);
         }
         finally
@@ -89,7 +91,6 @@ public static class Transcription
 
         public async Task RunAsync(CancellationToken ct)
         {
-            if (InstallId != null && !await DemoStatusAsync()) return;
             if (account != null && !await AccountHasMinutesAsync(0)) return;
 
             var message = new MemoryStream();
@@ -197,7 +198,7 @@ public static class Transcription
         }
 
         // Sends the demo status; false (and the socket closed) once the demo is used up.
-        private async Task<bool> DemoStatusAsync()
+        public async Task<bool> DemoStatusAsync()
         {
             double used;
             lock (Store.Gate) used = Store.DemoSecondsUsed.GetValueOrDefault(InstallId!);

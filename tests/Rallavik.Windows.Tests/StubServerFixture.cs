@@ -20,6 +20,10 @@ public sealed class StubServerFixture
 
     public static StubServerFixture Shared { get; } = new();
 
+    // Each test class that takes the fixture points the environment at the shared server again,
+    // in case another class pointed it elsewhere meanwhile.
+    public StubServerFixture() => PointEnvironment(Server.Value.BaseUrl, Server.Value.RepoRoot, addPath: false);
+
     public string BaseUrl => Server.Value.BaseUrl;
 
     public string RepoRoot => Server.Value.RepoRoot;
@@ -91,13 +95,19 @@ public sealed class StubServerFixture
             Thread.Sleep(200);
         }
 
+        PointEnvironment(baseUrl, root, addPath: true);
+        return (baseUrl, root);
+    }
+
+    private static void PointEnvironment(string baseUrl, string root, bool addPath)
+    {
         Environment.SetEnvironmentVariable("RALLAVIK_API_URL", baseUrl);
         Environment.SetEnvironmentVariable("RALLAVIK_WEB_URL", baseUrl);
-        Environment.SetEnvironmentVariable("RALLAVIK_WS_URL", $"ws://127.0.0.1:{port}/transcription");
+        Environment.SetEnvironmentVariable("RALLAVIK_WS_URL", baseUrl.Replace("http://", "ws://") + "/transcription");
         Environment.SetEnvironmentVariable("RALLAVIK_PROVIDER_URL", baseUrl + "/providers");
-        Environment.SetEnvironmentVariable("PATH",
-            Path.Combine(root, "stubs", "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
-        return (baseUrl, root);
+        if (addPath)
+            Environment.SetEnvironmentVariable("PATH",
+                Path.Combine(root, "stubs", "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
     }
 
     private static bool Healthy(string baseUrl)
