@@ -21,6 +21,8 @@
 // Update feed (under RALLAVIK_API_URL):
 //   GET  /api/desktop/update?platform=windows&version=V -> { version, downloadUrl, required }
 //   GET  /downloads/{file}   the installer named by downloadUrl (a small stand-in file)
+// Website (under RALLAVIK_WEB_URL):
+//   GET  /dashboard/{page}   a plain page naming the dashboard page (settings = upgrade, recordings)
 // Test hooks:
 //   POST /test/accounts/{email}[?provider=p]           make or load an account -> { id, email, token }
 //   GET  /test/accounts/{email}                        the account as stored (404 when unknown)
@@ -114,6 +116,10 @@ public static class Core
                 return Results.Json(new { version, downloadUrl, required = _newestRequired }, Gql.Json);
             }
         });
+        // The website's dashboard pages that the program opens in the browser (upgrade, recordings);
+        // the stand-in only names the page, since the browser here is a fetch.
+        app.MapGet("/dashboard/{**page}", (string? page) =>
+            Results.Content($"<!DOCTYPE html><html><body><h1>Rallavik dashboard: {System.Net.WebUtility.HtmlEncode(page)}</h1></body></html>", "text/html"));
         app.MapGet("/downloads/{file}", (string file) =>
             Results.Text($"Rallavik installer stand-in: {file}\n", "application/octet-stream"));
 

@@ -21,7 +21,6 @@ public sealed class Account
     public bool FilterFillerWords { get; set; } = true;
     public bool CleanRumbles { get; set; } = true;
     public string? StructuredOutputModeId { get; set; }
-    public string? Language { get; set; }
     // Areas keep their own per-account state here (or in their own dictionaries keyed by Id).
     public Dictionary<string, object?> Extra { get; set; } = new();
 
