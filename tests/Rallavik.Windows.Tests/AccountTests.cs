@@ -8,7 +8,6 @@ public class AccountTests(StubServerFixture server) : IClassFixture<StubServerFi
     [Fact]
     public async Task SigningInThroughTheBrowserBringsBackTheAccountsToken()
     {
-        _ = server.BaseUrl;
         using var auth = new AuthService();
         var result = await auth.SignInAsync("github");
 
