@@ -1,6 +1,7 @@
 // The core endpoints of the cloud stand-in (sign-in, account, text, update feed) and their test
 // hooks. The transcription socket is in Transcription.cs; other areas live in *Area.cs files.
 //
+//   GET  /health   answers {ok:true} once the server is up.
 // Sign-in (under RALLAVIK_WEB_URL):
 //   GET  /auth/desktop?provider=github|google&redirect_uri=http://127.0.0.1:PORT/...&state=S[&email=E]
 //        The provider's sign-in page, stood in: it makes or loads the account for the provider
@@ -11,7 +12,8 @@
 //   userSubscription    { tier }                     "free" unless a test hook set another tier
 //   updateUserSettings(filterFillerWords, cleanRumbles, structuredOutputModeId) -> the settings as in me;
 //                       an unknown structuredOutputModeId is refused (BAD_USER_INPUT)
-//   modes               [{ id name description slug }] the templates (no sign-in needed)
+//   modes               [{ id name description slug }] the templates (no sign-in needed); id "" is
+//                       "None", builtin-* and slug "super" are not offered as templates by the app
 //   transformText(text, style, modeId, targetLanguage) -> string; style improve|shorten|formal|
 //                       friendly|cleanup|translate (targetLanguage: a language name) or template
 //                       (modeId: an id from modes); rule work in TextRules
@@ -19,6 +21,8 @@
 // Update feed (under RALLAVIK_API_URL):
 //   GET  /api/desktop/update?platform=windows&version=V -> { version, downloadUrl, required }
 //   GET  /downloads/{file}   the installer named by downloadUrl (a small stand-in file)
+// Website (under RALLAVIK_WEB_URL):
+//   GET  /dashboard/{page}   a plain page naming the dashboard page (settings = upgrade, recordings)
 // Test hooks:
 //   POST /test/accounts/{email}[?provider=p]           make or load an account -> { id, email, token }
 //   GET  /test/accounts/{email}                        the account as stored (404 when unknown)
@@ -34,8 +38,10 @@ public static class Core
     private static string _newestVersion = "1.0.0";
     private static bool _newestRequired;
 
+    // The mode with the empty id is "no template": choosing it clears structuredOutputModeId.
     public static readonly Mode[] Modes =
     [
+        new("", "None", "Plain dictation without a template", "none"),
         new("builtin-cleanup", "Clean up", "Removes fillers and repeats and fixes punctuation", "cleanup"),
         new("mode-super", "Super", "The former all-in-one mode", "super"),
         new("tpl-email", "Email", "Turns the dictation into an email with a greeting and a sign-off", "email"),
@@ -45,10 +51,12 @@ public static class Core
 
     public sealed record Mode(string Id, string Name, string Description, string Slug);
 
-    public static Mode? ModeById(string? id) => Modes.FirstOrDefault(m => m.Id == id);
+    public static Mode? ModeById(string? id) => string.IsNullOrEmpty(id) ? null : Modes.FirstOrDefault(m => m.Id == id);
 
     public static void Map(WebApplication app)
     {
+        app.MapGet("/health", () => Results.Ok(new { ok = true }));
+
         app.MapGet("/auth/desktop", (string? provider, string? redirect_uri, string? state, string? email) =>
         {
             if (!Uri.TryCreate(redirect_uri, UriKind.Absolute, out var callback) || !callback.IsLoopback)
@@ -108,6 +116,10 @@ public static class Core
                 return Results.Json(new { version, downloadUrl, required = _newestRequired }, Gql.Json);
             }
         });
+        // The website's dashboard pages that the program opens in the browser (upgrade, recordings);
+        // the stand-in only names the page, since the browser here is a fetch.
+        app.MapGet("/dashboard/{**page}", (string? page) =>
+            Results.Content($"<!DOCTYPE html><html><body><h1>Rallavik dashboard: {System.Net.WebUtility.HtmlEncode(page)}</h1></body></html>", "text/html"));
         app.MapGet("/downloads/{file}", (string file) =>
             Results.Text($"Rallavik installer stand-in: {file}\n", "application/octet-stream"));
 
