@@ -29,7 +29,7 @@
 //   POST /test/accounts/{email}/tier?value=pro         set the account's tier
 //   POST /test/accounts/{email}/minutes?used=N[&free=M] set minutes used (and the free allowance)
 //   POST /test/update?version=V[&required=true]        set the newest version and its required flag
-//   POST /test/demo/{installId}?used=S                 set the seconds an install id has used
+//   POST /test/demo/{installId}?used=S                 raise the seconds an install id has used (never lowers them)
 namespace Rallavik.StubServer;
 
 public static class Core
@@ -149,7 +149,7 @@ public static class Core
         });
         app.MapPost("/test/demo/{installId}", (string installId, double used) =>
         {
-            lock (Store.Gate) Store.DemoSecondsUsed[installId] = used;
+            lock (Store.Gate) Store.DemoSecondsUsed[installId] = Math.Max(used, Store.DemoSecondsUsed.GetValueOrDefault(installId));
             return Results.Ok();
         });
     }
