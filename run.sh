@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Starts Rallavik on this Linux machine with its stand-ins (see README.md):
 #   ./run.sh [program flags]
-# With no display it starts Xvfb on :77, a DBus session, openbox and xfce4-panel (whose tray hosts
+# With no display it starts Xvfb on $RALLAVIK_DISPLAY (default :77), a DBus session, openbox and xfce4-panel (whose tray hosts
 # the program's icon); then the cloud stand-in on 127.0.0.1:5199, TextTarget (the application that
 # is dictated into), and the program with the RALLAVIK_ variables pointing at the stand-in.
 # Logs and TextTarget's file go to $RALLAVIK_RUN_DIR (default /tmp/rallavik-run).
@@ -18,8 +18,8 @@ pids=()
 trap 'kill "${pids[@]}" 2>/dev/null || true' EXIT
 
 if [ -z "${DISPLAY:-}" ]; then
-  export DISPLAY=:77
-  Xvfb :77 -screen 0 1280x800x24 -nolisten tcp >"$run/xvfb.log" 2>&1 & pids+=($!)
+  export DISPLAY=${RALLAVIK_DISPLAY:-:77}
+  Xvfb "$DISPLAY" -screen 0 1280x800x24 -nolisten tcp >"$run/xvfb.log" 2>&1 & pids+=($!)
   sleep 1
   eval "$(dbus-launch --sh-syntax)"
   pids+=("$DBUS_SESSION_BUS_PID")
