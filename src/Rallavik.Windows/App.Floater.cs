@@ -156,6 +156,7 @@ public partial class App
                 if (error == null && result != null)
                 {
                     _suggestionText = result;
+                    AppState.ResultPreview = result;
                     Console.WriteLine($"[App] {style} applied ({result.Length} chars)");
                 }
                 else

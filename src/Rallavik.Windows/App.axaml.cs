@@ -677,6 +677,7 @@ namespace Rallavik.Windows
                 {
                     ResetSuggestionState();
                     _suggestionText = insertedText;
+                    AppState.ResultPreview = insertedText;
                     AppState.SuggestionDismissRemainingSeconds = 8;
                     AppState.ResultTitle = title;
                     AppState.ShowSuggestions = true;
@@ -793,6 +794,7 @@ namespace Rallavik.Windows
             StopSuggestionDismissTimer();
             _suggestionGeneration++;
             _suggestionText = "";
+            AppState.ResultPreview = "";
             _isSuggestionBarHovered = false;
             _isSuggestionMenuOpen = false;
         }

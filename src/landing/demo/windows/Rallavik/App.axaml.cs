@@ -871,6 +871,7 @@ namespace Rallavik.Windows
             ResetSuggestionState();
             _pasteService?.CapturePreviousWindow();
             _suggestionText = "A compact countdown after dictation.";
+            AppState.ResultPreview = _suggestionText;
             AppState.ResultAnchorEnabled = compact;
             AppState.SuggestionUsesCloud = false;
             AppState.SuggestionDismissRemainingSeconds = 8;
