@@ -9,7 +9,6 @@ internal static class X11
 {
     private const string X = "libX11.so.6";
 
-    [DllImport(X)] private static extern int XInitThreads();
     [DllImport(X)] private static extern nint XOpenDisplay(nint name);
     [DllImport(X)] private static extern nint XDefaultRootWindow(nint display);
     [DllImport(X)] private static extern nint XInternAtom(nint display, string name, int onlyIfExists);
@@ -26,11 +25,8 @@ internal static class X11
 
     private static nint Display()
     {
-        if (_display == 0)
-        {
-            XInitThreads();
-            _display = XOpenDisplay(0);
-        }
+        // A connection of its own, used under Gate; no XInitThreads, which would break the UI's connection.
+        if (_display == 0) _display = XOpenDisplay(0);
         return _display;
     }
 

@@ -43,7 +43,19 @@ public sealed unsafe class SimpleGlobalHook : IDisposable
     // The RECORD callback is a plain function pointer; it finds its hook through this.
     [ThreadStatic] private static SimpleGlobalHook? _current;
 
-    public Task RunAsync() => Task.Factory.StartNew(Run, TaskCreationOptions.LongRunning);
+    private readonly ManualResetEventSlim _stopped = new(false);
+
+    public Task RunAsync()
+    {
+        // A recording context left enabled by a process that just ends is the server's to clean up;
+        // it is ended here instead, as the process exits.
+        AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+        {
+            Dispose();
+            _stopped.Wait(TimeSpan.FromMilliseconds(500));
+        };
+        return Task.Factory.StartNew(Run, TaskCreationOptions.LongRunning);
+    }
 
     private void Run()
     {
@@ -86,6 +98,7 @@ public sealed unsafe class SimpleGlobalHook : IDisposable
             X11.XSync(control, 0);
             X11.XCloseDisplay(data);
             X11.XCloseDisplay(control);
+            _stopped.Set();
         }
     }
 

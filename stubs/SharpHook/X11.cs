@@ -9,7 +9,6 @@ internal static unsafe class X11
     private const string X = "libX11.so.6";
     private const string Tst = "libXtst.so.6";
 
-    [DllImport(X)] public static extern int XInitThreads();
     [DllImport(X)] public static extern nint XOpenDisplay(nint name);
     [DllImport(X)] public static extern int XCloseDisplay(nint display);
     [DllImport(X)] public static extern int XFlush(nint display);
@@ -36,12 +35,9 @@ internal static unsafe class X11
 
     public const byte KeyPress = 2, KeyRelease = 3, ButtonPress = 4, ButtonRelease = 5;
 
-    private static int _threads;
-
-    /// <summary>The hook and the simulator share Xlib from several threads.</summary>
-    public static nint Open()
-    {
-        if (Interlocked.Exchange(ref _threads, 1) == 0) XInitThreads();
-        return XOpenDisplay(0);
-    }
+    /// <summary>
+    /// A connection of its own for each user, each used from one thread at a time. XInitThreads is not
+    /// called: made after the program's UI has opened its display, it breaks that connection.
+    /// </summary>
+    public static nint Open() => XOpenDisplay(0);
 }

@@ -23,6 +23,11 @@ internal sealed class TargetApp : Application
     public override void OnFrameworkInitializationCompleted()
     {
         _field = new TextBox { AcceptsReturn = true, TextWrapping = Avalonia.Media.TextWrapping.Wrap, Text = "" };
+        _field.PastingFromClipboard += (_, e) =>
+        {
+            e.Handled = true;
+            Task.Run(XClipboard.ReadText).ContinueWith(read => Dispatcher.UIThread.Post(() => Paste(read.Result)));
+        };
         _window = new Window { Title = "TextTarget", Width = 480, Height = 240, Content = _field, Position = new PixelPoint(100, 100) };
         _window.Opened += (_, _) =>
         {
@@ -46,6 +51,18 @@ internal sealed class TargetApp : Application
             _field.SelectionStart = _field.SelectionEnd = file.Caret;
         }
         Write();
+    }
+
+    /// <summary>Puts the pasted text in place of the selection, with the caret after it.</summary>
+    private void Paste(string? pasted)
+    {
+        if (string.IsNullOrEmpty(pasted) || _field == null) return;
+        var text = _field.Text ?? "";
+        var start = Math.Min(_field.SelectionStart, _field.SelectionEnd);
+        var end = Math.Max(_field.SelectionStart, _field.SelectionEnd);
+        _field.Text = text[..start] + pasted + text[end..];
+        _field.CaretIndex = _field.SelectionStart = _field.SelectionEnd = start + pasted.Length;
+        Console.WriteLine($"[TextTarget] Pasted {pasted.Length} chars");
     }
 
     private void Write()

@@ -4,6 +4,7 @@
 #include <X11/Xlib.h>
 #include <X11/Xutil.h>
 #include <X11/Xatom.h>
+#include <X11/extensions/XRes.h>
 #include <pthread.h>
 #include <stdint.h>
 #include <stdlib.h>
@@ -28,7 +29,7 @@ static int (*previous_handler)(Display *, XErrorEvent *);
 static Display *enter(void)
 {
     pthread_mutex_lock(&gate);
-    if (!display) { XInitThreads(); display = XOpenDisplay(NULL); }
+    if (!display) display = XOpenDisplay(NULL);
     if (!display) { pthread_mutex_unlock(&gate); return NULL; }
     failed = 0;
     previous_handler = XSetErrorHandler(ignore_error);
@@ -154,6 +155,20 @@ uint32_t GetWindowThreadProcessId(HWND hwnd, uint32_t *pid)
     if (!enter()) return 0;
     unsigned char *data = property((Window)(uintptr_t)hwnd, "_NET_WM_PID", XA_CARDINAL, &count);
     if (data) { value = (uint32_t)*(unsigned long *)data; XFree(data); }
+    else
+    {
+        /* Not every toolkit sets _NET_WM_PID (Avalonia does not); the server knows the process of the
+         * client that made the window. */
+        XResClientIdSpec spec = { (XID)(uintptr_t)hwnd, XRES_CLIENT_ID_PID_MASK };
+        XResClientIdValue *ids = NULL;
+        long n = 0;
+        if (XResQueryClientIds(display, 1, &spec, &n, &ids) == Success)
+        {
+            for (long i = 0; i < n && !value; i++)
+                if (XResGetClientPid(&ids[i]) > 0) value = (uint32_t)XResGetClientPid(&ids[i]);
+            XResClientIdsDestroy(n, ids);
+        }
+    }
     leave();
     if (pid) *pid = value;
     return value;
