@@ -134,9 +134,16 @@ public class InputTests
     {
         var file = Path.Combine(Path.GetTempPath(), $"texttarget-{Guid.NewGuid():N}.json");
         Environment.SetEnvironmentVariable("RALLAVIK_TEXTTARGET_FILE", file);
-        var start = new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "TextTarget.dll")]);
+        // Its output is read off here: inherited, the test host's own output stalls it.
+        var start = new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "TextTarget.dll")])
+        {
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        };
         start.Environment["RALLAVIK_TEXTTARGET_FILE"] = file;
         using var target = Process.Start(start)!;
+        target.BeginOutputReadLine();
+        target.BeginErrorReadLine();
         try
         {
             var window = await Until(() => File.Exists(file) ? (long?)JsonNode.Parse(File.ReadAllText(file))?["window"] : null);
@@ -163,7 +170,7 @@ public class InputTests
 
     private static async Task<long> Until(Func<long?> probe)
     {
-        for (var i = 0; i < 600; i++)
+        for (var i = 0; i < 300; i++)
         {
             try
             {
