@@ -4,7 +4,7 @@
 #include <X11/Xlib.h>
 #include <X11/Xutil.h>
 #include <X11/Xatom.h>
-#include <X11/extensions/XRes.h>
+#include <dlfcn.h>
 #include <pthread.h>
 #include <stdint.h>
 #include <stdlib.h>
@@ -16,6 +16,13 @@ typedef int (*WNDENUMPROC)(HWND, intptr_t);
 
 #define GWL_EXSTYLE (-20)
 #define WS_EX_NOACTIVATE 0x08000000
+
+/* libXRes is opened when first needed, so neither the build nor a machine without it depends on it. */
+typedef struct { XID client; unsigned int mask; } XResClientIdSpec;
+typedef struct { XResClientIdSpec spec; long length; void *value; } XResClientIdValue;
+static Status (*query_client_ids)(Display *, long, XResClientIdSpec *, long *, XResClientIdValue **);
+static pid_t (*client_pid)(XResClientIdValue *);
+static void (*destroy_client_ids)(long, XResClientIdValue *);
 
 static pthread_mutex_t gate = PTHREAD_MUTEX_INITIALIZER;
 static Display *display;
@@ -159,14 +166,21 @@ uint32_t GetWindowThreadProcessId(HWND hwnd, uint32_t *pid)
     {
         /* Not every toolkit sets _NET_WM_PID (Avalonia does not); the server knows the process of the
          * client that made the window. */
-        XResClientIdSpec spec = { (XID)(uintptr_t)hwnd, XRES_CLIENT_ID_PID_MASK };
+        static void *xres;
+        if (!xres && (xres = dlopen("libXRes.so.1", RTLD_NOW)))
+        {
+            query_client_ids = dlsym(xres, "XResQueryClientIds");
+            client_pid = dlsym(xres, "XResGetClientPid");
+            destroy_client_ids = dlsym(xres, "XResClientIdsDestroy");
+        }
+        XResClientIdSpec spec = { (XID)(uintptr_t)hwnd, 1 << 1 /* XRES_CLIENT_ID_PID_MASK */ };
         XResClientIdValue *ids = NULL;
         long n = 0;
-        if (XResQueryClientIds(display, 1, &spec, &n, &ids) == Success)
+        if (query_client_ids && client_pid && destroy_client_ids && query_client_ids(display, 1, &spec, &n, &ids) == Success)
         {
             for (long i = 0; i < n && !value; i++)
-                if (XResGetClientPid(&ids[i]) > 0) value = (uint32_t)XResGetClientPid(&ids[i]);
-            XResClientIdsDestroy(n, ids);
+                if (client_pid(&ids[i]) > 0) value = (uint32_t)client_pid(&ids[i]);
+            destroy_client_ids(n, ids);
         }
     }
     leave();
