@@ -16,6 +16,7 @@ typedef int (*WNDENUMPROC)(HWND, intptr_t);
 
 #define GWL_EXSTYLE (-20)
 #define WS_EX_NOACTIVATE 0x08000000
+#define WS_EX_TOOLWINDOW 0x00000080
 
 /* libXRes is opened when first needed, so neither the build nor a machine without it depends on it. */
 typedef struct { XID client; unsigned int mask; } XResClientIdSpec;
@@ -251,6 +252,26 @@ static void set_hints(Window w, long flag, int on, int input)
     if (hints != &fresh) XFree(hints);
 }
 
+/* A tool window stays out of the taskbar and the pager: asked of the window manager for a mapped
+ * window, and set as the window's state for one not mapped yet. */
+static void skip_taskbar(Window w)
+{
+    Atom state = XInternAtom(display, "_NET_WM_STATE", False);
+    Atom skip[2] = { XInternAtom(display, "_NET_WM_STATE_SKIP_TASKBAR", False), XInternAtom(display, "_NET_WM_STATE_SKIP_PAGER", False) };
+    XEvent event;
+    memset(&event, 0, sizeof event);
+    event.xclient.type = ClientMessage;
+    event.xclient.window = w;
+    event.xclient.message_type = state;
+    event.xclient.format = 32;
+    event.xclient.data.l[0] = 1; /* add */
+    event.xclient.data.l[1] = skip[0];
+    event.xclient.data.l[2] = skip[1];
+    event.xclient.data.l[3] = 2;
+    XSendEvent(display, DefaultRootWindow(display), False, SubstructureRedirectMask | SubstructureNotifyMask, &event);
+    XChangeProperty(display, w, state, XA_ATOM, 32, PropModeAppend, (unsigned char *)skip, 2);
+}
+
 int SetWindowLong(HWND hwnd, int index, int value)
 {
     Window w = (Window)(uintptr_t)hwnd;
@@ -258,6 +279,7 @@ int SetWindowLong(HWND hwnd, int index, int value)
     int *slot = style_slot(w), old = *slot;
     *slot = value;
     set_hints(w, InputHint, 1, !(value & WS_EX_NOACTIVATE));
+    if ((value & WS_EX_TOOLWINDOW) && !(old & WS_EX_TOOLWINDOW)) skip_taskbar(w);
     leave();
     return old;
 }
