@@ -85,7 +85,7 @@ namespace FlaUI.Core
 
         public ITextRange DocumentRange => new Range(this, 0, State().Text.Length);
 
-        public ITextRange[] GetSelection() => State().Caret is var caret ? [new Range(this, caret, caret)] : [];
+        public ITextRange[] GetSelection() => [new Range(this, State().Caret, State().Caret)];
 
         private sealed class Range(TextTargetField field, int start, int end) : ITextRange
         {

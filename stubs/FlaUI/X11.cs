@@ -20,6 +20,14 @@ internal static class X11
     [DllImport(X)] private static extern int XTranslateCoordinates(nint display, nint src, nint dest, int x, int y, out int destX, out int destY, out nint child);
     [DllImport(X)] private static extern int XFree(nint data);
 
+    // The process of a window's client, for windows without _NET_WM_PID (Avalonia sets none).
+    private const string XRes = "libXRes.so.1";
+    [StructLayout(LayoutKind.Sequential)] private struct ClientIdSpec { public nint Client; public uint Mask; }
+    [DllImport(XRes)] private static extern int XResQueryClientIds(nint display, nint count, ref ClientIdSpec specs, out nint idCount, out nint ids);
+    [DllImport(XRes)] private static extern int XResGetClientPid(nint value);
+    [DllImport(XRes)] private static extern void XResClientIdsDestroy(nint count, nint ids);
+    private const int ClientIdValueSize = 32;
+
     private static readonly object Gate = new();
     private static nint _display;
 
@@ -75,7 +83,20 @@ internal static class X11
     {
         lock (Gate)
         {
-            return Property(Display(), window, "_NET_WM_PID") is { Length: >= 4 } pid ? BitConverter.ToInt32(pid) : 0;
+            if (Property(Display(), window, "_NET_WM_PID") is { Length: >= 4 } pid) return BitConverter.ToInt32(pid);
+            try
+            {
+                var spec = new ClientIdSpec { Client = window, Mask = 1 << 1 }; // XRES_CLIENT_ID_PID_MASK
+                if (XResQueryClientIds(Display(), 1, ref spec, out var count, out var ids) != 0) return 0;
+                var found = 0;
+                for (var i = 0; i < count && found <= 0; i++) found = XResGetClientPid(ids + i * ClientIdValueSize);
+                XResClientIdsDestroy(count, ids);
+                return Math.Max(found, 0);
+            }
+            catch (DllNotFoundException)
+            {
+                return 0;
+            }
         }
     }
 
