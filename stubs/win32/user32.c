@@ -4,6 +4,7 @@
 #include <X11/Xlib.h>
 #include <X11/Xutil.h>
 #include <X11/Xatom.h>
+#include <dlfcn.h>
 #include <pthread.h>
 #include <stdint.h>
 #include <stdlib.h>
@@ -15,6 +16,14 @@ typedef int (*WNDENUMPROC)(HWND, intptr_t);
 
 #define GWL_EXSTYLE (-20)
 #define WS_EX_NOACTIVATE 0x08000000
+#define WS_EX_TOOLWINDOW 0x00000080
+
+/* libXRes is opened when first needed, so neither the build nor a machine without it depends on it. */
+typedef struct { XID client; unsigned int mask; } XResClientIdSpec;
+typedef struct { XResClientIdSpec spec; long length; void *value; } XResClientIdValue;
+static Status (*query_client_ids)(Display *, long, XResClientIdSpec *, long *, XResClientIdValue **);
+static pid_t (*client_pid)(XResClientIdValue *);
+static void (*destroy_client_ids)(long, XResClientIdValue *);
 
 static pthread_mutex_t gate = PTHREAD_MUTEX_INITIALIZER;
 static Display *display;
@@ -28,7 +37,7 @@ static int (*previous_handler)(Display *, XErrorEvent *);
 static Display *enter(void)
 {
     pthread_mutex_lock(&gate);
-    if (!display) { XInitThreads(); display = XOpenDisplay(NULL); }
+    if (!display) display = XOpenDisplay(NULL);
     if (!display) { pthread_mutex_unlock(&gate); return NULL; }
     failed = 0;
     previous_handler = XSetErrorHandler(ignore_error);
@@ -154,6 +163,27 @@ uint32_t GetWindowThreadProcessId(HWND hwnd, uint32_t *pid)
     if (!enter()) return 0;
     unsigned char *data = property((Window)(uintptr_t)hwnd, "_NET_WM_PID", XA_CARDINAL, &count);
     if (data) { value = (uint32_t)*(unsigned long *)data; XFree(data); }
+    else
+    {
+        /* Not every toolkit sets _NET_WM_PID (Avalonia does not); the server knows the process of the
+         * client that made the window. */
+        static void *xres;
+        if (!xres && (xres = dlopen("libXRes.so.1", RTLD_NOW)))
+        {
+            query_client_ids = dlsym(xres, "XResQueryClientIds");
+            client_pid = dlsym(xres, "XResGetClientPid");
+            destroy_client_ids = dlsym(xres, "XResClientIdsDestroy");
+        }
+        XResClientIdSpec spec = { (XID)(uintptr_t)hwnd, 1 << 1 /* XRES_CLIENT_ID_PID_MASK */ };
+        XResClientIdValue *ids = NULL;
+        long n = 0;
+        if (query_client_ids && client_pid && destroy_client_ids && query_client_ids(display, 1, &spec, &n, &ids) == Success)
+        {
+            for (long i = 0; i < n && !value; i++)
+                if (client_pid(&ids[i]) > 0) value = (uint32_t)client_pid(&ids[i]);
+            destroy_client_ids(n, ids);
+        }
+    }
     leave();
     if (pid) *pid = value;
     return value;
@@ -222,6 +252,26 @@ static void set_hints(Window w, long flag, int on, int input)
     if (hints != &fresh) XFree(hints);
 }
 
+/* A tool window stays out of the taskbar and the pager: asked of the window manager for a mapped
+ * window, and set as the window's state for one not mapped yet. */
+static void skip_taskbar(Window w)
+{
+    Atom state = XInternAtom(display, "_NET_WM_STATE", False);
+    Atom skip[2] = { XInternAtom(display, "_NET_WM_STATE_SKIP_TASKBAR", False), XInternAtom(display, "_NET_WM_STATE_SKIP_PAGER", False) };
+    XEvent event;
+    memset(&event, 0, sizeof event);
+    event.xclient.type = ClientMessage;
+    event.xclient.window = w;
+    event.xclient.message_type = state;
+    event.xclient.format = 32;
+    event.xclient.data.l[0] = 1; /* add */
+    event.xclient.data.l[1] = skip[0];
+    event.xclient.data.l[2] = skip[1];
+    event.xclient.data.l[3] = 2;
+    XSendEvent(display, DefaultRootWindow(display), False, SubstructureRedirectMask | SubstructureNotifyMask, &event);
+    XChangeProperty(display, w, state, XA_ATOM, 32, PropModeAppend, (unsigned char *)skip, 2);
+}
+
 int SetWindowLong(HWND hwnd, int index, int value)
 {
     Window w = (Window)(uintptr_t)hwnd;
@@ -229,6 +279,7 @@ int SetWindowLong(HWND hwnd, int index, int value)
     int *slot = style_slot(w), old = *slot;
     *slot = value;
     set_hints(w, InputHint, 1, !(value & WS_EX_NOACTIVATE));
+    if ((value & WS_EX_TOOLWINDOW) && !(old & WS_EX_TOOLWINDOW)) skip_taskbar(w);
     leave();
     return old;
 }
