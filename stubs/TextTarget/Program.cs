@@ -33,6 +33,8 @@ internal sealed class TargetApp : Application
         {
             _window.Activate();
             _field.Focus();
+            // A file left from an earlier run is replaced, not taken as a write from outside.
+            _written = TextTargetFile.Read();
             Write();
             // Polled rather than watched: the writes are small and a poll sees a rename as surely as a change.
             DispatcherTimer.Run(() => { Poll(); return true; }, TimeSpan.FromMilliseconds(40));
@@ -49,6 +51,7 @@ internal sealed class TargetApp : Application
             _field.Text = file.Text;
             _field.CaretIndex = file.Caret;
             _field.SelectionStart = _field.SelectionEnd = file.Caret;
+            _written = file;
         }
         Write();
     }
@@ -70,9 +73,10 @@ internal sealed class TargetApp : Application
         if (_field == null || _window == null) return;
         var state = new TextTargetFile.FieldState(_window.TryGetPlatformHandle()?.Handle ?? 0, Environment.ProcessId,
             _field.Text ?? "", _field.CaretIndex, CaretRect());
-        if (state == _written) return;
+        // A write from outside that the next poll has yet to take is not overwritten.
+        if (state == _written || TextTargetFile.Read() != _written) return;
         TextTargetFile.Write(state);
-        _written = TextTargetFile.Read();
+        _written = state;
     }
 
     /// <summary>The caret as screen pixels, from the field's text layout.</summary>

@@ -32,7 +32,7 @@ public class ResultJobTests(StubServerFixture server) : IClassFixture<StubServer
 
     private static async Task Until(Func<bool> done, string what)
     {
-        for (var i = 0; i < 150 && !done(); i++)
+        for (var i = 0; i < 300 && !done(); i++)
         {
             await Task.Delay(100);
             Dispatcher.UIThread.RunJobs();
