@@ -38,15 +38,16 @@ public static class Core
     private static string _newestVersion = "1.0.0";
     private static bool _newestRequired;
 
-    // The mode with the empty id is "no template": choosing it clears structuredOutputModeId.
+    // The mode with the empty id is "no template": choosing it clears structuredOutputModeId. The
+    // account's own templates have the cloud's 24-hex ids, which the program checks for.
     public static readonly Mode[] Modes =
     [
         new("", "None", "Plain dictation without a template", "none"),
         new("builtin-cleanup", "Clean up", "Removes fillers and repeats and fixes punctuation", "cleanup"),
-        new("mode-super", "Super", "The former all-in-one mode", "super"),
-        new("tpl-email", "Email", "Turns the dictation into an email with a greeting and a sign-off", "email"),
-        new("tpl-bullets", "Bullet points", "One bullet for each sentence", "bullets"),
-        new("tpl-todo", "To-do list", "One open task for each sentence", "todo"),
+        new("66a0c0de00000000000000a0", "Super", "The former all-in-one mode", "super"),
+        new("66a0c0de00000000000000e1", "Email", "Turns the dictation into an email with a greeting and a sign-off", "email"),
+        new("66a0c0de00000000000000b2", "Bullet points", "One bullet for each sentence", "bullets"),
+        new("66a0c0de00000000000000d3", "To-do list", "One open task for each sentence", "todo"),
     ];
 
     public sealed record Mode(string Id, string Name, string Description, string Slug);

@@ -80,7 +80,7 @@ public class CloudDictationTests(StubServerFixture server) : IClassFixture<StubS
         var token = await server.TokenForAsync("dictation@server.test");
         var api = new ApiService();
         api.SetAuthToken(token);
-        await api.UpdateUserSettingsAsync(filterFillerWords: true, cleanRumbles: true, structuredOutputModeId: "tpl-todo");
+        await api.UpdateUserSettingsAsync(filterFillerWords: true, cleanRumbles: true, structuredOutputModeId: "66a0c0de00000000000000d3");
 
         using var cloud = new TranscriptionService(Config.TranscriptionWebSocketUrl);
         var partials = new System.Collections.Concurrent.ConcurrentQueue<DictationPartial>();
@@ -173,7 +173,7 @@ public class CloudDictationTests(StubServerFixture server) : IClassFixture<StubS
         api.SetAuthToken(await server.TokenForAsync("transform@server.test"));
 
         Assert.Equal("We are going to send the notes.", await api.TransformTextAsync("um we're gonna send the the notes", "formal"));
-        Assert.Equal("- Hello team\n- Send the notes", await api.TransformTextAsync("hello team. send the notes", "template", "tpl-bullets"));
+        Assert.Equal("- Hello team\n- Send the notes", await api.TransformTextAsync("hello team. send the notes", "template", "66a0c0de00000000000000b2"));
         Assert.Equal("Hallo Team.", await api.TransformTextAsync("hello team", "translate", targetLanguage: "German"));
     }
 }
