@@ -121,9 +121,10 @@ internal static class StandIn
 
     /// <summary>
     /// Runs <paramref name="tick"/> every <paramref name="periodMs"/> on a background thread, against a
-    /// clock rather than by sleeping a period after each tick, so real time does not drift.
+    /// clock rather than by sleeping a period after each tick, so real time does not drift. The tick is
+    /// given the time since the start.
     /// </summary>
-    public static Thread Every(string name, int periodMs, Func<bool> stop, Action tick, Action<Exception?> ended)
+    public static Thread Every(string name, int periodMs, Func<bool> stop, Action<TimeSpan> tick, Action<Exception?> ended)
     {
         var thread = new Thread(() =>
         {
@@ -136,7 +137,7 @@ internal static class StandIn
                     var wait = n * periodMs - clock.ElapsedMilliseconds;
                     if (wait > 0) Thread.Sleep((int)wait);
                     if (stop()) break;
-                    tick();
+                    tick(clock.Elapsed);
                 }
             }
             catch (Exception exception) { error = exception; }

@@ -26,16 +26,17 @@ public class WasapiLoopbackCapture : IWaveIn
 
         var format = WaveFormat;
         var source = StandIn.LoadMono("RALLAVIK_LOOPBACK_WAV", format.SampleRate);
-        var frames = format.SampleRate * PeriodMilliseconds / 1000;
         long position = 0;
         _stopping = false;
         CaptureState = CaptureState.Capturing;
-        _thread = StandIn.Every("WasapiLoopbackCapture", PeriodMilliseconds, () => _stopping, () =>
+        _thread = StandIn.Every("WasapiLoopbackCapture", PeriodMilliseconds, () => _stopping, elapsed =>
         {
-            var playing = position < source.Length;
+            // Everything due since the last packet comes as one block, as a capture that read late
+            // gets every packet the engine has queued meanwhile.
             var start = position;
+            var frames = (int)((long)(elapsed.TotalSeconds * format.SampleRate) - position);
             position += frames;
-            if (!playing) return;
+            if (start >= source.Length || frames <= 0) return;
             var buffer = new byte[frames * format.BlockAlign];
             StandIn.Write(source, start, frames, format, buffer);
             DataAvailable?.Invoke(this, new WaveInEventArgs(buffer, buffer.Length));

@@ -52,7 +52,7 @@ public class WaveInEvent : IWaveIn
         var frames = format.SampleRate * BufferMilliseconds / 1000;
         long position = 0;
         _stopping = false;
-        _thread = StandIn.Every("WaveInEvent", BufferMilliseconds, () => _stopping, () =>
+        _thread = StandIn.Every("WaveInEvent", BufferMilliseconds, () => _stopping, _ =>
         {
             var buffer = new byte[frames * format.BlockAlign];
             StandIn.Write(source, position, frames, format, buffer);

@@ -40,7 +40,7 @@ public class WaveOutEvent : IWavePlayer
         bytes -= bytes % format.BlockAlign;
         var buffer = new byte[bytes];
         _stopping = false;
-        _thread = StandIn.Every("WaveOutEvent", PeriodMilliseconds, () => _stopping, () =>
+        _thread = StandIn.Every("WaveOutEvent", PeriodMilliseconds, () => _stopping, _ =>
         {
             if (_state == PlaybackState.Paused) return;
             // A provider that returns nothing has finished: playback stops by itself.

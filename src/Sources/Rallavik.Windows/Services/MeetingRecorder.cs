@@ -253,7 +253,7 @@ public sealed class MeetingRecorder : IDisposable
 
         // Resample to 16 kHz by linear interpolation between the carried sample and this
         // block's samples; the fractional position is carried over to the next block.
-        var output = new float[Math.Max(0, (int)Math.Floor((frames - _resamplePosition) / step))];
+        var output = new float[Math.Max(0, (int)Math.Ceiling((frames - _resamplePosition) / step))];
         var position = _resamplePosition;
         for (int i = 0; i < output.Length; i++)
         {
