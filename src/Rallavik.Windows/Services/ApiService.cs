@@ -162,6 +162,16 @@ namespace Rallavik.Windows.Services
             [JsonPropertyName("transformText")] public string? TransformText { get; set; }
         }
 
+        private class SubscriptionResponse
+        {
+            [JsonPropertyName("userSubscription")] public UserSubscriptionInfo? UserSubscription { get; set; }
+
+            public class UserSubscriptionInfo
+            {
+                [JsonPropertyName("tier")] public string? Tier { get; set; }
+            }
+        }
+
         // --- Custom words glossary --------------------------------------
 
         public async Task<List<CustomWord>> FetchCustomWordsAsync()
@@ -433,7 +443,7 @@ namespace Rallavik.Windows.Services
 
         public record RecentCall(string Number, bool Outgoing, bool Missed, DateTime CreatedAt, bool OpenCallBack);
 
-        public record MeetingParticipant(string CallSid, string PhoneNumber, string? ContactName, string Status)
+        public record MeetingParticipant(string CallSid, string PhoneNumber, string? ContactName, string Status = "in-progress")
         {
             public string Label => string.IsNullOrEmpty(ContactName) ? PhoneNumber : ContactName!;
 

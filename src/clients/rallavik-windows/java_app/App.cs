@@ -9,7 +9,6 @@ using Avalonia.Threading;
 using Avalonia.Themes.Fluent;
 using SharpHook;
 using SharpHook.Data;
-using Rallavik.Windows.Models;
 using Rallavik.Windows.Services;
 using Rallavik.Windows.Services.Voice;
 using Rallavik.Windows.ViewModels;
@@ -51,12 +50,6 @@ public partial class App : Application
     private readonly AutoResetEvent _streamWake = new(false);
     private DateTime _lastFollow = DateTime.MinValue;
     private VoiceEngines _voiceEngines = VoiceEngines.TwilioOnly;
-
-    public override void Initialize()
-    {
-        RequestedThemeVariant = ThemeVariant.Dark;
-        Styles.Add(new FluentTheme());
-    }
 
     /// <summary>Watches the field that a dictation was just inserted into and
     /// reports a word the user corrected there, so it can be offered for the
@@ -276,7 +269,7 @@ public partial class App : Application
         public bool DebugBuild => false;
 
         private ApiService Api =>
-            _app._apiService ?? throw new VoiceRegistrationException(20101, null, null, "signed out");
+            _app._apiService ?? throw new VoiceRegistrationException(VoiceRegistrationError.SignedOut, "signed out");
 
         public async Task<RegistrationReply> RegisterAsync(string sdkVersion, CancellationToken ct)
         {
