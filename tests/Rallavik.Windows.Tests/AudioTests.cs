@@ -210,3 +210,64 @@ public class MeetingRecordingTests
         }
     }
 }
+
+/// <summary>ApiService's meeting and on-device sync calls against the cloud stand-in.</summary>
+public class MeetingUploadTests(StubServerFixture server) : IClassFixture<StubServerFixture>
+{
+    private async Task<(ApiService Api, string Email)> SignedInAsync()
+    {
+        var email = $"meetings-{Guid.NewGuid():N}@test.example";
+        var token = await server.TokenForAsync(email);
+        var api = new ApiService();
+        api.SetAuthToken(token);
+        return (api, email);
+    }
+
+    [Fact]
+    public async Task AnUploadedMeetingIsKeptAndUsesTheFreeAllowance()
+    {
+        var (api, email) = await SignedInAsync();
+        Assert.Equal(new ApiService.MeetingAccess(true, true, 3600, null), await api.FetchMeetingAccessAsync(TimeSpan.FromSeconds(10)));
+
+        var ticket = await api.StartMeetingUploadAsync();
+        var file = Path.GetTempFileName();
+        File.WriteAllBytes(file, new byte[1234]);
+        await api.UploadMeetingAudioAsync(file, ticket.UploadUrl);
+        File.Delete(file);
+        var id = await api.FinalizeMeetingAsync(ticket.AudioKey, 90.2, "Standup", trackLayout: "mono");
+
+        var meeting = (await server.GetAsync("/test/meetings/" + email))[0];
+        Assert.Equal(id, meeting.GetProperty("id").GetString());
+        Assert.Equal("mono", meeting.GetProperty("trackLayout").GetString());
+        Assert.Equal(1234, meeting.GetProperty("audioBytes").GetInt32());
+        Assert.Equal(3600 - 91, (await api.FetchMeetingAccessAsync(TimeSpan.FromSeconds(10)))!.RemainingFreeSeconds);
+    }
+
+    [Fact]
+    public async Task UsedUpFreeMinutesRefuseAMeetingUntilThePlanIsPaid()
+    {
+        var (api, email) = await SignedInAsync();
+        await server.PostAsync($"/test/meetings/{email}/free-seconds?used=3600");
+        var refused = await api.FetchMeetingAccessAsync(TimeSpan.FromSeconds(10));
+        Assert.False(refused!.Allowed);
+        Assert.NotNull(refused.Reason);
+
+        await server.PostAsync($"/test/accounts/{email}/tier?value=pro");
+        Assert.Equal(new ApiService.MeetingAccess(true, false, null, null), await api.FetchMeetingAccessAsync(TimeSpan.FromSeconds(10)));
+    }
+
+    [Fact]
+    public async Task AnOnDeviceDictationIsKeptWithItsAudio()
+    {
+        var (api, email) = await SignedInAsync();
+        var wav = WavFile.Wav16FromFloat32(WavFile.Chunks(Signal.Tone(300, 0.5), 8000).First(), 16000);
+        await api.UploadLocalRecordingAsync("three", "Three.", 0.5, "eng", wav);
+
+        var kept = (await server.GetAsync("/test/local-recordings/" + email))[0];
+        Assert.Equal("Three.", kept.GetProperty("processedText").GetString());
+        Assert.Equal("eng", kept.GetProperty("languageCode").GetString());
+        Assert.Equal(wav.Length, kept.GetProperty("audioBytes").GetInt32());
+
+        await Assert.ThrowsAsync<HttpRequestException>(() => new ApiService().UploadLocalRecordingAsync(null, "x", 1, null, null));
+    }
+}

@@ -99,4 +99,46 @@ public sealed class LocalEngineTests : IDisposable
         await SendAsync(Signal.Tone(300, 0.3));
         Assert.Equal("a0 a2", await FinishAsync());
     }
+
+    [Fact]
+    public async Task ModelsInstallFromTheCatalogueRecognizeAndRemoveAndAutoMeansEnglish()
+    {
+        var manifest = StubServerFixture.Shared.BaseUrl + "/api/desktop/models";
+        var manager = new ModelManager(Path.Combine(_folder, "store"), manifest);
+        var progress = new List<double>();
+        manager.ProgressChanged += (_, e) => progress.Add(e.Progress);
+        await manager.RefreshManifestAsync();
+
+        var english = manager.ModelForLanguage(null)!;
+        Assert.Contains("eng", english.Languages);
+        Assert.Null(manager.ModelForLanguage("est"));
+        Assert.Null(manager.InstalledModelForLanguage(null));
+        // Kept on disk, so the catalogue is there before the next refresh (or offline).
+        Assert.Equal(manager.Catalog.Select(m => m.Id), new ModelManager(manager.Root, manifest).Catalog.Select(m => m.Id));
+
+        await manager.DownloadAsync(english);
+        Assert.True(manager.IsInstalled(english.Id));
+        Assert.Equal(1.0, progress[^1]);
+        // The server's English model has the words one to ten: 300 Hz is "three".
+        await _engine.StartAsync(manager.InstalledModelForLanguage("eng")!);
+        await SendAsync(Signal.Tone(300, 0.3));
+        Assert.Equal("three", await FinishAsync());
+
+        manager.Remove(english.Id);
+        Assert.False(manager.IsInstalled(english.Id));
+        Assert.Null(manager.InstalledModelForLanguage(null));
+    }
+
+    [Fact]
+    public async Task ADamagedDownloadIsNotInstalledAndLeavesNothingBehind()
+    {
+        var manager = new ModelManager(Path.Combine(_folder, "store"), StubServerFixture.Shared.BaseUrl + "/api/desktop/models");
+        await manager.RefreshManifestAsync();
+        var german = manager.ModelForLanguage("deu")! with { Sha256 = new string('0', 64) };
+
+        await Assert.ThrowsAsync<InvalidDataException>(() => manager.DownloadAsync(german));
+        Assert.False(manager.IsInstalled(german.Id));
+        Assert.False(manager.IsDownloading(german.Id));
+        Assert.Equal([Path.Combine(manager.Root, "manifest.json")], Directory.GetFileSystemEntries(manager.Root));
+    }
 }
