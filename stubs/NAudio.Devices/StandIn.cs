@@ -68,7 +68,15 @@ internal static class StandIn
     private static (float[] Samples, int SampleRate) ReadMono(string path)
     {
         using var reader = new WaveFileReader(path);
-        var provider = reader.ToSampleProvider();
+        // The extensible header (sox writes it) holds plain samples that the converters do not take.
+        // Its sub-format GUID starts 6 bytes into the extra data: 3 for float, 1 for PCM.
+        IWaveProvider source = reader;
+        var format = reader.WaveFormat;
+        if (format.Encoding == WaveFormatEncoding.Extensible)
+            source = new RawSourceWaveStream(reader, format is WaveFormatExtraData { ExtraData.Length: >= 8 } extra && extra.ExtraData[6] == 3
+                ? WaveFormat.CreateIeeeFloatWaveFormat(format.SampleRate, format.Channels)
+                : new WaveFormat(format.SampleRate, format.BitsPerSample, format.Channels));
+        var provider = source.ToSampleProvider();
         var channels = provider.WaveFormat.Channels;
         var all = new List<float>();
         var block = new float[channels * 4096];

@@ -23,11 +23,16 @@ internal static class Signal
         return crossings / 2.0 / (samples.Count / (double)rate);
     }
 
-    public static string WriteWav(float[] samples, int rate = 16000, int channels = 1)
+    /// <summary>Float samples on every channel; <paramref name="extensible"/> writes the header sox writes.</summary>
+    public static string WriteWav(float[] samples, int rate = 16000, int channels = 1, bool extensible = false)
     {
         var path = Path.Combine(Path.GetTempPath(), $"rallavik-test-{Guid.NewGuid():N}.wav");
-        using var writer = new WaveFileWriter(path, WaveFormat.CreateIeeeFloatWaveFormat(rate, channels));
-        writer.WriteSamples(samples.SelectMany(s => Enumerable.Repeat(s, channels)).ToArray(), 0, samples.Length * channels);
+        var format = extensible ? new WaveFormatExtensible(rate, 32, channels) : WaveFormat.CreateIeeeFloatWaveFormat(rate, channels);
+        using var writer = new WaveFileWriter(path, format);
+        var interleaved = samples.SelectMany(s => Enumerable.Repeat(s, channels)).ToArray();
+        var bytes = new byte[interleaved.Length * 4];
+        Buffer.BlockCopy(interleaved, 0, bytes, 0, bytes.Length);
+        writer.Write(bytes, 0, bytes.Length);
         return path;
     }
 }
@@ -137,7 +142,7 @@ public class AudioTests
     [Fact]
     public void WavFilesAreReadAsMono16kAndWrittenAs16BitPcm()
     {
-        var path = Signal.WriteWav(Signal.Tone(400, 0.5, 48000), 48000, channels: 2);
+        var path = Signal.WriteWav(Signal.Tone(400, 0.5, 48000), 48000, channels: 2, extensible: true);
         try
         {
             var samples = WavFile.ReadMono16k(path);
@@ -168,7 +173,7 @@ public class MeetingRecordingTests
     public void AMeetingRecordsTheMicrophoneLeftAndTheSystemRightAndEncodesAac()
     {
         var mic = Signal.WriteWav(Signal.Tone(300, 3));
-        var system = Signal.WriteWav(Signal.Tone(500, 0.8, 48000), 48000, channels: 2);
+        var system = Signal.WriteWav(Signal.Tone(500, 0.8, 48000), 48000, channels: 2, extensible: true);
         Environment.SetEnvironmentVariable("RALLAVIK_MIC_WAV", mic);
         Environment.SetEnvironmentVariable("RALLAVIK_LOOPBACK_WAV", system);
         using var recorder = new MeetingRecorder();

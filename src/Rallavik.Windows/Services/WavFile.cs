@@ -16,7 +16,7 @@ public static class WavFile
     public static float[] ReadMono16k(string path)
     {
         using var reader = new WaveFileReader(path);
-        ISampleProvider provider = reader.ToSampleProvider();
+        ISampleProvider provider = Plain(reader).ToSampleProvider();
         var channels = provider.WaveFormat.Channels;
         if (provider.WaveFormat.SampleRate != SampleRate)
             provider = new WdlResamplingSampleProvider(provider, SampleRate);
@@ -34,6 +34,21 @@ public static class WavFile
             }
         }
         return samples.ToArray();
+    }
+
+    /// <summary>
+    /// The reader as plain PCM or float. sox and many recorders write the extensible header, whose
+    /// samples are the same but which NAudio's sample converters do not take.
+    /// </summary>
+    private static IWaveProvider Plain(WaveFileReader reader)
+    {
+        var format = reader.WaveFormat;
+        if (format.Encoding != WaveFormatEncoding.Extensible) return reader;
+        // The sub-format GUID starts 6 bytes into the extra data: 3 for float, 1 for PCM.
+        var isFloat = format is WaveFormatExtraData { ExtraData.Length: >= 8 } extra && extra.ExtraData[6] == 3;
+        return new RawSourceWaveStream(reader, isFloat
+            ? WaveFormat.CreateIeeeFloatWaveFormat(format.SampleRate, format.Channels)
+            : new WaveFormat(format.SampleRate, format.BitsPerSample, format.Channels));
     }
 
     /// <summary>The samples as float32 byte chunks of <paramref name="chunkSamples"/>; the last one may be shorter.</summary>
