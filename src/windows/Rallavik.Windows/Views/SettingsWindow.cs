@@ -464,8 +464,8 @@ public partial class SettingsWindow : Window
     private void OnCatalogChanged(object? sender, EventArgs e) => Dispatcher.UIThread.Post(BuildModels);
     private void OnInstalledChanged(object? sender, EventArgs e)
         => Dispatcher.UIThread.Post(() => { foreach (var row in _modelRows.Values) row.Refresh(); });
-    private void OnProgressChanged(object? sender, (string Id, double Fraction) e)
-        => Dispatcher.UIThread.Post(() => { if (_modelRows.TryGetValue(e.Id, out var row)) row.SetProgress(e.Fraction); });
+    private void OnProgressChanged(object? sender, (string Id, double Progress) e)
+        => Dispatcher.UIThread.Post(() => { if (_modelRows.TryGetValue(e.Id, out var row)) row.SetProgress(e.Progress); });
 
     /// <summary>
     /// One model: name, languages, size and licence, with an action to download
