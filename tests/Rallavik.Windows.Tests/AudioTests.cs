@@ -170,6 +170,32 @@ public class AudioDevicesCollection;
 public class MeetingRecordingTests
 {
     [Fact]
+    public async Task ACallAppHoldingTheMicrophoneIsDetectedAsAMeeting()
+    {
+        // A process named like Zoom's, holding an audio session on the microphone and the speakers.
+        var folder = Directory.CreateTempSubdirectory("rallavik-zoom-").FullName;
+        File.Copy("/bin/sleep", Path.Combine(folder, "zoom"));
+        using var zoom = System.Diagnostics.Process.Start(Path.Combine(folder, "zoom"), "30");
+        Environment.SetEnvironmentVariable("RALLAVIK_AUDIO_SESSIONS", zoom.Id.ToString());
+        using var detector = new MeetingDetector();
+        var found = new TaskCompletionSource<DetectedMeeting>();
+        detector.Looked += (_, meeting) => { if (meeting != null) found.TrySetResult(meeting); };
+        try
+        {
+            detector.Start();
+            var meeting = await found.Task.WaitAsync(TimeSpan.FromSeconds(15));
+            Assert.Equal(new DetectedMeeting("Zoom", "zoom"), meeting);
+        }
+        finally
+        {
+            detector.Stop();
+            Environment.SetEnvironmentVariable("RALLAVIK_AUDIO_SESSIONS", null);
+            zoom.Kill();
+            Directory.Delete(folder, true);
+        }
+    }
+
+    [Fact]
     public void AMeetingRecordsTheMicrophoneLeftAndTheSystemRightAndEncodesAac()
     {
         var mic = Signal.WriteWav(Signal.Tone(300, 3));
