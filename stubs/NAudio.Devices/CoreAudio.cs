@@ -7,20 +7,18 @@ namespace NAudio.CoreAudioApi.Interfaces
 {
     public enum AudioSessionState
     {
-        AudioSessionStateInactive = 0,
         AudioSessionStateActive = 1,
-        AudioSessionStateExpired = 2,
     }
 }
 
 namespace NAudio.CoreAudioApi
 {
-    public enum DataFlow { Render, Capture, All }
+    public enum DataFlow { Render, Capture }
 
-    public enum Role { Console, Multimedia, Communications }
+    public enum Role { Multimedia = 1, Communications = 2 }
 
     [Flags]
-    public enum DeviceState { Active = 1, Disabled = 2, NotPresent = 4, Unplugged = 8, All = 15 }
+    public enum DeviceState { Active = 1 }
 
     public class MMDeviceEnumerator : IDisposable
     {
@@ -29,9 +27,9 @@ namespace NAudio.CoreAudioApi
             var devices = new List<MMDevice>();
             // Every stand-in device is active.
             if (!stateMask.HasFlag(DeviceState.Active)) return new MMDeviceCollection(devices);
-            if (dataFlow is DataFlow.Render or DataFlow.All)
+            if (dataFlow == DataFlow.Render)
                 devices.Add(new MMDevice(StandIn.OutputDevice(), DataFlow.Render, isDefault: true));
-            if (dataFlow is DataFlow.Capture or DataFlow.All)
+            else
             {
                 var names = StandIn.InputDevices();
                 for (var i = 0; i < names.Length; i++)
@@ -40,9 +38,9 @@ namespace NAudio.CoreAudioApi
             return new MMDeviceCollection(devices);
         }
 
+        /// <summary>The stand-in has one default device for every role.</summary>
         public MMDevice GetDefaultAudioEndpoint(DataFlow dataFlow, Role role)
         {
-            if (dataFlow == DataFlow.All) throw new ArgumentException("A default endpoint is either render or capture", nameof(dataFlow));
             return dataFlow == DataFlow.Render
                 ? new MMDevice(StandIn.OutputDevice(), DataFlow.Render, isDefault: true)
                 : new MMDevice(StandIn.InputDevices()[0], DataFlow.Capture, isDefault: true);
@@ -57,8 +55,6 @@ namespace NAudio.CoreAudioApi
 
         internal MMDeviceCollection(List<MMDevice> devices) => _devices = devices;
 
-        public int Count => _devices.Count;
-        public MMDevice this[int index] => _devices[index];
         public IEnumerator<MMDevice> GetEnumerator() => _devices.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -76,11 +72,8 @@ namespace NAudio.CoreAudioApi
 
         public string FriendlyName { get; }
         public DataFlow DataFlow { get; }
-        public DeviceState State => DeviceState.Active;
-        public string ID => $"{{0.0.{(DataFlow == DataFlow.Render ? 0 : 1)}.00000000}}.{FriendlyName}";
         public AudioSessionManager AudioSessionManager => new(DataFlow, _isDefault);
 
-        public override string ToString() => FriendlyName;
         public void Dispose() => GC.SuppressFinalize(this);
     }
 

@@ -18,17 +18,17 @@ public class WasapiLoopbackCapture : IWaveIn
     public event EventHandler<StoppedEventArgs>? RecordingStopped;
 
     public WaveFormat WaveFormat { get; set; } = new WaveFormatExtensible(48000, 32, 2);
-    public CaptureState CaptureState { get; private set; } = CaptureState.Stopped;
+    private volatile CaptureState _state = CaptureState.Stopped;
 
     public void StartRecording()
     {
-        if (CaptureState != CaptureState.Stopped) throw new InvalidOperationException("Previous recording still in progress");
+        if (_state != CaptureState.Stopped) throw new InvalidOperationException("Previous recording still in progress");
 
         var format = WaveFormat;
         var source = StandIn.LoadMono("RALLAVIK_LOOPBACK_WAV", format.SampleRate);
         long position = 0;
         _stopping = false;
-        CaptureState = CaptureState.Capturing;
+        _state = CaptureState.Capturing;
         _thread = StandIn.Every("WasapiLoopbackCapture", PeriodMilliseconds, () => _stopping, elapsed =>
         {
             // Everything due since the last packet comes as one block, as a capture that read late
@@ -42,14 +42,14 @@ public class WasapiLoopbackCapture : IWaveIn
             DataAvailable?.Invoke(this, new WaveInEventArgs(buffer, buffer.Length));
         }, error =>
         {
-            CaptureState = CaptureState.Stopped;
+            _state = CaptureState.Stopped;
             StandIn.Raise(_context, () => RecordingStopped?.Invoke(this, new StoppedEventArgs(error)));
         });
     }
 
     public void StopRecording()
     {
-        if (CaptureState == CaptureState.Capturing) CaptureState = CaptureState.Stopping;
+        if (_state == CaptureState.Capturing) _state = CaptureState.Stopping;
         _stopping = true;
         var thread = _thread;
         _thread = null;

@@ -27,7 +27,6 @@ public class WaveInEvent : IWaveIn
     public WaveFormat WaveFormat { get; set; } = new WaveFormat(8000, 16, 1);
     public int DeviceNumber { get; set; }
     public int BufferMilliseconds { get; set; } = 100;
-    public int NumberOfBuffers { get; set; } = 3;
 
     public static int DeviceCount => StandIn.InputDevices().Length;
 

@@ -14,9 +14,6 @@ public class WaveOutEvent : IWavePlayer
 
     public event EventHandler<StoppedEventArgs>? PlaybackStopped;
 
-    public int DeviceNumber { get; set; } = -1;
-    public int DesiredLatency { get; set; } = 300;
-    public int NumberOfBuffers { get; set; } = 2;
     public float Volume { get; set; } = 1f;
     public PlaybackState PlaybackState => _state;
     public WaveFormat OutputWaveFormat => _provider?.WaveFormat ?? throw new InvalidOperationException("Not initialized");
