@@ -170,6 +170,34 @@ public class AudioDevicesCollection;
 public class MeetingRecordingTests
 {
     [Fact]
+    public void APickedMicrophoneIsUsedWhilePluggedInAndTheDefaultOtherwise()
+    {
+        var selection = AudioInputSelection.Shared;
+        var changes = 0;
+        EventHandler changed = (_, _) => changes++;
+        selection.Changed += changed;
+        Environment.SetEnvironmentVariable("RALLAVIK_INPUT_DEVICES", "Microphone (Webcam C920);Headset (Jabra Evolve2 Hands-Free)");
+        try
+        {
+            // Picked from the list, where WinMM has cut the name at 31 characters.
+            selection.PreferredName = AudioDevices.InputDevices()[1].Name;
+            Assert.Equal(1, selection.ResolvedDeviceNumber);
+            Assert.Equal("Jabra Evolve2 Hands-Fr", selection.ShortName);
+
+            Environment.SetEnvironmentVariable("RALLAVIK_INPUT_DEVICES", "Microphone (Webcam C920)");
+            Assert.Equal(-1, selection.ResolvedDeviceNumber);
+            Assert.Equal("Microphone (Webcam C920)", selection.CurrentName);
+            Assert.Equal(1, changes);
+        }
+        finally
+        {
+            selection.PreferredName = null;
+            selection.Changed -= changed;
+            Environment.SetEnvironmentVariable("RALLAVIK_INPUT_DEVICES", null);
+        }
+    }
+
+    [Fact]
     public async Task ACallAppHoldingTheMicrophoneIsDetectedAsAMeeting()
     {
         // A process named like Zoom's, holding an audio session on the microphone and the speakers.

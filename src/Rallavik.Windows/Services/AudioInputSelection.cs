@@ -60,7 +60,8 @@ public sealed class AudioInputSelection
 
     /// <summary>
     /// <see cref="CurrentName"/> short enough for the microphone chip: Windows names a microphone
-    /// "Microphone (the hardware)", and the part in brackets is what tells two apart.
+    /// "Microphone (the hardware)", and the part in brackets is what tells two apart. WinMM cuts
+    /// names at 31 characters, so the closing bracket may be missing.
     /// </summary>
     public string ShortName
     {
@@ -69,6 +70,7 @@ public sealed class AudioInputSelection
             var name = CurrentName;
             var open = name.IndexOf('(');
             var close = name.LastIndexOf(')');
+            if (close < open) close = name.Length;
             if (open >= 0 && close > open + 1) name = name[(open + 1)..close].Trim();
             return name.Length > 24 ? name[..23].TrimEnd() + "…" : name;
         }
