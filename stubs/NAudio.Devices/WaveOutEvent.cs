@@ -14,9 +14,6 @@ public class WaveOutEvent : IWavePlayer
 
     public event EventHandler<StoppedEventArgs>? PlaybackStopped;
 
-    public int DeviceNumber { get; set; } = -1;
-    public int DesiredLatency { get; set; } = 300;
-    public int NumberOfBuffers { get; set; } = 2;
     public float Volume { get; set; } = 1f;
     public PlaybackState PlaybackState => _state;
     public WaveFormat OutputWaveFormat => _provider?.WaveFormat ?? throw new InvalidOperationException("Not initialized");
@@ -40,7 +37,7 @@ public class WaveOutEvent : IWavePlayer
         bytes -= bytes % format.BlockAlign;
         var buffer = new byte[bytes];
         _stopping = false;
-        _thread = StandIn.Every("WaveOutEvent", PeriodMilliseconds, () => _stopping, () =>
+        _thread = StandIn.Every("WaveOutEvent", PeriodMilliseconds, () => _stopping, _ =>
         {
             if (_state == PlaybackState.Paused) return;
             // A provider that returns nothing has finished: playback stops by itself.
