@@ -8,18 +8,7 @@ namespace Rallavik.Windows.Services;
 /// </summary>
 public static class LanguageNames
 {
-    public static IReadOnlyList<LanguageOption> All { get; } = new[]
-    {
-        new LanguageOption("eng", "English"), new LanguageOption("est", "Estonian"),
-        new LanguageOption("deu", "German"), new LanguageOption("fra", "French"),
-        new LanguageOption("spa", "Spanish"), new LanguageOption("ita", "Italian"),
-        new LanguageOption("por", "Portuguese"), new LanguageOption("nld", "Dutch"),
-        new LanguageOption("swe", "Swedish"), new LanguageOption("fin", "Finnish"),
-        new LanguageOption("rus", "Russian"), new LanguageOption("ukr", "Ukrainian"),
-        new LanguageOption("ara", "Arabic"), new LanguageOption("ind", "Indonesian"),
-        new LanguageOption("jpn", "Japanese"), new LanguageOption("tha", "Thai"),
-        new LanguageOption("vie", "Vietnamese"), new LanguageOption("zho", "Chinese"),
-    };
+    public static IReadOnlyList<LanguageOption> All => AppState.TranscriptionLanguages;
 
     /// <summary>The language's name, or its code as given when it is not one of ours.</summary>
     public static string Name(string code) =>
