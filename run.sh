@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Starts Rallavik on this Linux machine with its stand-ins (see README.md):
 #   ./run.sh [program flags]
-# With no display it starts Xvfb on $RALLAVIK_DISPLAY (default :77), a DBus session, openbox and xfce4-panel (whose tray hosts
+# With no display it starts Xvfb on $RALLAVIK_DISPLAY (default :77), a DBus session, openbox, xcompmgr and xfce4-panel (whose tray hosts
 # the program's icon); then the cloud stand-in on 127.0.0.1:5199, TextTarget (the application that
 # is dictated into), and the program with the RALLAVIK_ variables pointing at the stand-in.
 # Logs and TextTarget's file go to $RALLAVIK_RUN_DIR (default /tmp/rallavik-run).
@@ -24,6 +24,9 @@ if [ -z "${DISPLAY:-}" ]; then
   eval "$(dbus-launch --sh-syntax)"
   pids+=("$DBUS_SESSION_BUS_PID")
   openbox >"$run/openbox.log" 2>&1 & pids+=($!)
+  # A compositor, as Windows always has: without one X ignores window opacity, and the floater,
+  # kept shown at opacity 0 between dictations, would sit on the screen as a black square.
+  xcompmgr >"$run/xcompmgr.log" 2>&1 & pids+=($!)
   xfce4-panel >"$run/panel.log" 2>&1 & pids+=($!)
 fi
 

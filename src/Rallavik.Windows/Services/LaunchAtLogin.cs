@@ -32,6 +32,9 @@ public static class LaunchAtLogin
             Directory.CreateDirectory(Path.GetDirectoryName(EntryPath)!);
             // The running executable, quoted as the Desktop Entry spec asks for paths with spaces.
             var exec = Environment.ProcessPath ?? "rallavik";
+            // Started through the dotnet host, the process is dotnet itself, which needs the program's dll.
+            if (Path.GetFileNameWithoutExtension(exec) == "dotnet")
+                exec += "\" \"" + System.Reflection.Assembly.GetEntryAssembly()!.Location;
             File.WriteAllText(EntryPath,
                 "[Desktop Entry]\nType=Application\nName=" + Build.ProductName + "\nExec=\"" + exec + "\"\n" +
                 "X-GNOME-Autostart-enabled=true\n");

@@ -9,11 +9,17 @@ namespace Rallavik.Windows.Services;
 public static class SingleInstanceService
 {
     private static readonly string Name = "Rallavik.Windows." + Environment.UserName;
+    // On Windows a plain mutex name holds for the user's logon session. .NET elsewhere keeps it to the
+    // Unix session, which every terminal starts anew, so there the name is global and carries the
+    // desktop (the X display) instead, the nearest thing to a logon session.
+    private static readonly string MutexName = OperatingSystem.IsWindows()
+        ? Name
+        : "Global\\" + Name + Environment.GetEnvironmentVariable("DISPLAY");
     private static Mutex? _mutex;
 
     public static bool IsAnotherInstanceRunning()
     {
-        if (_mutex != null || !Mutex.TryOpenExisting(Name, out var existing))
+        if (_mutex != null || !Mutex.TryOpenExisting(MutexName, out var existing))
         {
             return false;
         }
@@ -39,7 +45,7 @@ public static class SingleInstanceService
 
     public static bool TryAcquire(out object? handle)
     {
-        var mutex = new Mutex(false, Name);
+        var mutex = new Mutex(false, MutexName);
         bool acquired;
         try
         {

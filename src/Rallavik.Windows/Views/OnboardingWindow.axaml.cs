@@ -14,11 +14,18 @@ public partial class OnboardingWindow : Window
         InitializeComponent();
         DataContext = App.AppState;
 
-        PasteKeys.Text = ShortcutStore.Shared.Get(ShortcutAction.Paste).Display;
-        StreamKeys.Text = ShortcutStore.Shared.Get(ShortcutAction.Stream).Display;
-
-        ShowAtStart.IsChecked = Settings.ShowWelcomeOnStartup;
+        Refresh();
+        // The guide stays open behind other windows and the tray brings it forward again, by which
+        // time the shortcuts or the start choice may have changed in the settings window.
+        Activated += (_, _) => Refresh();
         ShowAtStart.IsCheckedChanged += (_, _) => Settings.ShowWelcomeOnStartup = ShowAtStart.IsChecked == true;
         DoneButton.Click += (_, _) => Close();
+    }
+
+    private void Refresh()
+    {
+        PasteKeys.Text = ShortcutStore.Shared.Get(ShortcutAction.Paste).Display;
+        StreamKeys.Text = ShortcutStore.Shared.Get(ShortcutAction.Stream).Display;
+        ShowAtStart.IsChecked = Settings.ShowWelcomeOnStartup;
     }
 }

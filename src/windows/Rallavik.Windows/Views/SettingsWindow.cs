@@ -37,6 +37,7 @@ public partial class SettingsWindow : Window
     private StackPanel? _wordsList;
     private StackPanel? _callsSection;
     private CheckBox? _ringCheck;
+    private CheckBox? _syncCheck;
     private Control? _ringtoneRow;
     private Button? _ringtonePlay;
     private readonly Dictionary<string, ModelRow> _modelRows = new();
@@ -133,7 +134,7 @@ public partial class SettingsWindow : Window
 
         {
             panel.Children.Add(Heading("Your account"));
-            var sync = new CheckBox { Content = "Also send on-device dictations to my Rallavik account", IsChecked = _appState.CloudSyncLocal, IsEnabled = _appState.IsAuthenticated };
+            var sync = _syncCheck = new CheckBox { Content = "Also send on-device dictations to my Rallavik account", IsChecked = _appState.CloudSyncLocal, IsEnabled = _appState.IsAuthenticated };
             sync.IsCheckedChanged += (_, _) => _appState.CloudSyncLocal = sync.IsChecked == true;
             panel.Children.Add(sync);
         }
@@ -171,6 +172,7 @@ public partial class SettingsWindow : Window
         {
             Dispatcher.UIThread.Post(RefreshWords);
             Dispatcher.UIThread.Post(RefreshCalls);
+            Dispatcher.UIThread.Post(() => { if (_syncCheck != null) _syncCheck.IsEnabled = _appState.IsAuthenticated; });
         }
         else if (e.PropertyName is "CanAddParticipants" or "RingForIncomingCalls")
         {
