@@ -549,16 +549,19 @@ namespace Rallavik.Windows
                             ShowFloaterAtCaret();
                             break;
                         case "picking":
+                            // The picker is for accounts that can call; the preview stands in for one.
+                            AppState.CanAddParticipants = true;
                             BeginCall();
                             break;
                         case "limit":
                             ResetSuggestionState();
                             AppState.ShowLimitReached = true;
                             AppState.FloaterExpanded = false;
-                            ShowFloaterAtCaret();
+                            // Without an account or a cleanup key no result card comes up and the
+                            // floater is hidden behind it, so the card is shown once the result is in.
                             _ = PresentSuggestionAsync(
                                 "Upgrade for more transformation minutes and longer templates.",
-                                null, false);
+                                null, false).ContinueWith(_ => ShowFloaterAtCaret());
                             break;
                         case "wordfix":
                         case "wordfixadded":
