@@ -68,7 +68,15 @@ internal static class StandIn
     private static (float[] Samples, int SampleRate) ReadMono(string path)
     {
         using var reader = new WaveFileReader(path);
-        var provider = reader.ToSampleProvider();
+        // The extensible header (sox writes it) holds plain samples that the converters do not take.
+        // Its sub-format GUID starts 6 bytes into the extra data: 3 for float, 1 for PCM.
+        IWaveProvider source = reader;
+        var format = reader.WaveFormat;
+        if (format.Encoding == WaveFormatEncoding.Extensible)
+            source = new RawSourceWaveStream(reader, format is WaveFormatExtraData { ExtraData.Length: >= 8 } extra && extra.ExtraData[6] == 3
+                ? WaveFormat.CreateIeeeFloatWaveFormat(format.SampleRate, format.Channels)
+                : new WaveFormat(format.SampleRate, format.BitsPerSample, format.Channels));
+        var provider = source.ToSampleProvider();
         var channels = provider.WaveFormat.Channels;
         var all = new List<float>();
         var block = new float[channels * 4096];
@@ -121,9 +129,10 @@ internal static class StandIn
 
     /// <summary>
     /// Runs <paramref name="tick"/> every <paramref name="periodMs"/> on a background thread, against a
-    /// clock rather than by sleeping a period after each tick, so real time does not drift.
+    /// clock rather than by sleeping a period after each tick, so real time does not drift. The tick is
+    /// given the time since the start.
     /// </summary>
-    public static Thread Every(string name, int periodMs, Func<bool> stop, Action tick, Action<Exception?> ended)
+    public static Thread Every(string name, int periodMs, Func<bool> stop, Action<TimeSpan> tick, Action<Exception?> ended)
     {
         var thread = new Thread(() =>
         {
@@ -136,7 +145,7 @@ internal static class StandIn
                     var wait = n * periodMs - clock.ElapsedMilliseconds;
                     if (wait > 0) Thread.Sleep((int)wait);
                     if (stop()) break;
-                    tick();
+                    tick(clock.Elapsed);
                 }
             }
             catch (Exception exception) { error = exception; }

@@ -18,37 +18,38 @@ public class WasapiLoopbackCapture : IWaveIn
     public event EventHandler<StoppedEventArgs>? RecordingStopped;
 
     public WaveFormat WaveFormat { get; set; } = new WaveFormatExtensible(48000, 32, 2);
-    public CaptureState CaptureState { get; private set; } = CaptureState.Stopped;
+    private volatile CaptureState _state = CaptureState.Stopped;
 
     public void StartRecording()
     {
-        if (CaptureState != CaptureState.Stopped) throw new InvalidOperationException("Previous recording still in progress");
+        if (_state != CaptureState.Stopped) throw new InvalidOperationException("Previous recording still in progress");
 
         var format = WaveFormat;
         var source = StandIn.LoadMono("RALLAVIK_LOOPBACK_WAV", format.SampleRate);
-        var frames = format.SampleRate * PeriodMilliseconds / 1000;
         long position = 0;
         _stopping = false;
-        CaptureState = CaptureState.Capturing;
-        _thread = StandIn.Every("WasapiLoopbackCapture", PeriodMilliseconds, () => _stopping, () =>
+        _state = CaptureState.Capturing;
+        _thread = StandIn.Every("WasapiLoopbackCapture", PeriodMilliseconds, () => _stopping, elapsed =>
         {
-            var playing = position < source.Length;
+            // Everything due since the last packet comes as one block, as a capture that read late
+            // gets every packet the engine has queued meanwhile.
             var start = position;
+            var frames = (int)((long)(elapsed.TotalSeconds * format.SampleRate) - position);
             position += frames;
-            if (!playing) return;
+            if (start >= source.Length || frames <= 0) return;
             var buffer = new byte[frames * format.BlockAlign];
             StandIn.Write(source, start, frames, format, buffer);
             DataAvailable?.Invoke(this, new WaveInEventArgs(buffer, buffer.Length));
         }, error =>
         {
-            CaptureState = CaptureState.Stopped;
+            _state = CaptureState.Stopped;
             StandIn.Raise(_context, () => RecordingStopped?.Invoke(this, new StoppedEventArgs(error)));
         });
     }
 
     public void StopRecording()
     {
-        if (CaptureState == CaptureState.Capturing) CaptureState = CaptureState.Stopping;
+        if (_state == CaptureState.Capturing) _state = CaptureState.Stopping;
         _stopping = true;
         var thread = _thread;
         _thread = null;

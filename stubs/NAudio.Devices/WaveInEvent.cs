@@ -27,7 +27,6 @@ public class WaveInEvent : IWaveIn
     public WaveFormat WaveFormat { get; set; } = new WaveFormat(8000, 16, 1);
     public int DeviceNumber { get; set; }
     public int BufferMilliseconds { get; set; } = 100;
-    public int NumberOfBuffers { get; set; } = 3;
 
     public static int DeviceCount => StandIn.InputDevices().Length;
 
@@ -52,7 +51,7 @@ public class WaveInEvent : IWaveIn
         var frames = format.SampleRate * BufferMilliseconds / 1000;
         long position = 0;
         _stopping = false;
-        _thread = StandIn.Every("WaveInEvent", BufferMilliseconds, () => _stopping, () =>
+        _thread = StandIn.Every("WaveInEvent", BufferMilliseconds, () => _stopping, _ =>
         {
             var buffer = new byte[frames * format.BlockAlign];
             StandIn.Write(source, position, frames, format, buffer);

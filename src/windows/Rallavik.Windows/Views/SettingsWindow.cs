@@ -37,6 +37,7 @@ public partial class SettingsWindow : Window
     private StackPanel? _wordsList;
     private StackPanel? _callsSection;
     private CheckBox? _ringCheck;
+    private CheckBox? _syncCheck;
     private Control? _ringtoneRow;
     private Button? _ringtonePlay;
     private readonly Dictionary<string, ModelRow> _modelRows = new();
@@ -133,7 +134,7 @@ public partial class SettingsWindow : Window
 
         {
             panel.Children.Add(Heading("Your account"));
-            var sync = new CheckBox { Content = "Also send on-device dictations to my Rallavik account", IsChecked = _appState.CloudSyncLocal, IsEnabled = _appState.IsAuthenticated };
+            var sync = _syncCheck = new CheckBox { Content = "Also send on-device dictations to my Rallavik account", IsChecked = _appState.CloudSyncLocal, IsEnabled = _appState.IsAuthenticated };
             sync.IsCheckedChanged += (_, _) => _appState.CloudSyncLocal = sync.IsChecked == true;
             panel.Children.Add(sync);
         }
@@ -171,6 +172,7 @@ public partial class SettingsWindow : Window
         {
             Dispatcher.UIThread.Post(RefreshWords);
             Dispatcher.UIThread.Post(RefreshCalls);
+            Dispatcher.UIThread.Post(() => { if (_syncCheck != null) _syncCheck.IsEnabled = _appState.IsAuthenticated; });
         }
         else if (e.PropertyName is "CanAddParticipants" or "RingForIncomingCalls")
         {
@@ -464,8 +466,8 @@ public partial class SettingsWindow : Window
     private void OnCatalogChanged(object? sender, EventArgs e) => Dispatcher.UIThread.Post(BuildModels);
     private void OnInstalledChanged(object? sender, EventArgs e)
         => Dispatcher.UIThread.Post(() => { foreach (var row in _modelRows.Values) row.Refresh(); });
-    private void OnProgressChanged(object? sender, (string Id, double Fraction) e)
-        => Dispatcher.UIThread.Post(() => { if (_modelRows.TryGetValue(e.Id, out var row)) row.SetProgress(e.Fraction); });
+    private void OnProgressChanged(object? sender, (string Id, double Progress) e)
+        => Dispatcher.UIThread.Post(() => { if (_modelRows.TryGetValue(e.Id, out var row)) row.SetProgress(e.Progress); });
 
     /// <summary>
     /// One model: name, languages, size and licence, with an action to download
