@@ -267,32 +267,11 @@ public class PresenceKeeperTests
 /// (the README runs the tests under Xvfb) and does nothing without a display, or when the headless
 /// test platform already owns this process.
 /// </summary>
-public sealed class VoiceCallTests : IDisposable
+public sealed class VoiceCallTests(StubServerFixture server) : IClassFixture<StubServerFixture>, IDisposable
 {
     private static readonly Lazy<bool> Ui = new(StartUi);
-    private readonly System.Diagnostics.Process? _server;
-    private readonly HttpClient _http = new();
+    private readonly HttpClient _http = new() { BaseAddress = new Uri(server.BaseUrl) };
     private const string Email = "caller@calls.test";
-
-    public VoiceCallTests()
-    {
-        if (!Ui.Value) return;
-        var root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "Rallavik.sln"))) root = Path.GetDirectoryName(root)!;
-        var dll = Directory.GetFiles(Path.Combine(root, "stubs", "server", "bin"), "Rallavik.StubServer.dll", SearchOption.AllDirectories).First();
-        var port = 5300 + Random.Shared.Next(600);
-        _http.BaseAddress = new Uri($"http://127.0.0.1:{port}");
-        _server = System.Diagnostics.Process.Start("dotnet", $"\"{dll}\" --urls {_http.BaseAddress}");
-        Environment.SetEnvironmentVariable("RALLAVIK_API_URL", _http.BaseAddress.ToString().TrimEnd('/'));
-        var started = System.Diagnostics.Stopwatch.StartNew();
-        while (started.Elapsed.TotalSeconds < 60 && !Healthy()) Thread.Sleep(100);
-    }
-
-    private bool Healthy()
-    {
-        try { return _http.GetAsync("/health").Result.IsSuccessStatusCode; }
-        catch (AggregateException) { return false; }
-    }
 
     private static bool StartUi()
     {
@@ -364,10 +343,5 @@ public sealed class VoiceCallTests : IDisposable
     private static async Task<System.Text.Json.JsonElement> Json(HttpResponseMessage response) =>
         System.Text.Json.JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
 
-    public void Dispose()
-    {
-        _server?.Kill();
-        _server?.Dispose();
-        _http.Dispose();
-    }
+    public void Dispose() => _http.Dispose();
 }
