@@ -6,16 +6,51 @@ using Xunit;
 namespace Rallavik.Windows.Tests;
 
 /// <summary>
-/// A call rung in to the user's number, as a person meets it: the built program is started signed in
-/// (with folders of its own, against the cloud stand-in), registers this PC, and a call rung in from
-/// the stand-in shows the incoming card and rings; Answer and Decline are clicked on the card with
+/// Calls as a person meets them: the built program is started signed in with a verified phone (with
+/// folders of its own, against the cloud stand-in) and its floater is clicked and typed into with
 /// xdotool. Needs a display (the README runs the tests under Xvfb) and does nothing without one.
 /// </summary>
 public sealed class CallJobTests(StubServerFixture server) : IClassFixture<StubServerFixture>, IDisposable
 {
     private const string Email = "ringing@calls.test";
+    private const string Caller = "calling@calls.test";
     private Process? _program;
     private string _log = "";
+
+    [Fact]
+    public async Task A_call_from_the_picker_goes_live_takes_in_and_lets_go_a_number_and_hangs_up()
+    {
+        if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")) || !OnPath("xdotool")) return;
+        var token = await server.TokenForAsync(Caller);
+        await server.PostAsync($"/test/accounts/{Caller}/phone?verified=true");
+        await server.PostAsync($"/test/accounts/{Caller}/tier?value=pro");
+        await server.PostAsync($"/test/accounts/{Caller}/contacts?number=%2B447700900111&name=Ann%20Lee");
+        // The preview flag opens the picker the way the tray's Call does, once the phone status is in.
+        Start(token, "--floater-preview picking");
+        await Until(() => Log().Contains("Showing CallPicker"), 45);
+        // Keys typed before the floater is on the screen are lost.
+        await Task.Delay(1500);
+        Click(160, 43);
+        // A contact found by name: the pill's layout below is measured with her name on it.
+        Xdotool("type --delay 30 Ann");
+        await Task.Delay(500);
+        Xdotool("key Return");
+        await Until(() => Calls(Caller).Any(c => c.Status == "in-progress") && Log().Contains("Showing CallPill"));
+        var sid = Calls(Caller).Single().Sid;
+
+        Click(150, 17);
+        await Task.Delay(1500);
+        Click(210, 92);
+        Xdotool("type --delay 30 +447700900333");
+        Xdotool("key Return");
+        await Until(() => Participants(token, sid).Contains("+447700900333 in-progress"));
+        Click(405, 80);
+        await Until(() => Participants(token, sid).Contains("+447700900333 completed"));
+
+        Click(348, 17);
+        await Until(() => Calls(Caller).Single().Status == "completed");
+        await Until(() => Log().LastIndexOf("Showing CallResultCard") > Log().LastIndexOf("Showing CallPill"));
+    }
 
     [Fact]
     public async Task A_call_rung_in_rings_here_Answer_goes_live_and_Decline_turns_it_away()
@@ -49,25 +84,42 @@ public sealed class CallJobTests(StubServerFixture server) : IClassFixture<StubS
     // The incoming card's buttons, from the floater's top-left corner (the card has a fixed layout).
     private async Task ClickUntil(string button, Func<bool> done)
     {
-        var at = Regex.Matches(Log(), @"Placed at (-?\d+),(-?\d+)").Last();
-        var (x, y) = (int.Parse(at.Groups[1].Value) + (button == "Answer" ? 392 : 311), int.Parse(at.Groups[2].Value) + 25);
         for (var tries = 0; tries < 3 && !done(); tries++)
         {
             // The window may still be settling on the screen: click again only while nothing happened.
-            using (var click = Process.Start("xdotool", $"mousemove {x} {y} click 1")) click.WaitForExit();
+            Click(button == "Answer" ? 392 : 311, 25);
             await Until(done, 4, assert: false);
         }
         Assert.True(done(), button + " did nothing; log:\n" + Log());
     }
 
-    private string? Status(string sid)
+    /// <summary>Clicks a point of the floater, from its top-left corner where it was last placed.</summary>
+    private void Click(int x, int y)
     {
-        var calls = server.GetAsync($"/test/accounts/{Email}/calls").GetAwaiter().GetResult();
-        return calls.EnumerateArray().FirstOrDefault(c => c.GetProperty("sid").GetString() == sid)
-            is { ValueKind: JsonValueKind.Object } call ? call.GetProperty("status").GetString() : null;
+        var at = Regex.Matches(Log(), @"Placed at (-?\d+),(-?\d+)").Last();
+        Xdotool($"mousemove {int.Parse(at.Groups[1].Value) + x} {int.Parse(at.Groups[2].Value) + y} click 1");
     }
 
-    private void Start(string token)
+    private static void Xdotool(string arguments)
+    {
+        using var xdotool = Process.Start("xdotool", arguments);
+        xdotool.WaitForExit();
+    }
+
+    private string? Status(string sid) => Calls(Email).FirstOrDefault(c => c.Sid == sid).Status;
+
+    private List<(string Sid, string Status)> Calls(string email) =>
+        server.GetAsync($"/test/accounts/{email}/calls").GetAwaiter().GetResult().EnumerateArray()
+            .Select(c => (c.GetProperty("sid").GetString()!, c.GetProperty("status").GetString()!)).ToList();
+
+    private static string Participants(string token, string sid)
+    {
+        var api = new Rallavik.Windows.Services.ApiService();
+        api.SetAuthToken(token);
+        return string.Join("\n", api.CallParticipantsAsync(sid).GetAwaiter().GetResult().Select(p => p.PhoneNumber + " " + p.Status));
+    }
+
+    private void Start(string token, string arguments = "")
     {
         var folder = Path.Combine(Path.GetTempPath(), "rallavik-calljob-" + Guid.NewGuid().ToString("N"));
         var data = Path.Combine(folder, "data");
@@ -78,7 +130,7 @@ public sealed class CallJobTests(StubServerFixture server) : IClassFixture<StubS
             JsonSerializer.Serialize(new Dictionary<string, string> { ["Rallavik.AuthToken"] = token }));
         _log = Path.Combine(AppContext.BaseDirectory, "rallavik.log");
         File.Delete(_log);
-        var start = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Rallavik.Windows.dll")}\"")
+        var start = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Rallavik.Windows.dll")}\" {arguments}")
         {
             UseShellExecute = false,
             RedirectStandardOutput = true,
