@@ -53,6 +53,26 @@ public sealed class CallJobTests(StubServerFixture server) : IClassFixture<StubS
     }
 
     [Fact]
+    public async Task A_number_the_line_refuses_is_not_called_and_the_card_says_why()
+    {
+        if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")) || !OnPath("xdotool")) return;
+        const string refuser = "refused@calls.test";
+        var token = await server.TokenForAsync(refuser);
+        await server.PostAsync($"/test/accounts/{refuser}/phone?verified=true");
+        await server.PostAsync("/test/refuse?number=%2B447700900999");
+        Start(token, "--floater-preview picking");
+        await Until(() => Log().Contains("Showing CallPicker"), 45);
+        await Task.Delay(1500);
+        Click(160, 43);
+        Xdotool("type --delay 30 +447700900999");
+        Xdotool("key Return");
+        await Until(() => Log().Contains("error: 13225 Calls to +447700900999 are not allowed"));
+        Assert.Equal("failed", Calls(refuser).Single().Status);
+        Assert.DoesNotContain("Showing CallPill", Log());
+        Assert.EndsWith("Showing CallResultCard", Log().Trim().Split('\n').Last(l => l.Contains("[FloatingWindow] Showing")));
+    }
+
+    [Fact]
     public async Task A_call_rung_in_rings_here_Answer_goes_live_and_Decline_turns_it_away()
     {
         if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")) || !OnPath("xdotool")) return;
@@ -173,5 +193,26 @@ public sealed class CallJobTests(StubServerFixture server) : IClassFixture<StubS
     {
         if (_program is { HasExited: false }) _program.Kill(entireProcessTree: true);
         _program?.Dispose();
+    }
+}
+
+public class RingtonePreviewTests
+{
+    [Fact]
+    public async Task The_settings_preview_plays_one_tone_at_a_time_stops_on_Stop_and_at_its_end()
+    {
+        var preview = new Rallavik.Windows.Services.RingtonePreview();
+        preview.Play("rallavik");
+        Assert.Equal("rallavik", preview.PlayingId);
+        preview.Stop();
+        Assert.Null(preview.PlayingId);
+
+        var ended = new TaskCompletionSource();
+        preview.Play("classic");
+        preview.Play("trill");
+        preview.Changed += (_, _) => ended.TrySetResult();
+        Assert.Equal("trill", preview.PlayingId);
+        await ended.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Null(preview.PlayingId);
     }
 }
