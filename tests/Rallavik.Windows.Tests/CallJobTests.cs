@@ -28,21 +28,13 @@ public sealed class CallJobTests(StubServerFixture server) : IClassFixture<StubS
         // The preview flag opens the picker the way the tray's Call does, once the phone status is in.
         Start(token, "--floater-preview picking");
         await Until(() => Log().Contains("Showing CallPicker"), 45);
-        // Keys typed before the floater is on the screen are lost.
-        await Task.Delay(1500);
-        Click(160, 43);
         // A contact found by name: the pill's layout below is measured with her name on it.
-        Xdotool("type --delay 30 Ann");
-        await Task.Delay(500);
-        Xdotool("key Return");
+        await TypeUntil(160, 43, "Ann", () => Calls(Caller).Count > 0);
         await Until(() => Calls(Caller).Any(c => c.Status == "in-progress") && Log().Contains("Showing CallPill"));
         var sid = Calls(Caller).Single().Sid;
 
         Click(150, 17);
-        await Task.Delay(1500);
-        Click(210, 92);
-        Xdotool("type --delay 30 +447700900333");
-        Xdotool("key Return");
+        await TypeUntil(210, 92, "+447700900333", () => Participants(token, sid).Contains("+447700900333"));
         await Until(() => Participants(token, sid).Contains("+447700900333 in-progress"));
         Click(405, 80);
         await Until(() => Participants(token, sid).Contains("+447700900333 completed"));
@@ -62,14 +54,35 @@ public sealed class CallJobTests(StubServerFixture server) : IClassFixture<StubS
         await server.PostAsync("/test/refuse?number=%2B447700900999");
         Start(token, "--floater-preview picking");
         await Until(() => Log().Contains("Showing CallPicker"), 45);
-        await Task.Delay(1500);
-        Click(160, 43);
-        Xdotool("type --delay 30 +447700900999");
-        Xdotool("key Return");
+        await TypeUntil(160, 43, "+447700900999", () => Calls(refuser).Count > 0);
         await Until(() => Log().Contains("error: 13225 Calls to +447700900999 are not allowed"));
         Assert.Equal("failed", Calls(refuser).Single().Status);
         Assert.DoesNotContain("Showing CallPill", Log());
         Assert.EndsWith("Showing CallResultCard", Log().Trim().Split('\n').Last(l => l.Contains("[FloatingWindow] Showing")));
+    }
+
+    [Fact]
+    public async Task The_meetings_phone_line_opens_and_takes_in_and_lets_go_a_number()
+    {
+        if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")) || !OnPath("xdotool")) return;
+        const string host = "line@calls.test";
+        var token = await server.TokenForAsync(host);
+        await server.PostAsync($"/test/accounts/{host}/phone?verified=true");
+        await server.PostAsync($"/test/accounts/{host}/tier?value=pro");
+        Start(token, "--meeting-test 60 --meeting-bridge");
+        await Until(() => Log().Contains("[VoiceClient] live:"), 45);
+        var room = Regex.Match(Log(), @"Meeting bridge opened in (\S+)").Groups[1].Value;
+        var api = new Rallavik.Windows.Services.ApiService();
+        api.SetAuthToken(token);
+        string Line() => string.Join("\n", api.MeetingParticipantsAsync(room).GetAwaiter().GetResult().Select(p => p.PhoneNumber + " " + p.Status));
+
+        // The line's button on the recording pill opens the add field.
+        await Task.Delay(1500);
+        Click(187, 18);
+        await TypeUntil(240, 91, "+447700900444", () => Line().Contains("+447700900444"));
+        await Until(() => Line().Contains("+447700900444 in-progress"));
+        Click(443, 80);
+        await Until(() => Line().Contains("+447700900444 completed"));
     }
 
     [Fact]
@@ -111,6 +124,22 @@ public sealed class CallJobTests(StubServerFixture server) : IClassFixture<StubS
             await Until(done, 4, assert: false);
         }
         Assert.True(done(), button + " did nothing; log:\n" + Log());
+    }
+
+    /// <summary>Types into the floater's field and presses Enter until it took: keys sent while the
+    /// floater is still coming onto the screen are lost.</summary>
+    private async Task TypeUntil(int x, int y, string text, Func<bool> done)
+    {
+        for (var tries = 0; tries < 3 && !done(); tries++)
+        {
+            await Task.Delay(1000);
+            Click(x, y);
+            Xdotool($"type --delay 30 {text}");
+            await Task.Delay(300);
+            Xdotool("key Return");
+            await Until(done, 5, assert: false);
+        }
+        Assert.True(done(), $"Typing {text} did nothing; log:\n" + Log());
     }
 
     /// <summary>Clicks a point of the floater, from its top-left corner where it was last placed.</summary>
