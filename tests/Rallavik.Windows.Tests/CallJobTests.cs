@@ -8,14 +8,18 @@ namespace Rallavik.Windows.Tests;
 /// <summary>
 /// Calls as a person meets them: the built program is started signed in with a verified phone (with
 /// folders of its own, against the cloud stand-in) and its floater is clicked and typed into with
-/// xdotool. Needs a display (the README runs the tests under Xvfb) and does nothing without one.
+/// xdotool. Needs a display (the README runs the tests under Xvfb) and does nothing without one; runs
+/// apart from other tests, as the pointer and the keys it sends are the display's own.
 /// </summary>
+[CollectionDefinition(nameof(CallJobTests), DisableParallelization = true)]
+[Collection(nameof(CallJobTests))]
 public sealed class CallJobTests(StubServerFixture server) : IClassFixture<StubServerFixture>, IDisposable
 {
     private const string Email = "ringing@calls.test";
     private const string Caller = "calling@calls.test";
     private Process? _program;
     private string _log = "";
+    private string? _folder;
 
     [Fact]
     public async Task A_call_from_the_picker_goes_live_takes_in_and_lets_go_a_number_and_hangs_up()
@@ -52,9 +56,11 @@ public sealed class CallJobTests(StubServerFixture server) : IClassFixture<StubS
         var token = await server.TokenForAsync(refuser);
         await server.PostAsync($"/test/accounts/{refuser}/phone?verified=true");
         await server.PostAsync("/test/refuse?number=%2B447700900999");
+        // Found by name: a name still matches if the first keys are lost, a number would not.
+        await server.PostAsync($"/test/accounts/{refuser}/contacts?number=%2B447700900999&name=Rita");
         Start(token, "--floater-preview picking");
         await Until(() => Log().Contains("Showing CallPicker"), 45);
-        await TypeUntil(160, 43, "+447700900999", () => Calls(refuser).Count > 0);
+        await TypeUntil(160, 43, "Rita", () => Calls(refuser).Count > 0);
         await Until(() => Log().Contains("error: 13225 Calls to +447700900999 are not allowed"));
         Assert.Equal("failed", Calls(refuser).Single().Status);
         Assert.DoesNotContain("Showing CallPill", Log());
@@ -134,6 +140,8 @@ public sealed class CallJobTests(StubServerFixture server) : IClassFixture<StubS
         {
             await Task.Delay(1000);
             Click(x, y);
+            // The first keys after the click can arrive before the field has the focus.
+            await Task.Delay(500);
             Xdotool($"type --delay 30 {text}");
             await Task.Delay(300);
             Xdotool("key Return");
@@ -170,7 +178,7 @@ public sealed class CallJobTests(StubServerFixture server) : IClassFixture<StubS
 
     private void Start(string token, string arguments = "")
     {
-        var folder = Path.Combine(Path.GetTempPath(), "rallavik-calljob-" + Guid.NewGuid().ToString("N"));
+        var folder = _folder = Path.Combine(Path.GetTempPath(), "rallavik-calljob-" + Guid.NewGuid().ToString("N"));
         var data = Path.Combine(folder, "data");
         Directory.CreateDirectory(Path.Combine(data, "Rallavik"));
         Directory.CreateDirectory(Path.Combine(folder, "tmp"));
@@ -220,8 +228,13 @@ public sealed class CallJobTests(StubServerFixture server) : IClassFixture<StubS
 
     public void Dispose()
     {
-        if (_program is { HasExited: false }) _program.Kill(entireProcessTree: true);
+        if (_program is { HasExited: false })
+        {
+            _program.Kill(entireProcessTree: true);
+            _program.WaitForExit();
+        }
         _program?.Dispose();
+        if (_folder != null) Directory.Delete(_folder, recursive: true);
     }
 }
 
