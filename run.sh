@@ -4,7 +4,7 @@
 # With no display it starts Xvfb on $RALLAVIK_DISPLAY (default :77), a DBus session, openbox, xcompmgr and xfce4-panel (whose tray hosts
 # the program's icon); then the cloud stand-in on 127.0.0.1:5199, TextTarget (the application that
 # is dictated into), and the program with the RALLAVIK_ variables pointing at the stand-in.
-# Logs and TextTarget's file go to $RALLAVIK_RUN_DIR (default /tmp/rallavik-run).
+# Logs, TextTarget's file and the stand-in server's accounts go to $RALLAVIK_RUN_DIR (default /tmp/rallavik-run).
 set -euo pipefail
 cd "$(dirname "$0")"
 root=$PWD
@@ -30,7 +30,7 @@ if [ -z "${DISPLAY:-}" ]; then
   xfce4-panel >"$run/panel.log" 2>&1 & pids+=($!)
 fi
 
-dotnet stubs/server/bin/Debug/net10.0/Rallavik.StubServer.dll --urls "http://127.0.0.1:$port" \
+dotnet stubs/server/bin/Debug/net10.0/Rallavik.StubServer.dll --urls "http://127.0.0.1:$port" --state "$run/server-state.json" \
   >"$run/server.log" 2>&1 & pids+=($!)
 for _ in $(seq 50); do curl -s -o /dev/null "http://127.0.0.1:$port/" && break; sleep 0.2; done
 
