@@ -68,7 +68,15 @@ internal static class StandIn
     private static (float[] Samples, int SampleRate) ReadMono(string path)
     {
         using var reader = new WaveFileReader(path);
-        var provider = reader.ToSampleProvider();
+        // sox writes WAVE_FORMAT_EXTENSIBLE for samples wider than 16 bits, which ToSampleProvider does
+        // not take; its sub-format (a GUID starting 6 bytes into the extra data) names the plain format.
+        var format = reader.WaveFormat;
+        WaveStream stream = format is WaveFormatExtraData { Encoding: WaveFormatEncoding.Extensible } extra
+            ? new RawSourceWaveStream(reader, BitConverter.ToUInt16(extra.ExtraData, 6) == 3
+                ? WaveFormat.CreateIeeeFloatWaveFormat(format.SampleRate, format.Channels)
+                : new WaveFormat(format.SampleRate, format.BitsPerSample, format.Channels))
+            : reader;
+        var provider = stream.ToSampleProvider();
         var channels = provider.WaveFormat.Channels;
         var all = new List<float>();
         var block = new float[channels * 4096];

@@ -10,6 +10,7 @@ using Avalonia.Themes.Fluent;
 using Avalonia.VisualTree;
 using FlaUI.Core;
 
+XClipboard.Register();
 AppBuilder.Configure<TargetApp>().UsePlatformDetect().WithInterFont().StartWithClassicDesktopLifetime(args);
 
 internal sealed class TargetApp : Application

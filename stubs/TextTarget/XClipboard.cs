@@ -21,6 +21,21 @@ internal static class XClipboard
         nint type, out nint actualType, out int actualFormat, out nuint items, out nuint after, out nint data);
     [DllImport(X)] private static extern int XFree(nint data);
 
+    private static nint _registration;
+
+    /// <summary>
+    /// Makes the CLIPBOARD atom exist before any Avalonia program starts on this display. Avalonia looks
+    /// its atoms up at start-up only if they exist already, so on a fresh X server (where no client has
+    /// named the clipboard yet) it keeps CLIPBOARD as None, and its later clipboard writes and reads
+    /// silently fail; a desktop session's applications name it long before. The connection stays open,
+    /// so the atom outlives a server reset-on-last-client.
+    /// </summary>
+    public static void Register()
+    {
+        _registration = XOpenDisplay(0);
+        if (_registration != 0) XInternAtom(_registration, "CLIPBOARD", 0);
+    }
+
     /// <summary>The clipboard's text, or null when no one owns it or the owner does not answer within a second.</summary>
     public static string? ReadText()
     {
