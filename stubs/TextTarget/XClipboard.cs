@@ -24,16 +24,18 @@ internal static class XClipboard
     private static nint _registration;
 
     /// <summary>
-    /// Makes the CLIPBOARD atom exist before any Avalonia program starts on this display. Avalonia looks
-    /// its atoms up at start-up only if they exist already, so on a fresh X server (where no client has
-    /// named the clipboard yet) it keeps CLIPBOARD as None, and its later clipboard writes and reads
-    /// silently fail; a desktop session's applications name it long before. The connection stays open,
-    /// so the atom outlives a server reset-on-last-client.
+    /// Makes the clipboard's atoms exist before any Avalonia program starts on this display. Avalonia
+    /// looks its atoms up at start-up only if they exist already, so on a fresh X server (where no
+    /// client has named them yet) it keeps CLIPBOARD or UTF8_STRING as None: its clipboard writes then
+    /// go to no selection, or it refuses every request for text. A desktop session's applications name
+    /// them long before. The connection stays open, so the atoms outlive a server reset-on-last-client.
     /// </summary>
     public static void Register()
     {
         _registration = XOpenDisplay(0);
-        if (_registration != 0) XInternAtom(_registration, "CLIPBOARD", 0);
+        if (_registration == 0) return;
+        foreach (var name in new[] { "CLIPBOARD", "TARGETS", "UTF8_STRING", "TEXT", "MULTIPLE", "INCR" })
+            XInternAtom(_registration, name, 0);
     }
 
     /// <summary>The clipboard's text, or null when no one owns it or the owner does not answer within a second.</summary>
