@@ -28,7 +28,8 @@ public sealed class DictationJobTests : IClassFixture<DictationJobTests.Desktop>
         // Held while the floater's live transcript gets to the words, as a person would.
         await desktop.Until(() => desktop.Log().Split("received: this short").Length > heard);
         desktop.Keys(false, KeyCode.VcSpace, KeyCode.VcLeftShift, KeyCode.VcLeftControl);
-        await desktop.Until(() => desktop.Text() == before + "this short");
+        // Cased and ended to fit where it lands.
+        await desktop.Until(() => desktop.Text().StartsWith(before) && desktop.Text()[before.Length..].Trim(' ', '.').ToLowerInvariant() == "this short");
     }
 
     [Fact]
