@@ -28,8 +28,20 @@ public sealed class DictationJobTests : IClassFixture<DictationJobTests.Desktop>
         // Held while the floater's live transcript gets to the words, as a person would.
         await desktop.Until(() => desktop.Log().Split("received: this short").Length > heard);
         desktop.Keys(false, KeyCode.VcSpace, KeyCode.VcLeftShift, KeyCode.VcLeftControl);
-        // Cased and ended to fit where it lands.
-        await desktop.Until(() => desktop.Text().StartsWith(before) && desktop.Text()[before.Length..].Trim(' ', '.').ToLowerInvariant() == "this short");
+        await desktop.Until(() => desktop.Added(before) == "this short");
+    }
+
+    [Fact]
+    public async Task TappingThePasteHotkeyListensUntilTheNextTap()
+    {
+        var before = await desktop.Begin();
+        var heard = desktop.Log().Split("received: this short").Length;
+        desktop.Tap(KeyCode.VcLeftControl, KeyCode.VcLeftShift, KeyCode.VcSpace);
+        await desktop.Until(() => desktop.Log().Split("received: this short").Length > heard);
+        await Task.Delay(1000);
+        Assert.Equal(before, desktop.Text()); // still listening: nothing is pasted before the second tap
+        desktop.Tap(KeyCode.VcLeftControl, KeyCode.VcLeftShift, KeyCode.VcSpace);
+        await desktop.Until(() => desktop.Added(before) == "this short");
     }
 
     [Fact]
@@ -99,6 +111,9 @@ public sealed class DictationJobTests : IClassFixture<DictationJobTests.Desktop>
         }
 
         public string Log() => Read(Path.Combine(AppContext.BaseDirectory, "rallavik.log"));
+
+        /// <summary>What came after <paramref name="before"/>, without the case and full stop that fit it to where it landed.</summary>
+        public string? Added(string before) => Text() is var text && text.StartsWith(before) ? text[before.Length..].Trim(' ', '.').ToLowerInvariant() : null;
 
         public string Text() => (string)JsonNode.Parse(Read(File))!["text"]!;
 
