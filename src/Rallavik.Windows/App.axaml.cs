@@ -704,7 +704,7 @@ namespace Rallavik.Windows
                 // raised on the way here has to come off on its own.
                 if (hotwordMoved)
                     Console.WriteLine("[App] The dictated text went on without the app (sent or edited); no result card");
-                HideFloater();
+                if (!FloaterHasOtherWork) HideFloater();
                 Dispatcher.UIThread.Post(() => StopWatchingUserActions());
             }
         }
