@@ -13,6 +13,7 @@ namespace Rallavik.Windows.Tests;
 /// TextTarget focused, a microphone playing two tones the recognizer stand-in hears as "this short"),
 /// the hotkeys pressed through XTest, and what landed read off TextTarget's file.
 /// </summary>
+[Collection(nameof(DictationJobTests))]
 public sealed class DictationJobTests : IClassFixture<DictationJobTests.Desktop>
 {
     private readonly Desktop desktop;
@@ -66,12 +67,17 @@ public sealed class DictationJobTests : IClassFixture<DictationJobTests.Desktop>
         Assert.Equal(before, desktop.Text());
     }
 
+    /// <summary>Run alone: the other tests' windows on the same display would take the focus, and their keys reach the hook.</summary>
+    [CollectionDefinition(nameof(DictationJobTests), DisableParallelization = true)]
+    public sealed class Alone;
+
     /// <summary>TextTarget and the program, started once for the class under the tests' X display.</summary>
     public sealed class Desktop : IDisposable
     {
         private readonly string folder = Path.Combine(Path.GetTempPath(), "rallavik-dictation-" + Guid.NewGuid().ToString("N"));
         private readonly List<Process> processes = [];
         private readonly EventSimulator keys = new();
+        private nint window;
         private string File => Path.Combine(folder, "texttarget.json");
 
         [DllImport("user32.dll")] private static extern bool SetForegroundWindow(nint window);
@@ -96,7 +102,6 @@ public sealed class DictationJobTests : IClassFixture<DictationJobTests.Desktop>
             var log = Path.Combine(AppContext.BaseDirectory, "rallavik.log");
             System.IO.File.Delete(log);
             Start("TextTarget.dll");
-            nint window = 0;
             Until(() => (window = (nint)(long)JsonNode.Parse(Read(File))!["window"]!) != 0).Wait();
             Start("Rallavik.Windows.dll");
             Until(() => Read(log).Contains("Hook started"), 30).Wait();
@@ -107,6 +112,7 @@ public sealed class DictationJobTests : IClassFixture<DictationJobTests.Desktop>
         public async Task<string> Begin()
         {
             await Task.Delay(1500);
+            await Until(() => SetForegroundWindow(window) && GetForegroundWindow() == window);
             return Text();
         }
 
