@@ -21,6 +21,23 @@ internal static class XClipboard
         nint type, out nint actualType, out int actualFormat, out nuint items, out nuint after, out nint data);
     [DllImport(X)] private static extern int XFree(nint data);
 
+    private static nint _registration;
+
+    /// <summary>
+    /// Makes the clipboard's atoms exist before any Avalonia program starts on this display. Avalonia
+    /// looks its atoms up at start-up only if they exist already, so on a fresh X server (where no
+    /// client has named them yet) it keeps CLIPBOARD or UTF8_STRING as None: its clipboard writes then
+    /// go to no selection, or it refuses every request for text. A desktop session's applications name
+    /// them long before. The connection stays open, so the atoms outlive a server reset-on-last-client.
+    /// </summary>
+    public static void Register()
+    {
+        _registration = XOpenDisplay(0);
+        if (_registration == 0) return;
+        foreach (var name in new[] { "CLIPBOARD", "TARGETS", "UTF8_STRING", "TEXT", "MULTIPLE", "INCR" })
+            XInternAtom(_registration, name, 0);
+    }
+
     /// <summary>The clipboard's text, or null when no one owns it or the owner does not answer within a second.</summary>
     public static string? ReadText()
     {
