@@ -259,7 +259,7 @@ namespace Rallavik.Windows.Views
             else if (_appState.MeetingIsActive)
             {
                 var phase = _appState.MeetingPhase;
-                bool live = phase == MeetingPhase.Recording
+                bool live = phase == MeetingPhase.Recording || phase == MeetingPhase.Setup
                          || phase == MeetingPhase.Paused
                          || phase == MeetingPhase.Ending;
                 next = live ? _meetingPill : _meetingResultCard;
