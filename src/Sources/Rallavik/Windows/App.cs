@@ -144,6 +144,8 @@ public partial class App : Avalonia.Application
         string[] args, double seconds, System.Collections.Generic.List<(double At, bool Mute)> steps)
     {
         await Task.Delay(TimeSpan.FromSeconds(3));
+        // The steps are times into the recording: the clock starts with the capture, not after the floater is up.
+        var clock = new Stopwatch();
         if (await Dispatcher.UIThread.InvokeAsync(() =>
         {
             if (AppState.MeetingPhase != MeetingPhase.Idle || _meetingRecorder != null)
@@ -151,7 +153,7 @@ public partial class App : Avalonia.Application
             var recorder = new MeetingRecorder();
             recorder.LevelChanged += (_, level) => Dispatcher.UIThread.Post(() =>
                 AppState.MeetingLevel = level);
-            try { recorder.Start(); }
+            try { recorder.Start(); clock.Start(); }
             catch (Exception ex)
             {
                 Console.WriteLine($"[MeetingFileTest] could not start: {ex.Message}");
@@ -166,7 +168,6 @@ public partial class App : Avalonia.Application
             return true;
         }))
         {
-            var clock = Stopwatch.StartNew();
             async Task GoTo(double at)
             {
                 var wait = at - clock.Elapsed.TotalSeconds;
