@@ -36,9 +36,10 @@ namespace Rallavik.Windows
 
             _ = Task.Run(async () =>
             {
+                // Stopped first: the stop writes the microphone chunks still held back, which the length includes.
+                var path = recorder.Stop();
                 var duration = recorder.DurationSeconds;
                 var mic = recorder.HeardSystemAudio;
-                var path = recorder.Stop();
                 recorder.Dispose();
 
                 string? error = null;

@@ -114,7 +114,7 @@ public sealed class MeetingJobTests(StubServerFixture server) : IClassFixture<St
             ["-v", "error", "-show_entries", "stream=channels:format=duration", "-of", "csv=p=0", audio]) { RedirectStandardOutput = true })!;
         var lines = (await probe.StandardOutput.ReadToEndAsync()).Split('\n', StringSplitOptions.RemoveEmptyEntries);
         Assert.Equal("2", lines[0].Trim());
-        Assert.InRange(double.Parse(lines[1], System.Globalization.CultureInfo.InvariantCulture), duration - 0.1, duration + 0.4);
+        Assert.InRange(double.Parse(lines[1], System.Globalization.CultureInfo.InvariantCulture), duration - 0.1, duration + 0.1);
     }
 
     [Fact]
