@@ -20,26 +20,26 @@ public sealed class LocalJobTests(StubServerFixture server) : IClassFixture<Stub
     /// <summary>Runs the program until its log has a line starting with <paramref name="until"/>, and gives that line.</summary>
     private async Task<string?> RunAsync(string until, params string[] args)
     {
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
+        var start = new ProcessStartInfo("dotnet");
         start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Rallavik.Windows.dll"));
         foreach (var arg in args) start.ArgumentList.Add(arg);
         start.Environment["XDG_DATA_HOME"] = Path.Combine(_home, "data");
         start.Environment["XDG_CONFIG_HOME"] = Path.Combine(_home, "config");
         // The single-instance lock lives under TMPDIR; a program of another test run must not see it.
         start.Environment["TMPDIR"] = Directory.CreateDirectory(Path.Combine(_home, "tmp")).FullName;
+        // The program logs to rallavik.log beside itself, new at each start.
+        var log = Path.Combine(AppContext.BaseDirectory, "rallavik.log");
+        File.Delete(log);
         using var program = Process.Start(start)!;
         try
         {
-            var seen = Task.Run(async () =>
+            for (var waited = 0; waited < 400 && !program.HasExited; waited++)
             {
-                while (await program.StandardOutput.ReadLineAsync() is { } line)
-                {
-                    var at = line.IndexOf(until, StringComparison.Ordinal);
-                    if (at >= 0) return line[at..];
-                }
-                return null;
-            });
-            return await seen.WaitAsync(TimeSpan.FromSeconds(40));
+                await Task.Delay(100);
+                var line = File.Exists(log) ? File.ReadLines(log).FirstOrDefault(l => l.Contains(until)) : null;
+                if (line != null) return line[line.IndexOf(until, StringComparison.Ordinal)..];
+            }
+            return null;
         }
         finally
         {
