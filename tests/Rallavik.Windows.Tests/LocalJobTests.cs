@@ -17,8 +17,8 @@ public sealed class LocalJobTests(StubServerFixture server) : IClassFixture<Stub
 
     private string Data => Path.Combine(_home, "data", "Rallavik");
 
-    /// <summary>Runs the program until its log has a line starting with <paramref name="until"/>, and gives that line.</summary>
-    private async Task<string?> RunAsync(string until, params string[] args)
+    /// <summary>Runs the program until its log has <paramref name="until"/>, and gives the log.</summary>
+    private async Task<string> RunAsync(string until, params string[] args)
     {
         var start = new ProcessStartInfo("dotnet");
         start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Rallavik.Windows.dll"));
@@ -36,10 +36,10 @@ public sealed class LocalJobTests(StubServerFixture server) : IClassFixture<Stub
             for (var waited = 0; waited < 400 && !program.HasExited; waited++)
             {
                 await Task.Delay(100);
-                var line = File.Exists(log) ? File.ReadLines(log).FirstOrDefault(l => l.Contains(until)) : null;
-                if (line != null) return line[line.IndexOf(until, StringComparison.Ordinal)..];
+                var text = File.Exists(log) ? File.ReadAllText(log) : "";
+                if (text.Contains(until)) return text;
             }
-            return null;
+            return File.Exists(log) ? File.ReadAllText(log) : "";
         }
         finally
         {
@@ -65,22 +65,17 @@ public sealed class LocalJobTests(StubServerFixture server) : IClassFixture<Stub
         File.WriteAllBytes(wav, WavFile.Wav16FromFloat32(pcm, 16000));
 
         // No German model yet: the feed's start brings the model-missing card instead of dictating.
-        Assert.Equal("Model missing prompt for German",
+        Assert.Contains("Model missing prompt for German",
             await RunAsync("Model missing prompt", "--local-engine-wav", wav, "--language", "deu", "--dry-run"));
 
         var models = new ModelManager(Path.Combine(Data, "Models"), server.BaseUrl + "/api/desktop/models");
         await models.RefreshManifestAsync();
         await models.DownloadAsync(models.ModelForLanguage("deu")!);
         // 300 Hz and 450 Hz are the German model's third and sixth words; the feed stops by itself.
-        Assert.Equal("DRY RUN, not inserting: Dry sechs",
-            await RunAsync("DRY RUN", "--local-engine-wav", wav, "--language", "deu", "--dry-run"));
+        Assert.Contains("DRY RUN, not inserting: Dry sechs",
+            await RunAsync("On-device dictation synced", "--local-engine-wav", wav, "--language", "deu", "--dry-run"));
 
         var kept = await server.GetAsync("/test/local-recordings/" + email);
-        for (var i = 0; i < 50 && kept.GetArrayLength() == 0; i++)
-        {
-            await Task.Delay(100);
-            kept = await server.GetAsync("/test/local-recordings/" + email);
-        }
         Assert.Equal("Dry sechs", kept[0].GetProperty("processedText").GetString());
         Assert.Equal("deu", kept[0].GetProperty("languageCode").GetString());
     }
