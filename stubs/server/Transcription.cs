@@ -7,7 +7,8 @@
 //   Out: {"partial": all text so far} while words grow; {"partial":..., "committed": true} when the
 //        recognizer reaches an endpoint (that part is fixed); {"final": text, "isFinal": true} after
 //        "end" (capitalised, with a full stop; fillers dropped when filterFillerWords, repeated
-//        words collapsed when cleanRumbles); {"structuredOutput": text} after the final when the
+//        words collapsed when cleanRumbles; the account's own words written as it spells them, see
+//        WordsArea); {"structuredOutput": text} after the final when the
 //        account's structuredOutputModeId names a template mode.
 //   Errors (then the socket closes): {"error":"Unauthorized"} for an unknown token or no credential;
 //        {"error":"INVALID_INSTALL_ID"} for an id that is not a GUID or is already streaming;
@@ -194,7 +195,7 @@ public static class Transcription
                 if (list.Count == 0 || !string.Equals(list[^1], w, StringComparison.OrdinalIgnoreCase)) list.Add(w);
                 return list;
             });
-            return string.Join(' ', words);
+            return WordsArea.Apply(account, string.Join(' ', words));
         }
 
         // Sends the demo status; false (and the socket closed) once the demo is used up.

@@ -3,7 +3,9 @@
 //   GraphQL  query { customWords { word heardAs } }
 //   GraphQL  mutation ($words: [CustomWordInput!]!) { setCustomWords(words: $words) { word heardAs } }
 // setCustomWords replaces the whole list and answers it as stored. No test hooks.
+// Cloud dictation (Transcription.cs) writes the spelling where it heard one of its heard-as phrases.
 using System.Text.Json;
+using System.Text.RegularExpressions;
 
 namespace Rallavik.StubServer;
 
@@ -40,6 +42,21 @@ public static class WordsArea
             Console.WriteLine($"[Words] {account.Email} has {words.Count} words");
             return words;
         });
+    }
+
+    // Where the text has a heard-as phrase (in any capitals, with spaces or hyphens between its
+    // words or none), the account's spelling; longer phrases first, so "print pass" wins over "print".
+    public static string Apply(Account? account, string text)
+    {
+        if (account == null || text.Length == 0) return text;
+        List<CustomWord> words;
+        lock (Store.Gate) words = Words(account);
+        var phrases = words.SelectMany(w => w.HeardAs.Select(h => (Parts: h.Split([' ', '-'], StringSplitOptions.RemoveEmptyEntries), w.Word)))
+            .Where(p => p.Parts.Length > 0).OrderByDescending(p => string.Concat(p.Parts).Length);
+        foreach (var (parts, word) in phrases)
+            text = Regex.Replace(text, @"(?<![\p{L}\p{N}])" + string.Join(@"[\s\-]*", parts.Select(Regex.Escape)) + @"(?![\p{L}\p{N}])",
+                word.Replace("$", "$$"), RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+        return text;
     }
 
     // Loaded from a state file, the list comes back as JSON.

@@ -9,9 +9,10 @@ namespace Rallavik.Windows.Services;
 /// </summary>
 public sealed class CustomWordsStore
 {
-    public static CustomWordsStore Shared { get; } = new(Path.Combine(Settings.Folder, "custom-words.json"));
-
+    // Before Shared: static fields start in the order written, and Shared's constructor reads the file with these.
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+
+    public static CustomWordsStore Shared { get; } = new(Path.Combine(Settings.Folder, "custom-words.json"));
 
     private readonly object _gate = new();
     private readonly string _path;
