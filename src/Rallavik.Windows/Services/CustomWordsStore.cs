@@ -21,7 +21,8 @@ public sealed class CustomWordsStore
     private ApiService? _api;
     private Func<bool>? _canSync;
     private bool _merged;
-    private volatile bool _syncStarted;
+    private bool _signedIn;
+    private Timer? _accountWatch;
 
     public CustomWordsStore(string path)
     {
@@ -35,22 +36,26 @@ public sealed class CustomWordsStore
     public string? SyncError { get; private set; }
 
     /// <summary>The words as a list that never changes; a change makes a new one.</summary>
-    public IReadOnlyList<CustomWord> Words
-    {
-        get
-        {
-            // Sign-in can come after Attach; the first read after it starts the first sync
-            // (a failed one is tried again at the next change).
-            if (!_syncStarted && _api != null && _canSync?.Invoke() == true) _ = SyncAsync();
-            return _words;
-        }
-    }
+    public IReadOnlyList<CustomWord> Words => _words;
 
     public void Attach(ApiService api, Func<bool> canSync)
     {
         _api = api;
         _canSync = canSync;
-        if (canSync()) _ = SyncAsync();
+        // Sign-in and sign-out come after Attach and nothing announces them, so the condition is
+        // looked at every two seconds: signing in merges this PC's words with the account's (a
+        // failed sync is tried again at the next change), and the next sign-in after a sign-out,
+        // maybe to another account, merges again.
+        _accountWatch = new Timer(_ => WatchAccount(), null, TimeSpan.Zero, TimeSpan.FromSeconds(2));
+    }
+
+    private void WatchAccount()
+    {
+        var signedIn = _canSync?.Invoke() == true;
+        if (signedIn == _signedIn) return;
+        _signedIn = signedIn;
+        if (signedIn) _ = SyncAsync();
+        else _merged = false;
     }
 
     /// <summary>Adds a word from the Words tab; heard-as variants are separated by commas.</summary>
@@ -109,7 +114,6 @@ public sealed class CustomWordsStore
     private async Task SyncAsync()
     {
         if (_api is not { } api) return;
-        _syncStarted = true;
         await _syncing.WaitAsync();
         try
         {
