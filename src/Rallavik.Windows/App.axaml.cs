@@ -469,8 +469,12 @@ namespace Rallavik.Windows
                 _stallWatch.ServerMessage();
                 AppState.LiveTranscription = text;
             });
-            if (AppState.InputMode == InputMode.Streaming && AppState.IsRecording && !_userActedAfterDictation)
+            // Only before the stop settles the screen; the stop then waits for this text to be written.
+            if (AppState.InputMode == InputMode.Streaming && AppState.IsRecording && !_streamSettled && !_userActedAfterDictation)
+            {
+                _latestEngineText = text;
                 EnqueueStreamText(text);
+            }
         }
 
         private void OnDemoStatus(object? sender, DemoStatusEventArgs e)
