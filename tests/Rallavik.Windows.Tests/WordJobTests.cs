@@ -114,18 +114,19 @@ public class WordJobTests
     {
         // A fresh copy of the program's assembly, so its shared store starts now, as at a start.
         var file = Path.Combine(Settings.Folder, "custom-words.json");
-        File.WriteAllText(file, """[{"word":"Quarnby","heardAs":["corn bee"]}]""");
+        File.WriteAllText(file, """[{"word":"Tisshort","heardAs":["this short"]}]""");
         var context = new AssemblyLoadContext("next start", isCollectible: true);
         try
         {
             var store = context.LoadFromAssemblyPath(typeof(CustomWordsStore).Assembly.Location)
                 .GetType(typeof(CustomWordsStore).FullName!)!.GetProperty("Shared")!.GetValue(null)!;
             var words = JsonSerializer.Serialize(store.GetType().GetProperty("Words")!.GetValue(store));
-            Assert.Equal("""[{"Word":"Quarnby","HeardAs":["corn bee"]}]""", words);
+            Assert.Equal("""[{"Word":"Tisshort","HeardAs":["this short"]}]""", words);
         }
         finally
         {
             context.Unload();
+            File.Delete(file);
         }
     }
 
