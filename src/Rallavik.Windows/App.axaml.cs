@@ -681,6 +681,7 @@ namespace Rallavik.Windows
                 {
                     ResetSuggestionState();
                     _suggestionText = insertedText;
+                    AppState.ResultPreview = insertedText;
                     AppState.SuggestionDismissRemainingSeconds = 8;
                     AppState.ResultTitle = title;
                     AppState.ShowSuggestions = true;
@@ -797,6 +798,7 @@ namespace Rallavik.Windows
             StopSuggestionDismissTimer();
             _suggestionGeneration++;
             _suggestionText = "";
+            AppState.ResultPreview = "";
             _isSuggestionBarHovered = false;
             _isSuggestionMenuOpen = false;
         }
