@@ -1,9 +1,6 @@
-using System.Runtime.CompilerServices;
 using Avalonia.Threading;
 using SharpHook;
 using SharpHook.Native;
-
-[assembly: InternalsVisibleTo("Rallavik.Windows.Tests")]
 
 namespace Rallavik.Windows.Services;
 
