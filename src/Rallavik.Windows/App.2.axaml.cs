@@ -75,7 +75,8 @@ public partial class App : Avalonia.Application
                 Console.WriteLine("[App] WARNING: Did not receive final transcript within 5s");
             }
 
-            var rawTrimmed = App.AppState.LiveTranscription?.Trim();
+            // The final transcript is posted to the UI thread; read it after that post has run.
+            var rawTrimmed = (await Dispatcher.UIThread.InvokeAsync(() => App.AppState.LiveTranscription))?.Trim();
             string? textToInsert;
             bool templateSucceeded;
             string templateContent;

@@ -115,6 +115,9 @@ public partial class App
 
         var generation = _suggestionGeneration;
         var watch = WatchUserActions();
+        // The rewrite is this program's own edit, not the user's fix of a word: the word-fix watch
+        // stops here and follows the text the card holds once the rewrite is through.
+        _wordFixWatcher.Stop();
         StopSuggestionDismissTimer();
         AppState.ApplyingStyle = style;
         AppState.IsApplyingSuggestion = true;
@@ -163,6 +166,7 @@ public partial class App
                 {
                     Console.WriteLine($"[App] {style} not applied: {error}");
                 }
+                StartWordFixWatch(_suggestionText!, guessLanguage: targetLanguage != null);
                 AppState.SuggestionDismissRemainingSeconds = 8;
                 RestartSuggestionDismissTimer();
             });
@@ -201,22 +205,30 @@ public partial class App
             paste.RestoreFocusToPreviousWindow();
             Thread.Sleep(100);
             string before, after;
-            if (automation.GetTextAroundCursor() is { } around && around.Before.EndsWith(insertedText, StringComparison.Ordinal))
+            // The pasted text can land a moment after Ctrl+V, so the field is read again shortly
+            // before the text counts as gone, as the word-fix watch does when it first reads it.
+            for (var attempt = 0; ; attempt++)
             {
-                before = around.Before[..^insertedText.Length];
-                after = around.After;
-            }
-            else
-            {
+                if (automation.GetTextAroundCursor() is { } around && around.Before.EndsWith(insertedText, StringComparison.Ordinal))
+                {
+                    before = around.Before[..^insertedText.Length];
+                    after = around.After;
+                    break;
+                }
                 var full = automation.GetCurrentText();
                 var at = full?.LastIndexOf(insertedText, StringComparison.Ordinal) ?? -1;
-                if (full == null || at < 0)
+                if (full != null && at >= 0)
+                {
+                    before = full[..at];
+                    after = full[(at + insertedText.Length)..];
+                    break;
+                }
+                if (attempt == 2)
                 {
                     Console.WriteLine("[App] The inserted text is not in the field any more; nothing replaced");
                     return false;
                 }
-                before = full[..at];
-                after = full[(at + insertedText.Length)..];
+                Thread.Sleep(600);
             }
 
             var text = before + replacement + after;
