@@ -13,7 +13,7 @@ namespace Rallavik.Windows.Views;
 /// <summary>
 /// Finds someone to ring: suggested people while the field is empty, matching contacts
 /// while typing, and the typed number itself once it looks like one. Picking raises
-/// <see cref="Picked"/> with the number and the name (empty when there is none).
+/// <see cref="Picked"/> with the number and the name (null when there is none).
 /// </summary>
 public partial class ContactSearch : UserControl
 {
@@ -21,7 +21,7 @@ public partial class ContactSearch : UserControl
     private AppState? _appState;
     private string _verb = "Call";
 
-    public event Action<string, string>? Picked;
+    public event Action<string, string?>? Picked;
 
     /// <summary>What a row does, as in "Call +44…".</summary>
     public string Verb
@@ -43,7 +43,7 @@ public partial class ContactSearch : UserControl
         Field.KeyDown += (_, e) =>
         {
             // Enter takes the first row, so a typed number can be rung without the mouse.
-            if (e.Key != Key.Enter || Results.Children.FirstOrDefault() is not Button { Tag: (string number, string name) })
+            if (e.Key != Key.Enter || Results.Children.FirstOrDefault() is not Button { Tag: ValueTuple<string, string?>(var number, var name) })
                 return;
             e.Handled = true;
             Pick(number, name);
@@ -66,7 +66,7 @@ public partial class ContactSearch : UserControl
             Dispatcher.UIThread.Post(Refresh);
     }
 
-    private void Pick(string number, string name)
+    private void Pick(string number, string? name)
     {
         Field.Text = "";
         Picked?.Invoke(number, name);
@@ -88,7 +88,7 @@ public partial class ContactSearch : UserControl
         // A typed number is offered first: it is what was asked for, even if a contact has it.
         var digits = new string(query.Where(char.IsDigit).ToArray());
         if (digits.Length >= 3 && query.All(c => char.IsDigit(c) || " +-()".Contains(c)))
-            Results.Children.Add(Row(_verb + " " + query, null, query, ""));
+            Results.Children.Add(Row(_verb + " " + query, null, "+" + digits, null));
 
         var key = digits.Length >= 3 ? AppState.ContactKey(query) : null;
         var matches = _appState.Contacts.Where(c =>
@@ -99,7 +99,7 @@ public partial class ContactSearch : UserControl
             Results.Children.Add(Row(contact.Label, contact.PhoneNumber, contact.PhoneNumber, contact.Name ?? ""));
     }
 
-    private Button Row(string title, string? detail, string number, string name)
+    private Button Row(string title, string? detail, string number, string? name)
     {
         var text = new StackPanel { Spacing = 1 };
         text.Children.Add(new TextBlock { Text = title, FontSize = 12, Foreground = Brushes.White, TextTrimming = TextTrimming.CharacterEllipsis });

@@ -557,10 +557,10 @@ public partial class AppState : ObservableObject
     public bool CanCall =>
         CanAddParticipants == true && !IsRecording && !IsConnecting && MeetingPhase == MeetingPhase.Idle;
 
-    public event EventHandler<(string Number, string Name)>? CallStartRequested;
+    public event EventHandler<(string Number, string? Name)>? CallStartRequested;
     public event EventHandler? CallHangUpRequested;
     public event EventHandler? CallDismissRequested;
-    public event EventHandler<(string Number, string Name)>? CallAddRequested;
+    public event EventHandler<(string Number, string? Name)>? CallAddRequested;
     public event EventHandler<MeetingParticipant>? CallRemoveRequested;
 
     [RelayCommand]
@@ -575,10 +575,10 @@ public partial class AppState : ObservableObject
     [RelayCommand]
     private void RemoveFromCall(MeetingParticipant participant) => CallRemoveRequested?.Invoke(this, participant);
 
-    public void RequestCall(string number, string name) =>
+    public void RequestCall(string number, string? name) =>
         CallStartRequested?.Invoke(this, (number, name));
 
-    public void RequestAddToCall(string number, string name) =>
+    public void RequestAddToCall(string number, string? name) =>
         CallAddRequested?.Invoke(this, (number, name));
 
     partial void OnCallPhaseChanged(CallPhase value)

@@ -190,7 +190,7 @@ namespace Rallavik.Windows
         /// <summary>
         /// Set a phone call up to the chosen number from this PC.
         /// </summary>
-        private void StartCall(string number, string name)
+        private void StartCall(string number, string? name)
         {
             var target = number.Trim();
             if (target.Length == 0 || _apiService is null) return;
@@ -318,7 +318,7 @@ namespace Rallavik.Windows
         /// <summary>
         /// Add a number to the call already under way: ringing it straight onto the conference.
         /// </summary>
-        private void AddToCall(string number, string name)
+        private void AddToCall(string number, string? name)
         {
             var target = number.Trim();
             var sid = _voiceClient?.CallSid;
