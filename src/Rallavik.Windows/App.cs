@@ -573,6 +573,7 @@ public partial class App : Application
 		ClearMeetingMute();
 		AppState.MeetingPhase = MeetingPhase.Starting;
 		AppState.MeetingMessage = null;
+		AppState.MeetingRecordingId = null;
 		AppState.MeetingStoppedAtFreeLimit = false;
 		ClearMeetingFreeLimit();
 		ShowFloaterAtCaret();

@@ -306,6 +306,8 @@ public partial class App : Application
 
     private void ShowSignIn()
     {
+        // The card's demo button pastes into the window in front now, before the floater takes the focus.
+        _pasteService!.CapturePreviousWindow();
         AppState.ShowLoginPrompt = true;
         ShowFloater(true);
     }

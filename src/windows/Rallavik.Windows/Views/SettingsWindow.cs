@@ -670,6 +670,7 @@ public partial class SettingsWindow : Window
                 : CleanupProviders.KeyHint(settings.Provider);
         }
         RefreshKeyStatus();
+        provider.SelectionChanged += (_, _) => RefreshKeyStatus();
 
         var keyRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
         var key = new TextBox { PasswordChar = '•', Watermark = "Paste the key", MinWidth = 300 };
