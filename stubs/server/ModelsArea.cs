@@ -1,18 +1,15 @@
 // Stands in for the Rallavik cloud's catalogue of on-device speech models and for the hosts the
 // archives download from.
 //   GET /api/desktop/models   the manifest ModelManager reads:
-//       { "models": [ { id, name, languages: [ISO 639-3], url, sizeBytes, sha256, license,
+//       { "models": [ { id, name, languages: [ISO 639-3], url, sizeBytes, license,
 //                       attribution, source, thirdParty } ] }
 //   GET /models/{id}.tar.gz   the archive: one folder "{id}/" with encoder-, decoder- and
 //       joiner-epoch-99-avg-1.int8.onnx (placeholders: the recognizer stand-in does not read them)
 //       and tokens.txt, the model's vocabulary, one word a line: the tone recognizer picks word n
 //       for a tone of 200 + 50·n Hz (see stubs/Recognition/ToneRecognizer.cs).
 // English, German and French (the last published by a third party); no other language has a model.
-// Test hooks:
-//   GET /test/models/downloads   how often each archive was downloaded: { "<id>": n }
 using System.Formats.Tar;
 using System.IO.Compression;
-using System.Security.Cryptography;
 using System.Text;
 
 namespace Rallavik.StubServer;
@@ -35,7 +32,6 @@ public static class ModelsArea
     ];
 
     private static readonly Dictionary<string, byte[]> Archives = Models.ToDictionary(m => m.Id, Archive);
-    private static readonly Dictionary<string, int> Downloads = new();
 
     public static void Map(WebApplication app)
     {
@@ -48,7 +44,6 @@ public static class ModelsArea
                 languages = new[] { m.Language },
                 url = $"{request.Scheme}://{request.Host}/models/{m.Id}.tar.gz",
                 sizeBytes = Archives[m.Id].Length,
-                sha256 = Convert.ToHexString(SHA256.HashData(Archives[m.Id])).ToLowerInvariant(),
                 license = m.License,
                 attribution = m.Attribution,
                 source = m.ThirdParty ? $"{request.Scheme}://{request.Host}/models/{m.Id}" : null,
@@ -63,14 +58,8 @@ public static class ModelsArea
             if (model == null) return Results.NotFound();
             if (id == file)
                 return Results.Text($"{model.Name}: {model.Attribution} Licence: {model.License}.\n");
-            lock (Downloads) Downloads[id] = Downloads.GetValueOrDefault(id) + 1;
             Console.WriteLine($"[Models] Serving {file}");
             return Results.File(Archives[id], "application/gzip", file);
-        });
-
-        app.MapGet("/test/models/downloads", () =>
-        {
-            lock (Downloads) return Results.Json(new Dictionary<string, int>(Downloads));
         });
     }
 

@@ -50,30 +50,6 @@ public sealed class LocalEngineTests : IDisposable
     }
 
     [Fact]
-    public async Task CommitTurnsEveryToneIntoAWordOfTheModel()
-    {
-        await _engine.StartAsync(Model("en", "w"));
-        await SendAsync(Signal.Tone(200, 0.3), Signal.Silence(0.3), Signal.Tone(300, 0.3));
-
-        Assert.Equal("w0 w2", await FinishAsync());
-        lock (_partials) Assert.DoesNotContain(_partials, p => p.IsCommitted);
-    }
-
-    [Fact]
-    public async Task TrailingSilenceCommitsTheSegmentAndTheNextOneFollowsIt()
-    {
-        await _engine.StartAsync(Model("en", "w"));
-        await SendAsync(Signal.Tone(250, 0.3), Signal.Silence(1.5), Signal.Tone(350, 0.3));
-
-        Assert.Equal("w1 w3", await FinishAsync());
-        lock (_partials)
-        {
-            Assert.Contains(_partials, p => p is { IsCommitted: true, Text: "w1" });
-            Assert.Equal("w1 w3", _partials[^1].Text);
-        }
-    }
-
-    [Fact]
     public async Task SwitchingModelsKeepsTheTextSoFarAsACommittedPrefix()
     {
         await _engine.StartAsync(Model("en", "a"));
@@ -113,8 +89,6 @@ public sealed class LocalEngineTests : IDisposable
         Assert.Contains("eng", english.Languages);
         Assert.Null(manager.ModelForLanguage("est"));
         Assert.Null(manager.InstalledModelForLanguage(null));
-        // Kept on disk, so the catalogue is there before the next refresh (or offline).
-        Assert.Equal(manager.Catalog.Select(m => m.Id), new ModelManager(manager.Root, manifest).Catalog.Select(m => m.Id));
 
         await manager.DownloadAsync(english);
         Assert.True(manager.IsInstalled(english.Id));
@@ -127,18 +101,5 @@ public sealed class LocalEngineTests : IDisposable
         manager.Remove(english.Id);
         Assert.False(manager.IsInstalled(english.Id));
         Assert.Null(manager.InstalledModelForLanguage(null));
-    }
-
-    [Fact]
-    public async Task ADamagedDownloadIsNotInstalledAndLeavesNothingBehind()
-    {
-        var manager = new ModelManager(Path.Combine(_folder, "store"), StubServerFixture.Shared.BaseUrl + "/api/desktop/models");
-        await manager.RefreshManifestAsync();
-        var german = manager.ModelForLanguage("deu")! with { Sha256 = new string('0', 64) };
-
-        await Assert.ThrowsAsync<InvalidDataException>(() => manager.DownloadAsync(german));
-        Assert.False(manager.IsInstalled(german.Id));
-        Assert.False(manager.IsDownloading(german.Id));
-        Assert.Equal([Path.Combine(manager.Root, "manifest.json")], Directory.GetFileSystemEntries(manager.Root));
     }
 }

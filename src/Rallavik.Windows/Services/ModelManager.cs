@@ -1,6 +1,5 @@
 using System.Formats.Tar;
 using System.IO.Compression;
-using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -18,8 +17,6 @@ public sealed record ModelDescriptor
     /// <summary>Where the archive downloads from; relative addresses are resolved against the manifest's.</summary>
     public string Url { get; init; } = "";
     public long SizeBytes { get; init; }
-    /// <summary>Hex SHA-256 of the archive, checked after the download when the manifest gives it.</summary>
-    public string? Sha256 { get; init; }
     public string License { get; init; } = "";
     public string Attribution { get; init; } = "";
     /// <summary>The publisher's page about the model, if any.</summary>
@@ -48,8 +45,7 @@ public sealed record ModelFiles(string Encoder, string Decoder, string Joiner, s
 {
     /// <summary>
     /// The files in an unpacked model folder, at any depth, or null when one is missing. Archives name
-    /// them after their training run ("encoder-epoch-99-avg-1.int8.onnx"), and where both precisions
-    /// are shipped the int8 one is taken, being the one meant for a CPU.
+    /// them after their training run ("encoder-epoch-99-avg-1.int8.onnx").
     /// </summary>
     public static ModelFiles? Find(string folder)
     {
@@ -57,10 +53,7 @@ public sealed record ModelFiles(string Encoder, string Decoder, string Joiner, s
         var files = Directory.GetFiles(folder, "*", SearchOption.AllDirectories);
 
         string? Part(string role) => files
-            .Where(f => Path.GetFileName(f).Contains(role, StringComparison.OrdinalIgnoreCase) && f.EndsWith(".onnx", StringComparison.OrdinalIgnoreCase))
-            .OrderByDescending(f => Path.GetFileName(f).Contains("int8", StringComparison.OrdinalIgnoreCase))
-            .ThenBy(f => f, StringComparer.Ordinal)
-            .FirstOrDefault();
+            .FirstOrDefault(f => Path.GetFileName(f).Contains(role, StringComparison.OrdinalIgnoreCase) && f.EndsWith(".onnx", StringComparison.OrdinalIgnoreCase));
 
         var tokens = files.FirstOrDefault(f => Path.GetFileName(f).Equals("tokens.txt", StringComparison.OrdinalIgnoreCase));
         return Part("encoder") is { } encoder && Part("decoder") is { } decoder && Part("joiner") is { } joiner && tokens != null
@@ -73,9 +66,9 @@ public sealed record ModelFiles(string Encoder, string Decoder, string Joiner, s
 public sealed record InstalledModel(string Id, ModelFiles Files);
 
 /// <summary>
-/// The on-device models: the catalogue from the cloud's manifest (kept on disk, so it is there offline),
-/// downloads with progress, and the unpacked models under <see cref="Root"/>, one folder each, named by
-/// model id. "Auto" has no model of its own: on this PC it means English.
+/// The on-device models: the catalogue from the cloud's manifest, downloads with progress, and the
+/// unpacked models under <see cref="Root"/>, one folder each, named by model id. "Auto" has no model
+/// of its own: on this PC it means English.
 /// </summary>
 public sealed class ModelManager
 {
@@ -98,15 +91,6 @@ public sealed class ModelManager
     {
         Root = root;
         _manifestUrl = manifestUrl;
-        try
-        {
-            if (File.Exists(CachePath))
-                _catalog = JsonSerializer.Deserialize<Manifest>(File.ReadAllText(CachePath), Json)?.Models ?? [];
-        }
-        catch (Exception ex)
-        {
-            Console.WriteLine($"[ModelManager] The saved catalogue is unreadable: {ex.Message}");
-        }
     }
 
     /// <summary>The folder the models are unpacked in.</summary>
@@ -121,7 +105,6 @@ public sealed class ModelManager
     public event EventHandler? InstalledChanged;
     public event EventHandler<(string Id, double Progress)>? ProgressChanged;
 
-    private string CachePath => Path.Combine(Root, "manifest.json");
     private string FolderOf(string modelId) => Path.Combine(Root, modelId);
 
     /// <summary>
@@ -142,14 +125,13 @@ public sealed class ModelManager
                 .Select(m => m with { Url = new Uri(baseUri, m.Url).ToString() })
                 .ToList();
 
-            var saved = JsonSerializer.Serialize(new Manifest(models), Json);
+            // An unchanged catalogue raises no change, so the settings rows are not rebuilt for nothing.
+            var fresh = JsonSerializer.Serialize(new Manifest(models), Json);
             lock (_gate)
             {
-                if (JsonSerializer.Serialize(new Manifest(_catalog.ToList()), Json) == saved) return;
+                if (JsonSerializer.Serialize(new Manifest(_catalog.ToList()), Json) == fresh) return;
                 _catalog = models;
             }
-            Directory.CreateDirectory(Root);
-            File.WriteAllText(CachePath, saved);
             Console.WriteLine($"[ModelManager] Catalogue has {models.Count} models");
             CatalogChanged?.Invoke(this, EventArgs.Empty);
         }
@@ -193,7 +175,7 @@ public sealed class ModelManager
     }
 
     /// <summary>
-    /// Downloads, checks and unpacks a model. A second call for a model already downloading waits for
+    /// Downloads and unpacks a model. A second call for a model already downloading waits for
     /// that download instead of starting another. Throws when the download or the archive fails.
     /// </summary>
     public Task DownloadAsync(ModelDescriptor model, CancellationToken ct = default)
@@ -251,7 +233,6 @@ public sealed class ModelManager
         response.EnsureSuccessStatusCode();
         var total = response.Content.Headers.ContentLength ?? model.SizeBytes;
 
-        using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
         await using (var source = await response.Content.ReadAsStreamAsync(ct))
         await using (var target = File.Create(path))
         {
@@ -262,7 +243,6 @@ public sealed class ModelManager
             while ((read = await source.ReadAsync(buffer, ct)) > 0)
             {
                 await target.WriteAsync(buffer.AsMemory(0, read), ct);
-                hash.AppendData(buffer, 0, read);
                 received += read;
                 // Unpacking is the last step, so the download itself counts up to 99%.
                 var fraction = total > 0 ? Math.Min(0.99, received / (double)total) : 0;
@@ -272,28 +252,14 @@ public sealed class ModelManager
                 ProgressChanged?.Invoke(this, (model.Id, fraction));
             }
         }
-
-        var digest = Convert.ToHexString(hash.GetHashAndReset());
-        if (!string.IsNullOrEmpty(model.Sha256) && !digest.Equals(model.Sha256, StringComparison.OrdinalIgnoreCase))
-            throw new InvalidDataException($"The {model.Name} download is damaged (checksum mismatch)");
     }
 
-    /// <summary>Unpacks a .tar.gz, .tar or .zip archive, told apart by their first bytes.</summary>
+    /// <summary>Unpacks a .tar.gz archive, the form the cloud serves its models in.</summary>
     private static async Task UnpackAsync(string archive, string folder, CancellationToken ct)
     {
-        var head = new byte[2];
-        await using (var probe = File.OpenRead(archive))
-            _ = await probe.ReadAsync(head, ct);
-
-        if (head[0] == 'P' && head[1] == 'K')
-        {
-            ZipFile.ExtractToDirectory(archive, folder);
-            return;
-        }
         await using var file = File.OpenRead(archive);
-        Stream tar = head[0] == 0x1f && head[1] == 0x8b ? new GZipStream(file, CompressionMode.Decompress) : file;
-        await using (tar)
-            await TarFile.ExtractToDirectoryAsync(tar, folder, overwriteFiles: true, ct);
+        await using var tar = new GZipStream(file, CompressionMode.Decompress);
+        await TarFile.ExtractToDirectoryAsync(tar, folder, overwriteFiles: true, ct);
     }
 
     /// <summary>Deletes a model's folder. A model still downloading is left alone.</summary>
