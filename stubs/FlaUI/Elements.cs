@@ -28,7 +28,6 @@ namespace FlaUI.Core.AutomationElements
         public AutomationElementPropertyValues Properties { get; }
         public AutomationElementPatternValues Patterns { get; }
         public string Name => _field != null ? "Text" : X11.Title(_window);
-        public Rectangle BoundingRectangle => X11.Bounds(_window != 0 ? _window : Parent!._window);
     }
 
     public sealed record AutomationElementPropertyValues(AutomationProperty<nint> NativeWindowHandle, AutomationProperty<int> ProcessId);

@@ -1,5 +1,5 @@
-// Part of the FlaUI stand-in: the libX11 calls that find the focused top-level window, its title,
-// process and place on the screen.
+// Part of the FlaUI stand-in: the libX11 calls that find the focused top-level window, its title and
+// process.
 using System.Runtime.InteropServices;
 using System.Text;
 
@@ -16,8 +16,6 @@ internal static class X11
     [DllImport(X)] private static extern int XQueryTree(nint display, nint window, out nint root, out nint parent, out nint children, out uint count);
     [DllImport(X)] private static extern int XGetWindowProperty(nint display, nint window, nint property, nint offset, nint length, int delete,
         nint type, out nint actualType, out int actualFormat, out nuint items, out nuint after, out nint data);
-    [DllImport(X)] private static extern int XGetGeometry(nint display, nint window, out nint root, out int x, out int y, out uint width, out uint height, out uint border, out uint depth);
-    [DllImport(X)] private static extern int XTranslateCoordinates(nint display, nint src, nint dest, int x, int y, out int destX, out int destY, out nint child);
     [DllImport(X)] private static extern int XFree(nint data);
 
     // The process of a window's client, for windows without _NET_WM_PID (Avalonia sets none).
@@ -97,17 +95,6 @@ internal static class X11
             {
                 return 0;
             }
-        }
-    }
-
-    public static System.Drawing.Rectangle Bounds(nint window)
-    {
-        lock (Gate)
-        {
-            var display = Display();
-            if (XGetGeometry(display, window, out var root, out _, out _, out var width, out var height, out _, out _) == 0) return default;
-            XTranslateCoordinates(display, window, root, 0, 0, out var x, out var y, out _);
-            return new System.Drawing.Rectangle(x, y, (int)width, (int)height);
         }
     }
 

@@ -3,10 +3,6 @@ using SharpHook.Native;
 
 namespace SharpHook.Data;
 
-public enum MouseButton { NoButton, Button1, Button2, Button3, Button4, Button5 }
-
 public enum UioHookResult { Success, Failure }
 
-public readonly record struct KeyboardEventData(KeyCode KeyCode, ushort RawCode);
-
-public readonly record struct MouseEventData(MouseButton Button, short X, short Y);
+public readonly record struct KeyboardEventData(KeyCode KeyCode);

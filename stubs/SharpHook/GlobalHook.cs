@@ -20,10 +20,7 @@ public sealed class KeyboardHookEventArgs(KeyboardEventData data) : HookEventArg
     public KeyboardEventData Data { get; } = data;
 }
 
-public sealed class MouseHookEventArgs(MouseEventData data) : HookEventArgs
-{
-    public MouseEventData Data { get; } = data;
-}
+public sealed class MouseHookEventArgs : HookEventArgs;
 
 public sealed unsafe class SimpleGlobalHook : IDisposable
 {
@@ -110,7 +107,7 @@ public sealed unsafe class SimpleGlobalHook : IDisposable
             if (Marshal.ReadInt32(intercept, X11.CategoryOffset) == 0 && _current is { } hook)
             {
                 var raw = (byte*)Marshal.ReadIntPtr(intercept, X11.DataOffset);
-                hook.OnEvent(raw[0], raw[1], *(uint*)(raw + 4), *(short*)(raw + 20), *(short*)(raw + 22));
+                hook.OnEvent(raw[0], raw[1], *(uint*)(raw + 4));
             }
         }
         catch (Exception error)
@@ -123,7 +120,7 @@ public sealed unsafe class SimpleGlobalHook : IDisposable
         }
     }
 
-    private void OnEvent(byte type, byte detail, uint time, short x, short y)
+    private void OnEvent(byte type, byte detail, uint time)
     {
         if (_pendingRelease is { } pending)
         {
@@ -137,8 +134,7 @@ public sealed unsafe class SimpleGlobalHook : IDisposable
             case X11.KeyPress: RaiseKey(KeyPressed, detail); break;
             case X11.KeyRelease: _pendingRelease = (detail, time); break;
             case X11.ButtonPress or X11.ButtonRelease when detail is >= 1 and <= 5:
-                var args = new MouseHookEventArgs(new MouseEventData((MouseButton)detail, x, y));
-                (type == X11.ButtonPress ? MousePressed : MouseReleased)?.Invoke(this, args);
+                (type == X11.ButtonPress ? MousePressed : MouseReleased)?.Invoke(this, new MouseHookEventArgs());
                 break;
         }
     }
@@ -153,7 +149,7 @@ public sealed unsafe class SimpleGlobalHook : IDisposable
     private void RaiseKey(EventHandler<KeyboardHookEventArgs>? handler, byte keycode)
     {
         var code = _codes.GetValueOrDefault(keycode, KeyCode.VcUndefined);
-        handler?.Invoke(this, new KeyboardHookEventArgs(new KeyboardEventData(code, keycode))
+        handler?.Invoke(this, new KeyboardHookEventArgs(new KeyboardEventData(code))
         {
             IsEventSimulated = EventSimulator.WasSimulated(code),
         });

@@ -45,7 +45,8 @@ internal sealed partial class VoicePage
         _html = html;
         _folder = folder;
         _functions = FunctionPattern().Matches(html).Select(m => m.Groups[1].Value).ToHashSet();
-        var api = (Environment.GetEnvironmentVariable("RALLAVIK_API_URL") ?? "http://127.0.0.1:5199").TrimEnd('/');
+        // The Twilio side is reached where the program reaches the cloud, read as Config.ApiUrl reads it.
+        var api = (Environment.GetEnvironmentVariable("RALLAVIK_API_URL") ?? "https://service.example").TrimEnd('/');
         _http = new HttpClient { BaseAddress = new Uri(api + "/"), Timeout = TimeSpan.FromSeconds(15) };
     }
 

@@ -15,8 +15,7 @@
 //   removeCallParticipant(callSid, participantCallSid) -> bool
 //   callParticipants(callSid) [{ callSid phoneNumber contactName status }]  the other end and added people
 //   startMeetingSession(conferenceRoom) -> bool  false on the free plan ("not available on this plan")
-//   heartbeatMeetingSession / endMeetingSession(conferenceRoom) -> bool; a room without a heartbeat
-//                           for RoomTimeoutSeconds ends by itself
+//   heartbeatMeetingSession / endMeetingSession(conferenceRoom) -> bool
 //   addMeetingParticipant(room, phoneNumber) / removeMeetingParticipant(room, participantCallSid) -> bool
 //   meetingParticipants(room) [{ callSid phoneNumber contactName status }]
 // REST (RALLAVIK_API_URL):
@@ -60,7 +59,6 @@ public static class CallsArea
 {
     public const double RingSeconds = 1.5;
     public const double GiveUpSeconds = 30;
-    public const double RoomTimeoutSeconds = 60;
 
     private static readonly object Gate = new();
     private static readonly Dictionary<string, Line> Lines = new();
@@ -101,7 +99,6 @@ public static class CallsArea
     private sealed class Room
     {
         public string AccountId = "";
-        public DateTime LastBeat = DateTime.UtcNow;
         public bool Ended;
         public List<Call> Legs = new();
     }
@@ -204,9 +201,7 @@ public static class CallsArea
             lock (Gate)
             {
                 Tick();
-                if (OwnRoom(account, call.String("conferenceRoom")) is not { Ended: false } room) return false;
-                room.LastBeat = DateTime.UtcNow;
-                return true;
+                return OwnRoom(account, call.String("conferenceRoom")) is { Ended: false };
             }
         });
 
@@ -519,12 +514,10 @@ public static class CallsArea
     }
 
     /// <summary>Moves every call on with the clock: the far end picks up after RingSeconds, a caller
-    /// nobody answers gives up after GiveUpSeconds, a room nobody keeps alive closes.</summary>
+    /// nobody answers gives up after GiveUpSeconds.</summary>
     private static void Tick()
     {
         var now = DateTime.UtcNow;
-        foreach (var room in Rooms.Values.Where(r => !r.Ended && (now - r.LastBeat).TotalSeconds > RoomTimeoutSeconds))
-            EndRoom(room);
         foreach (var call in Calls.Values.Concat(Calls.Values.SelectMany(c => c.Legs)).Concat(Rooms.Values.SelectMany(r => r.Legs)).ToList())
         {
             if (call.Status != "ringing") continue;

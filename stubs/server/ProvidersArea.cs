@@ -1,6 +1,7 @@
 // Stands in for the chat endpoints of the four LLM providers that the program's CleanupService
 // calls with the user's own key (Anthropic messages, OpenAI and xAI chat completions, Google
-// generateContent), under /providers/<provider>/ with the providers' own paths and JSON shapes.
+// generateContent), under /providers/<provider>/ with the providers' own paths and JSON shapes;
+// an answer carries only the fields CleanupService reads from it.
 // The answer is rule work on the user's text (TextRules), picked from the system prompt: the
 // cleanup prompt gets TextRules.Cleanup, a transform prompt the rewrite style it names. A key
 // that was not registered is refused as the provider refuses it.
@@ -37,22 +38,13 @@ public static class ProvidersArea
             var system = root.TryGetProperty("system", out var s) ? s.GetString() ?? "" : "";
             var user = LastUserText(root.GetProperty("messages"));
             var reply = Answer(system, user);
-            return Results.Json(new
-            {
-                id = "msg_" + Guid.NewGuid().ToString("N")[..24],
-                type = "message",
-                role = "assistant",
-                model = root.GetProperty("model").GetString(),
-                content = new[] { new { type = "text", text = reply } },
-                stop_reason = "end_turn",
-                usage = new { input_tokens = Tokens(system) + Tokens(user), output_tokens = Tokens(reply) },
-            });
+            return Results.Json(new { content = new[] { new { text = reply } } });
         });
 
         app.MapPost("/providers/openai/v1/chat/completions", (HttpRequest request) => OpenAICompatible("openai", request));
         app.MapPost("/providers/xai/v1/chat/completions", (HttpRequest request) => OpenAICompatible("xai", request));
 
-        app.MapPost("/providers/google/v1beta/models/{model}:generateContent", async (string model, string? key, HttpRequest request) =>
+        app.MapPost("/providers/google/v1beta/models/{model}:generateContent", async (string? key, HttpRequest request) =>
         {
             // Google answers a key it does not know with 400 INVALID_ARGUMENT, not 401.
             if (!Accepted("google", key))
@@ -62,12 +54,7 @@ public static class ProvidersArea
             var system = root.TryGetProperty("systemInstruction", out var si) ? PartsText(si) : "";
             var user = root.GetProperty("contents").EnumerateArray().Where(c => !c.TryGetProperty("role", out var r) || r.GetString() == "user").Select(PartsText).LastOrDefault() ?? "";
             var reply = Answer(system, user);
-            return Results.Json(new
-            {
-                candidates = new[] { new { content = new { parts = new[] { new { text = reply } }, role = "model" }, finishReason = "STOP", index = 0 } },
-                usageMetadata = new { promptTokenCount = Tokens(system) + Tokens(user), candidatesTokenCount = Tokens(reply) },
-                modelVersion = model,
-            });
+            return Results.Json(new { candidates = new[] { new { content = new { parts = new[] { new { text = reply } } } } } });
         });
     }
 
@@ -88,15 +75,7 @@ public static class ProvidersArea
         var system = string.Join("\n", messages.EnumerateArray().Where(m => m.GetProperty("role").GetString() == "system").Select(m => m.GetProperty("content").GetString()));
         var user = LastUserText(messages);
         var reply = Answer(system, user);
-        return Results.Json(new
-        {
-            id = "chatcmpl-" + Guid.NewGuid().ToString("N")[..24],
-            @object = "chat.completion",
-            created = DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
-            model = root.GetProperty("model").GetString(),
-            choices = new[] { new { index = 0, message = new { role = "assistant", content = reply }, finish_reason = "stop" } },
-            usage = new { prompt_tokens = Tokens(system) + Tokens(user), completion_tokens = Tokens(reply), total_tokens = Tokens(system) + Tokens(user) + Tokens(reply) },
-        });
+        return Results.Json(new { choices = new[] { new { message = new { content = reply } } } });
     }
 
     private static bool Accepted(string provider, string? key) =>
@@ -112,8 +91,6 @@ public static class ProvidersArea
         content.TryGetProperty("parts", out var parts)
             ? string.Concat(parts.EnumerateArray().Select(p => p.TryGetProperty("text", out var t) ? t.GetString() : ""))
             : "";
-
-    private static int Tokens(string text) => Regex.Matches(text, @"\S+").Count;
 
     // The cleanup prompt asks for the transcript cleaned; a transform prompt names its style in
     // its instruction and wraps the text in <<< >>> markers.
