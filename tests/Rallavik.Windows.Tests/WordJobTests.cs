@@ -89,15 +89,14 @@ public class WordJobTests
         try
         {
             var api = new ApiService();
-            var signedIn = false;
+            var state = new ViewModels.AppState();
             var store = new CustomWordsStore(path);
-            store.Attach(api, () => signedIn);
+            store.Attach(api, state, () => state.IsAuthenticated);
             store.Add("Quarnby", "corn bee");
-            await Task.Delay(2500);
             Assert.Empty(await AccountWords(server, email));
 
             api.SetAuthToken(token);
-            signedIn = true;
+            state.IsAuthenticated = true;
             var deadline = DateTime.UtcNow.AddSeconds(10);
             while ((await AccountWords(server, email)).Count == 0 && DateTime.UtcNow < deadline)
                 await Task.Delay(200);

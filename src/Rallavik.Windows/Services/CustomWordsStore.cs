@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Rallavik.Windows.ViewModels;
 
 namespace Rallavik.Windows.Services;
 
@@ -22,7 +23,6 @@ public sealed class CustomWordsStore
     private Func<bool>? _canSync;
     private bool _merged;
     private bool _signedIn;
-    private Timer? _accountWatch;
 
     public CustomWordsStore(string path)
     {
@@ -38,15 +38,17 @@ public sealed class CustomWordsStore
     /// <summary>The words as a list that never changes; a change makes a new one.</summary>
     public IReadOnlyList<CustomWord> Words => _words;
 
-    public void Attach(ApiService api, Func<bool> canSync)
+    public void Attach(ApiService api, AppState state, Func<bool> canSync)
     {
         _api = api;
         _canSync = canSync;
-        // Sign-in and sign-out come after Attach and nothing announces them, so the condition is
-        // looked at every two seconds: signing in merges this PC's words with the account's (a
-        // failed sync is tried again at the next change), and the next sign-in after a sign-out,
-        // maybe to another account, merges again.
-        _accountWatch = new Timer(_ => WatchAccount(), null, TimeSpan.Zero, TimeSpan.FromSeconds(2));
+        // Sign-in and sign-out come after Attach, and the state announces each: signing in merges
+        // this PC's words with the account's (a failed sync is tried again at the next change), and
+        // the next sign-in after a sign-out, maybe to another account, merges again.
+        state.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(AppState.IsAuthenticated)) WatchAccount();
+        };
     }
 
     private void WatchAccount()

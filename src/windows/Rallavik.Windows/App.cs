@@ -136,7 +136,7 @@ public partial class App : Application
         _apiService = new ApiService();
 
         var wordFixTest = Program.Args.Contains("--wordfix-test");
-        CustomWordsStore.Shared.Attach(_apiService, () => AppState.IsAuthenticated && !wordFixTest);
+        CustomWordsStore.Shared.Attach(_apiService, AppState, () => AppState.IsAuthenticated && !wordFixTest);
 
         _audioRecorder.AudioDataAvailable += OnAudioDataAvailable;
         _audioRecorder.AudioLevelChanged += OnAudioLevelChanged;
