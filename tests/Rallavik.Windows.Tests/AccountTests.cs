@@ -1,37 +1,37 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
 using Rallavik.Windows.Services;
+using Rallavik.Windows.ViewModels;
+using Rallavik.Windows.Views;
 using Xunit;
 
 namespace Rallavik.Windows.Tests;
 
 public class AccountTests(StubServerFixture server) : IClassFixture<StubServerFixture>
 {
-    [Fact]
-    public async Task SigningInThroughTheBrowserBringsBackTheAccountsToken()
+    [AvaloniaFact]
+    public async Task TheLoginCardsGitHubButtonSignsInThroughTheBrowser()
     {
-        using var auth = new AuthService();
-        var result = await auth.SignInAsync("github");
+        var state = new AppState { ShowLoginPrompt = true };
+        var card = new LoginPromptView { DataContext = state };
+        new Window { Content = card }.Show();
 
-        Assert.True(result.Success, result.Error);
-        Assert.Equal("user@github.test", result.Email);
-        var account = await server.GetAsync("/test/accounts/user@github.test");
-        Assert.Equal(account.GetProperty("token").GetString(), result.Token);
-    }
-
-    [Fact]
-    public async Task UpdateCheckOffersNewerVersionsAndRequiresOnlyWhenTheFeedSaysSo()
-    {
-        await server.PostAsync("/test/update?version=99.1.0");
-        var available = await UpdateService.CheckForUpdatesAsync();
-        Assert.Equal(UpdateStatus.UpdateAvailable, available.Status);
-        Assert.Equal("99.1.0", available.LatestVersion);
-        Assert.EndsWith("/downloads/Rallavik-99.1.0-setup.exe", available.DownloadUrl);
-
-        await server.PostAsync("/test/update?version=99.2.0&required=true");
-        Assert.Equal(UpdateStatus.UpdateRequired, (await UpdateService.CheckForUpdatesAsync()).Status);
-
-        // A required flag on a version that is not newer than this one asks nothing of it.
-        await server.PostAsync($"/test/update?version={Config.Version}&required=true");
-        Assert.Equal(UpdateStatus.UpToDate, (await UpdateService.CheckForUpdatesAsync()).Status);
+        // The browser is the xdg-open stand-in: it follows the sign-in page back to the program's callback.
+        card.GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == "GitHub").Command!.Execute(null);
+        try
+        {
+            await Wait.Until(() => state.IsAuthenticated, 30);
+            Assert.False(state.ShowLoginPrompt);
+            Assert.Equal("user@github.test", state.UserEmail);
+            var account = await server.GetAsync("/test/accounts/user@github.test");
+            Assert.Equal(account.GetProperty("token").GetString(), state.AuthToken);
+            Assert.Equal(state.AuthToken, TokenStorage.LoadToken());
+        }
+        finally
+        {
+            TokenStorage.ClearToken();
+        }
     }
 
     [Fact]
@@ -54,18 +54,8 @@ public class CloudDictationTests(StubServerFixture server) : IClassFixture<StubS
 
     // 0.3 s of each tone and 0.3 s of quiet after it; 0 Hz is 0.6 s of quiet. The cloud's words are
     // hello (200 Hz), world (250), um (950), thanks (1000).
-    private static byte[] Audio(params double[] tones)
-    {
-        var samples = new List<float>();
-        foreach (var hz in tones)
-        {
-            for (var i = 0; i < 4800; i++) samples.Add(hz == 0 ? 0f : 0.5f * (float)Math.Sin(2 * Math.PI * hz * i / 16000));
-            samples.AddRange(new float[4800]);
-        }
-        var bytes = new byte[samples.Count * sizeof(float)];
-        Buffer.BlockCopy(samples.ToArray(), 0, bytes, 0, bytes.Length);
-        return bytes;
-    }
+    private static byte[] Audio(params double[] tones) =>
+        Signal.Bytes(Signal.Join(tones.Select(hz => Signal.Join(hz == 0 ? Signal.Silence(0.3) : Signal.Tone(hz, 0.3), Signal.Silence(0.3))).ToArray()));
 
     // In 100 ms chunks, as the recorder delivers them.
     private static async Task SendAsync(TranscriptionService cloud, byte[] audio)
@@ -99,48 +89,6 @@ public class CloudDictationTests(StubServerFixture server) : IClassFixture<StubS
     }
 
     [Fact]
-    public async Task DemoEndsAfterFiveMinutesInAllAndStaysEnded()
-    {
-        var installId = Guid.NewGuid().ToString("N");
-        await server.PostAsync($"/test/demo/{installId}?used=299");
-
-        using var demo = new TranscriptionService(Config.TranscriptionWebSocketUrl);
-        var status = new TaskCompletionSource<DemoStatusEventArgs>();
-        var expired = new TaskCompletionSource();
-        demo.DemoStatusReceived += (_, e) => status.TrySetResult(e);
-        demo.DemoExpired += (_, _) => expired.TrySetResult();
-        await demo.ConnectDemoAsync(installId);
-        Assert.Equal(1, (await status.Task.WaitAsync(Wait)).RemainingSeconds);
-
-        await SendAsync(demo, Audio(200, 250));
-        await expired.Task.WaitAsync(Wait);
-
-        using var again = new TranscriptionService(Config.TranscriptionWebSocketUrl);
-        var expiredAgain = new TaskCompletionSource();
-        again.DemoExpired += (_, _) => expiredAgain.TrySetResult();
-        await again.ConnectDemoAsync(installId);
-        await expiredAgain.Task.WaitAsync(Wait);
-    }
-
-    [Fact]
-    public async Task FreeAccountIsStoppedWhenItsMinutesRunOut()
-    {
-        const string email = "limit@server.test";
-        var token = await server.TokenForAsync(email);
-        await server.PostAsync($"/test/accounts/{email}/minutes?used=1999.99&free=2000");
-
-        using var cloud = new TranscriptionService(Config.TranscriptionWebSocketUrl);
-        var limit = new TaskCompletionSource<string>();
-        cloud.LimitReached += (_, message) => limit.TrySetResult(message);
-        await cloud.ConnectAsync(token);
-        await SendAsync(cloud, Audio(200, 250));
-
-        Assert.Contains("2000 free minutes", await limit.Task.WaitAsync(Wait));
-        Assert.True(cloud.EndedForLimit);
-        Assert.False(await cloud.WaitForFinalAsync(100));
-    }
-
-    [Fact]
     public async Task UnknownTokenIsTurnedAway()
     {
         using var cloud = new TranscriptionService(Config.TranscriptionWebSocketUrl);
@@ -148,32 +96,5 @@ public class CloudDictationTests(StubServerFixture server) : IClassFixture<StubS
         cloud.AuthenticationError += (_, _) => refused.TrySetResult();
         await cloud.ConnectAsync("not-a-token");
         await refused.Task.WaitAsync(Wait);
-    }
-
-    [Fact]
-    public async Task TierAndDictationAccessFollowTheAccount()
-    {
-        const string email = "tier@server.test";
-        var api = new ApiService();
-        api.SetAuthToken(await server.TokenForAsync(email));
-        Assert.Equal("free", await api.FetchSubscriptionTierAsync());
-
-        await server.PostAsync($"/test/accounts/{email}/minutes?used=2000");
-        Assert.False(await api.FetchHasDictationMinutesAsync(Wait));
-
-        await server.PostAsync($"/test/accounts/{email}/tier?value=pro");
-        Assert.Equal("pro", await api.FetchSubscriptionTierAsync());
-        Assert.True(await api.FetchHasDictationMinutesAsync(Wait));
-    }
-
-    [Fact]
-    public async Task TransformRewritesTheUsersOwnWords()
-    {
-        var api = new ApiService();
-        api.SetAuthToken(await server.TokenForAsync("transform@server.test"));
-
-        Assert.Equal("We are going to send the notes.", await api.TransformTextAsync("um we're gonna send the the notes", "formal"));
-        Assert.Equal("- Hello team\n- Send the notes", await api.TransformTextAsync("hello team. send the notes", "template", "66a0c0de00000000000000b2"));
-        Assert.Equal("Hallo Team.", await api.TransformTextAsync("hello team", "translate", targetLanguage: "German"));
     }
 }

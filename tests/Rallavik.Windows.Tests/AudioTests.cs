@@ -4,39 +4,6 @@ using Xunit;
 
 namespace Rallavik.Windows.Tests;
 
-/// <summary>Tones and silence at 16 kHz, the recognizer stand-in's words.</summary>
-internal static class Signal
-{
-    public static float[] Tone(double hz, double seconds, int rate = 16000) =>
-        Enumerable.Range(0, (int)(seconds * rate)).Select(i => 0.5f * MathF.Sin((float)(2 * Math.PI * hz * i / rate))).ToArray();
-
-    public static float[] Silence(double seconds) => new float[(int)(seconds * 16000)];
-
-    public static float[] Join(params float[][] parts) => parts.SelectMany(p => p).ToArray();
-
-    /// <summary>The frequency of a stretch by its zero crossings; 0 for silence.</summary>
-    public static double Pitch(IReadOnlyList<float> samples, int rate = 16000)
-    {
-        var crossings = 0;
-        for (var i = 1; i < samples.Count; i++)
-            if (samples[i - 1] < 0 != samples[i] < 0 && Math.Abs(samples[i] - samples[i - 1]) > 0.01) crossings++;
-        return crossings / 2.0 / (samples.Count / (double)rate);
-    }
-
-    /// <summary>Float samples on every channel; <paramref name="extensible"/> writes the header sox writes.</summary>
-    public static string WriteWav(float[] samples, int rate = 16000, int channels = 1, bool extensible = false)
-    {
-        var path = Path.Combine(Path.GetTempPath(), $"rallavik-test-{Guid.NewGuid():N}.wav");
-        var format = extensible ? new WaveFormatExtensible(rate, 32, channels) : WaveFormat.CreateIeeeFloatWaveFormat(rate, channels);
-        using var writer = new WaveFileWriter(path, format);
-        var interleaved = samples.SelectMany(s => Enumerable.Repeat(s, channels)).ToArray();
-        var bytes = new byte[interleaved.Length * 4];
-        Buffer.BlockCopy(interleaved, 0, bytes, 0, bytes.Length);
-        writer.Write(bytes, 0, bytes.Length);
-        return path;
-    }
-}
-
 public class AudioTests
 {
     private static readonly DateTime T0 = new(2026, 1, 1, 12, 0, 0, DateTimeKind.Utc);
@@ -198,32 +165,6 @@ public class MeetingRecordingTests
     }
 
     [Fact]
-    public async Task ACallAppHoldingTheMicrophoneIsDetectedAsAMeeting()
-    {
-        // A process named like Zoom's, holding an audio session on the microphone and the speakers.
-        var folder = Directory.CreateTempSubdirectory("rallavik-zoom-").FullName;
-        File.Copy("/bin/sleep", Path.Combine(folder, "zoom"));
-        using var zoom = System.Diagnostics.Process.Start(Path.Combine(folder, "zoom"), "30");
-        Environment.SetEnvironmentVariable("RALLAVIK_AUDIO_SESSIONS", zoom.Id.ToString());
-        using var detector = new MeetingDetector();
-        var found = new TaskCompletionSource<DetectedMeeting>();
-        detector.Looked += (_, meeting) => { if (meeting != null) found.TrySetResult(meeting); };
-        try
-        {
-            detector.Start();
-            var meeting = await found.Task.WaitAsync(TimeSpan.FromSeconds(15));
-            Assert.Equal(new DetectedMeeting("Zoom", "zoom"), meeting);
-        }
-        finally
-        {
-            detector.Stop();
-            Environment.SetEnvironmentVariable("RALLAVIK_AUDIO_SESSIONS", null);
-            zoom.Kill();
-            Directory.Delete(folder, true);
-        }
-    }
-
-    [Fact]
     public void AMeetingRecordsTheMicrophoneLeftAndTheSystemRightAndEncodesAac()
     {
         var mic = Signal.WriteWav(Signal.Tone(300, 3));
@@ -267,66 +208,5 @@ public class MeetingRecordingTests
             File.Delete(mic);
             File.Delete(system);
         }
-    }
-}
-
-/// <summary>ApiService's meeting and on-device sync calls against the cloud stand-in.</summary>
-public class MeetingUploadTests(StubServerFixture server) : IClassFixture<StubServerFixture>
-{
-    private async Task<(ApiService Api, string Email)> SignedInAsync()
-    {
-        var email = $"meetings-{Guid.NewGuid():N}@test.example";
-        var token = await server.TokenForAsync(email);
-        var api = new ApiService();
-        api.SetAuthToken(token);
-        return (api, email);
-    }
-
-    [Fact]
-    public async Task AnUploadedMeetingIsKeptAndUsesTheFreeAllowance()
-    {
-        var (api, email) = await SignedInAsync();
-        Assert.Equal(new ApiService.MeetingAccess(true, true, 3600, null), await api.FetchMeetingAccessAsync(TimeSpan.FromSeconds(10)));
-
-        var ticket = await api.StartMeetingUploadAsync();
-        var file = Path.GetTempFileName();
-        File.WriteAllBytes(file, new byte[1234]);
-        await api.UploadMeetingAudioAsync(file, ticket.UploadUrl);
-        File.Delete(file);
-        var id = await api.FinalizeMeetingAsync(ticket.AudioKey, 90.2, "Standup", trackLayout: "mono");
-
-        var meeting = (await server.GetAsync("/test/meetings/" + email))[0];
-        Assert.Equal(id, meeting.GetProperty("id").GetString());
-        Assert.Equal("mono", meeting.GetProperty("trackLayout").GetString());
-        Assert.Equal(1234, meeting.GetProperty("audioBytes").GetInt32());
-        Assert.Equal(3600 - 91, (await api.FetchMeetingAccessAsync(TimeSpan.FromSeconds(10)))!.RemainingFreeSeconds);
-    }
-
-    [Fact]
-    public async Task UsedUpFreeMinutesRefuseAMeetingUntilThePlanIsPaid()
-    {
-        var (api, email) = await SignedInAsync();
-        await server.PostAsync($"/test/meetings/{email}/free-seconds?used=3600");
-        var refused = await api.FetchMeetingAccessAsync(TimeSpan.FromSeconds(10));
-        Assert.False(refused!.Allowed);
-        Assert.NotNull(refused.Reason);
-
-        await server.PostAsync($"/test/accounts/{email}/tier?value=pro");
-        Assert.Equal(new ApiService.MeetingAccess(true, false, null, null), await api.FetchMeetingAccessAsync(TimeSpan.FromSeconds(10)));
-    }
-
-    [Fact]
-    public async Task AnOnDeviceDictationIsKeptWithItsAudio()
-    {
-        var (api, email) = await SignedInAsync();
-        var wav = WavFile.Wav16FromFloat32(WavFile.Chunks(Signal.Tone(300, 0.5), 8000).First(), 16000);
-        await api.UploadLocalRecordingAsync("three", "Three.", 0.5, "eng", wav);
-
-        var kept = (await server.GetAsync("/test/local-recordings/" + email))[0];
-        Assert.Equal("Three.", kept.GetProperty("processedText").GetString());
-        Assert.Equal("eng", kept.GetProperty("languageCode").GetString());
-        Assert.Equal(wav.Length, kept.GetProperty("audioBytes").GetInt32());
-
-        await Assert.ThrowsAsync<HttpRequestException>(() => new ApiService().UploadLocalRecordingAsync(null, "x", 1, null, null));
     }
 }

@@ -1,7 +1,4 @@
-using System.Diagnostics;
 using System.Runtime.InteropServices;
-using System.Text.Json.Nodes;
-using NAudio.Wave;
 using SharpHook;
 using SharpHook.Native;
 using Xunit;
@@ -11,7 +8,8 @@ namespace Rallavik.Windows.Tests;
 /// <summary>
 /// Cloud dictation as a person does it: the built program started with the stand-ins (the cloud,
 /// TextTarget focused, a microphone playing two tones the recognizer stand-in hears as "this short"),
-/// the hotkeys pressed through XTest, and what landed read off TextTarget's file.
+/// the hotkeys pressed through XTest, and what landed read off TextTarget's file. Signed out, a
+/// dictation is the demo's; the cards that end the demo and a free account's minutes come after one.
 /// </summary>
 [Collection(nameof(DictationJobTests))]
 public sealed class DictationJobTests : IClassFixture<DictationJobTests.Desktop>
@@ -29,7 +27,7 @@ public sealed class DictationJobTests : IClassFixture<DictationJobTests.Desktop>
         // Held while the floater's live transcript gets to the words, as a person would.
         await desktop.Until(() => desktop.Log().Split("received: this short").Length > heard);
         desktop.Keys(false, KeyCode.VcSpace, KeyCode.VcLeftShift, KeyCode.VcLeftControl);
-        await desktop.Until(() => desktop.Added(before) == "this short");
+        await desktop.Until(() => desktop.Added(before) == "This short.");
     }
 
     [Fact]
@@ -42,7 +40,7 @@ public sealed class DictationJobTests : IClassFixture<DictationJobTests.Desktop>
         await Task.Delay(1000);
         Assert.Equal(before, desktop.Text()); // still listening: nothing is pasted before the second tap
         desktop.Tap(KeyCode.VcLeftControl, KeyCode.VcLeftShift, KeyCode.VcSpace);
-        await desktop.Until(() => desktop.Added(before) == "this short");
+        await desktop.Until(() => desktop.Added(before) == "This short.");
     }
 
     [Fact]
@@ -60,68 +58,86 @@ public sealed class DictationJobTests : IClassFixture<DictationJobTests.Desktop>
     public async Task EscapeCancelsAndNothingIsWritten()
     {
         var before = await desktop.Begin();
+        var started = desktop.Log().Split("recording started").Length;
         desktop.Tap(KeyCode.VcLeftControl, KeyCode.VcLeftShift, KeyCode.VcSpace);
-        await Task.Delay(1500);
+        await desktop.Until(() => desktop.Log().Split("recording started").Length > started);
         desktop.Tap(KeyCode.VcEscape);
         await Task.Delay(3000);
         Assert.Equal(before, desktop.Text());
+    }
+
+    [Fact]
+    public async Task ADictationWhenTheDemoRunsOutShowsTheDemoExpiredCard()
+    {
+        var installId = Guid.NewGuid().ToString("N");
+        await StubServerFixture.Shared.PostAsync($"/test/demo/{installId}?used=299");
+        await desktop.Begin(settings: $$"""{"ShowWelcomeOnStartup": false, "InstallId": "{{installId}}"}""");
+        desktop.Tap(KeyCode.VcLeftControl, KeyCode.VcLeftShift, KeyCode.VcSpace);
+        await desktop.Until(() => desktop.Log().Contains("Showing DemoExpiredView"));
+    }
+
+    [Fact]
+    public async Task ADictationPastAFreeAccountsMinutesShowsTheLimitCard()
+    {
+        const string email = "limit@dictation.test";
+        var token = await StubServerFixture.Shared.TokenForAsync(email);
+        await StubServerFixture.Shared.PostAsync($"/test/accounts/{email}/minutes?used=2000&free=2000");
+        await desktop.Begin(token);
+        desktop.Tap(KeyCode.VcLeftControl, KeyCode.VcLeftShift, KeyCode.VcSpace);
+        await desktop.Until(() => desktop.Log().Contains("Showing LimitReachedView"));
     }
 
     /// <summary>Run alone: the other tests' windows on the same display would take the focus, and their keys reach the hook.</summary>
     [CollectionDefinition(nameof(DictationJobTests), DisableParallelization = true)]
     public sealed class Alone;
 
-    /// <summary>TextTarget and the program, started once for the class under the tests' X display.</summary>
+    /// <summary>TextTarget, started once for the class under the tests' X display, and the program,
+    /// started again only when a test wants it signed in or set up otherwise.</summary>
     public sealed class Desktop : IDisposable
     {
-        private readonly string folder = Path.Combine(Path.GetTempPath(), "rallavik-dictation-" + Guid.NewGuid().ToString("N"));
-        private readonly List<Process> processes = [];
+        private readonly ProgramRun target = new();
         private readonly EventSimulator keys = new();
-        private nint window;
-        private string File => Path.Combine(folder, "texttarget.json");
+        private readonly string wav;
+        private readonly nint window;
+        private ProgramRun? program;
+        private (string?, string?) programSetUp;
 
         [DllImport("user32.dll")] private static extern bool SetForegroundWindow(nint window);
         [DllImport("user32.dll")] private static extern nint GetForegroundWindow();
 
         public Desktop()
         {
-            _ = StubServerFixture.Shared.BaseUrl; // points RALLAVIK_*_URL at the cloud stand-in
-            Directory.CreateDirectory(Path.Combine(folder, "data", "Rallavik"));
-            Directory.CreateDirectory(Path.Combine(folder, "tmp"));
-            System.IO.File.WriteAllText(Path.Combine(folder, "data", "Rallavik", "settings.json"), """{"ShowWelcomeOnStartup": false}""");
-            var wav = Path.Combine(folder, "mic.wav");
-            using (var writer = new WaveFileWriter(wav, new WaveFormat(16000, 16, 1)))
-            {
-                foreach (var (hz, seconds) in new[] { (300, 0.5), (0, 0.6), (450, 0.5), (0, 3.0) })
-                {
-                    var samples = Enumerable.Range(0, (int)(16000 * seconds)).Select(i => hz == 0 ? 0f : 0.5f * MathF.Sin(2 * MathF.PI * hz * i / 16000)).ToArray();
-                    writer.WriteSamples(samples, 0, samples.Length);
-                }
-            }
-
-            var log = Path.Combine(AppContext.BaseDirectory, "rallavik.log");
-            System.IO.File.Delete(log);
-            Start("TextTarget.dll");
-            Until(() => (window = (nint)(long)JsonNode.Parse(Read(File))!["window"]!) != 0).Wait();
-            Start("Rallavik.Windows.dll");
-            Until(() => Read(log).Contains("Hook started"), 30).Wait();
-            Until(() => SetForegroundWindow(window) && GetForegroundWindow() == window).Wait();
+            wav = Signal.WriteWav(Signal.Join(Signal.Tone(300, 0.5), Signal.Silence(0.6), Signal.Tone(450, 0.5), Signal.Silence(3)),
+                path: Path.Combine(target.Folder, "mic.wav"));
+            window = target.StartTextTargetAsync().GetAwaiter().GetResult();
         }
 
-        /// <summary>The field's text once the previous test's dictation has ended and the hotkey's debounce passed.</summary>
-        public async Task<string> Begin()
+        /// <summary>The field's text once the program runs signed in with <paramref name="token"/> (signed out
+        /// when null) and with <paramref name="settings"/>, the previous test's dictation has ended and the
+        /// hotkey's debounce passed.</summary>
+        public async Task<string> Begin(string? token = null, string? settings = null)
         {
+            if (program == null || programSetUp != (token, settings))
+            {
+                program?.Dispose();
+                program = settings == null ? new ProgramRun(token) : new ProgramRun(token, settings);
+                programSetUp = (token, settings);
+                program.Environment["RALLAVIK_TEXTTARGET_FILE"] = target.TextTargetFile;
+                program.Environment["RALLAVIK_MIC_WAV"] = wav;
+                program.Start();
+                await Until(() => Log().Contains("Hook started"), 30);
+            }
             await Task.Delay(1500);
             await Until(() => SetForegroundWindow(window) && GetForegroundWindow() == window);
             return Text();
         }
 
-        public string Log() => Read(Path.Combine(AppContext.BaseDirectory, "rallavik.log"));
+        public string Log() => ProgramRun.Log();
 
-        /// <summary>What came after <paramref name="before"/>, without the case and full stop that fit it to where it landed.</summary>
-        public string? Added(string before) => Text() is var text && text.StartsWith(before) ? text[before.Length..].Trim(' ', '.').ToLowerInvariant() : null;
+        /// <summary>What came after <paramref name="before"/>, past the space that parts it from the words before.</summary>
+        public string? Added(string before) => Text() is var text && text.StartsWith(before) ? text[before.Length..].TrimStart() : null;
 
-        public string Text() => (string)JsonNode.Parse(Read(File))!["text"]!;
+        public string Text() => target.TargetText();
 
         public void Keys(bool press, params KeyCode[] codes)
         {
@@ -135,51 +151,12 @@ public sealed class DictationJobTests : IClassFixture<DictationJobTests.Desktop>
             Keys(false, codes.Reverse().ToArray());
         }
 
-        public async Task Until(Func<bool> condition, int seconds = 12)
-        {
-            for (var end = DateTime.UtcNow.AddSeconds(seconds); !Try(condition); await Task.Delay(50))
-                Assert.True(DateTime.UtcNow < end, "Timed out; TextTarget has: " + Read(File));
-        }
-
-        private static bool Try(Func<bool> condition)
-        {
-            try { return condition(); }
-            catch (Exception error) when (error is IOException or System.Text.Json.JsonException or NullReferenceException) { return false; }
-        }
-
-        private static string Read(string path)
-        {
-            try
-            {
-                using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
-                return new StreamReader(stream).ReadToEnd();
-            }
-            catch (IOException) { return ""; }
-        }
-
-        private void Start(string dll)
-        {
-            var start = new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, dll)])
-            {
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-            };
-            start.Environment["RALLAVIK_TEXTTARGET_FILE"] = File;
-            start.Environment["RALLAVIK_MIC_WAV"] = Path.Combine(folder, "mic.wav");
-            // Its own single-instance mutex and data, apart from any program running on this machine.
-            start.Environment["TMPDIR"] = Path.Combine(folder, "tmp");
-            start.Environment["XDG_DATA_HOME"] = Path.Combine(folder, "data");
-            start.Environment["XDG_CONFIG_HOME"] = Path.Combine(folder, "config");
-            var process = Process.Start(start)!;
-            process.BeginOutputReadLine();
-            process.BeginErrorReadLine();
-            processes.Add(process);
-        }
+        public Task Until(Func<bool> condition, int seconds = 12) => Wait.Until(condition, seconds, () => "TextTarget has: " + ProgramRun.Read(target.TextTargetFile));
 
         public void Dispose()
         {
-            foreach (var process in processes) process.Kill(true);
-            Directory.Delete(folder, true);
+            program?.Dispose();
+            target.Dispose();
         }
     }
 }

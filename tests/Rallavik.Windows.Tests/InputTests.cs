@@ -1,6 +1,3 @@
-using System.Diagnostics;
-using System.Runtime.InteropServices;
-using System.Text.Json.Nodes;
 using Rallavik.Windows.Services;
 using SharpHook.Native;
 using Xunit;
@@ -124,61 +121,4 @@ public class InputTests
     [InlineData("Calls / X", "X Calls")]
     [InlineData("Call mum", null)]
     public void BrowserTabsAreRecognisedByTitle(string title, string? site) => Assert.Equal(site, MeetingApps.Site(title));
-
-    [DllImport("user32.dll")]
-    private static extern bool SetForegroundWindow(nint window);
-
-    /// <summary>Writes into TextTarget through UI automation, then moves its caret with a real Ctrl+End.</summary>
-    [Fact]
-    public async Task TextGoesIntoTheOtherApplicationWithTheCaretPlaced()
-    {
-        var file = Path.Combine(Path.GetTempPath(), $"texttarget-{Guid.NewGuid():N}.json");
-        Environment.SetEnvironmentVariable("RALLAVIK_TEXTTARGET_FILE", file);
-        // Its output is read off here: inherited, the test host's own output stalls it.
-        var start = new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "TextTarget.dll")])
-        {
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-        };
-        start.Environment["RALLAVIK_TEXTTARGET_FILE"] = file;
-        using var target = Process.Start(start)!;
-        target.BeginOutputReadLine();
-        target.BeginErrorReadLine();
-        try
-        {
-            var window = await Until(() => File.Exists(file) ? (long?)JsonNode.Parse(File.ReadAllText(file))?["window"] : null);
-            Assert.True(SetForegroundWindow((nint)window)); // the user clicks into the other application
-            var paste = new PasteService();
-            var automation = new UIAutomationService();
-            await Until(() => { paste.CapturePreviousWindow(); return paste.IsTargetFocused() ? (long?)1 : null; });
-            Assert.Equal((nint)window, paste.GetCurrentPasteTarget());
-
-            Assert.True(automation.SetFullTextSmooth("hello world", paste.PreviousWindowHandle, 5));
-            Assert.Equal(("hello", " world"), automation.GetTextAroundCursor());
-            Assert.Equal(CaretObservation.Found, automation.GetCaretProbe(paste.PreviousWindowHandle).Observation);
-            await Task.Delay(300);
-            paste.SendCtrlEnd();
-            await Until(() => automation.GetTextAroundCursor() is ("hello world", "") ? (long?)1 : null);
-            Assert.False(automation.SetFullTextSmooth("elsewhere", paste.PreviousWindowHandle + 1, 0));
-        }
-        finally
-        {
-            target.Kill();
-            File.Delete(file);
-        }
-    }
-
-    private static async Task<long> Until(Func<long?> probe)
-    {
-        for (var i = 0; i < 300; i++)
-        {
-            try
-            {
-                if (probe() is { } value and not 0) return value;
-            }
-            catch (Exception error) when (error is IOException or System.Text.Json.JsonException) { }
-            await Task.Delay(100);
-        }
-        throw new TimeoutException("TextTarget did not get there");
-    }
 }

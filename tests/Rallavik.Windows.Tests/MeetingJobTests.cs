@@ -43,51 +43,17 @@ public class MeetingJobCollection;
 [Collection(nameof(MeetingJobTests))]
 public sealed class MeetingJobTests(StubServerFixture server) : IClassFixture<StubServerFixture>, IDisposable
 {
-    private readonly string folder = Directory.CreateTempSubdirectory("rallavik-meeting-job-").FullName;
     private readonly string email = $"meeting-job-{Guid.NewGuid():N}@test.example";
-    private readonly List<Process> processes = [];
-
-    private static string LogPath => Path.Combine(AppContext.BaseDirectory, "rallavik.log");
-
-    private static string Log()
-    {
-        if (!File.Exists(LogPath)) return "";
-        using var stream = new FileStream(LogPath, FileMode.Open,
-            FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
-        return new StreamReader(stream).ReadToEnd();
-    }
+    private ProgramRun? run;
 
     private async Task<Process> StartAsync(string? audioSessions, params string[] args)
     {
-        var data = Directory.CreateDirectory(Path.Combine(folder, "data", "Rallavik")).FullName;
-        Directory.CreateDirectory(Path.Combine(folder, "tmp"));
-        File.WriteAllText(Path.Combine(data, "settings.json"), """{"ShowWelcomeOnStartup": false}""");
-        File.WriteAllText(Path.Combine(data, "secrets.json"),
-            JsonSerializer.Serialize(new Dictionary<string, string> { ["Rallavik.AuthToken"] = await server.TokenForAsync(email) }));
-        var start = new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "Rallavik.Windows.dll"), .. args])
-        {
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-        };
-        start.Environment["TMPDIR"] = Path.Combine(folder, "tmp");
-        start.Environment["XDG_DATA_HOME"] = Path.Combine(folder, "data");
-        start.Environment["XDG_CONFIG_HOME"] = Path.Combine(folder, "config");
-        start.Environment["RALLAVIK_MIC_WAV"] = Kept(Signal.WriteWav(Signal.Tone(300, 12)));
-        start.Environment["RALLAVIK_LOOPBACK_WAV"] = Kept(Signal.WriteWav(Signal.Tone(500, 12, 48000), 48000, channels: 2, extensible: true));
-        start.Environment["RALLAVIK_AUDIO_SESSIONS"] = audioSessions;
-        File.Delete(LogPath);
-        var process = Process.Start(start)!;
-        process.BeginOutputReadLine();
-        process.BeginErrorReadLine();
-        processes.Add(process);
-        return process;
-    }
-
-    private string Kept(string wav)
-    {
-        var path = Path.Combine(folder, Path.GetFileName(wav));
-        File.Move(wav, path);
-        return path;
+        run = new ProgramRun(await server.TokenForAsync(email));
+        run.Environment["RALLAVIK_MIC_WAV"] = Signal.WriteWav(Signal.Tone(300, 12), path: Path.Combine(run.Folder, "mic.wav"));
+        run.Environment["RALLAVIK_LOOPBACK_WAV"] = Signal.WriteWav(Signal.Tone(500, 12, 48000), 48000, channels: 2, extensible: true,
+            path: Path.Combine(run.Folder, "loopback.wav"));
+        run.Environment["RALLAVIK_AUDIO_SESSIONS"] = audioSessions;
+        return run.Start(args);
     }
 
     private async Task<JsonElement> RecordAsync(int seconds)
@@ -95,7 +61,7 @@ public sealed class MeetingJobTests(StubServerFixture server) : IClassFixture<St
         var program = await StartAsync(null, "--meeting-test", seconds.ToString());
         await program.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(45));
         var meeting = (await server.GetAsync("/test/meetings/" + email)).EnumerateArray().Single();
-        Assert.Contains("[MeetingTest] saved recording " + meeting.GetProperty("id").GetString(), Log());
+        Assert.Contains("[MeetingTest] saved recording " + meeting.GetProperty("id").GetString(), ProgramRun.Log());
         return meeting;
     }
 
@@ -107,7 +73,7 @@ public sealed class MeetingJobTests(StubServerFixture server) : IClassFixture<St
         Assert.Equal("mic_system", meeting.GetProperty("trackLayout").GetString());
         var duration = meeting.GetProperty("durationSeconds").GetDouble();
         Assert.InRange(duration, 3.5, 5.5);
-        var audio = Path.Combine(folder, "meeting.m4a");
+        var audio = Path.Combine(run!.Folder, "meeting.m4a");
         File.WriteAllBytes(audio, await new HttpClient().GetByteArrayAsync(
             $"{server.BaseUrl}/test/meetings/{email}/{meeting.GetProperty("id").GetString()}/audio"));
         using var probe = Process.Start(new ProcessStartInfo("ffprobe",
@@ -126,7 +92,7 @@ public sealed class MeetingJobTests(StubServerFixture server) : IClassFixture<St
         var meeting = await RecordAsync(10);
 
         Assert.InRange(meeting.GetProperty("durationSeconds").GetDouble(), 3.5, 4.2);
-        Assert.Contains("Free meeting minutes used up after 4 s", Log());
+        Assert.Contains("Free meeting minutes used up after 4 s", ProgramRun.Log());
     }
 
     [Fact]
@@ -135,7 +101,7 @@ public sealed class MeetingJobTests(StubServerFixture server) : IClassFixture<St
         var program = await StartAsync(null, "--meeting-file-test", "3", "--meeting-mute-at", "1", "--meeting-unmute-at", "2");
         await program.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(40));
 
-        using var reader = new WaveFileReader(Directory.GetFiles(Path.Combine(folder, "tmp", "rallavik-meetings"), "*.wav").Single());
+        using var reader = new WaveFileReader(Directory.GetFiles(Path.Combine(run!.Folder, "tmp", "rallavik-meetings"), "*.wav").Single());
         var frames = new float[reader.SampleCount * 2];
         reader.ToSampleProvider().Read(frames, 0, frames.Length);
         var left = frames.Where((_, i) => i % 2 == 0).ToArray();
@@ -153,20 +119,20 @@ public sealed class MeetingJobTests(StubServerFixture server) : IClassFixture<St
     public async Task AMessengerHoldingAnAudioSessionAsksToRecordTheCall()
     {
         // A process named like WhatsApp's, holding an audio session on the microphone and the speakers.
+        var folder = Directory.CreateTempSubdirectory("rallavik-whatsapp-").FullName;
         File.Copy("/bin/sleep", Path.Combine(folder, "whatsapp"));
-        var whatsapp = Process.Start(Path.Combine(folder, "whatsapp"), "60");
-        processes.Add(whatsapp);
-
-        await StartAsync(whatsapp.Id.ToString());
-
-        for (var end = DateTime.UtcNow.AddSeconds(30); !Log().Contains("Meeting question: record? WhatsApp"); await Task.Delay(200))
-            Assert.True(DateTime.UtcNow < end, Log());
+        using var whatsapp = Process.Start(Path.Combine(folder, "whatsapp"), "60");
+        try
+        {
+            await StartAsync(whatsapp.Id.ToString());
+            await Wait.Until(() => ProgramRun.Log().Contains("Meeting question: record? WhatsApp"), 30);
+        }
+        finally
+        {
+            whatsapp.Kill();
+            Directory.Delete(folder, true);
+        }
     }
 
-    public void Dispose()
-    {
-        foreach (var process in processes)
-            if (!process.HasExited) process.Kill(true);
-        Directory.Delete(folder, true);
-    }
+    public void Dispose() => run?.Dispose();
 }

@@ -1,7 +1,5 @@
-using System.Diagnostics;
 using System.Reflection;
 using System.Runtime.InteropServices;
-using System.Text.Json.Nodes;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
@@ -30,22 +28,6 @@ public class ResultJobTests(StubServerFixture server) : IClassFixture<StubServer
     private static void Set(App app, string field, object value) =>
         typeof(App).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(app, value);
 
-    private static async Task Until(Func<bool> done, string what)
-    {
-        for (var i = 0; i < 300 && !done(); i++)
-        {
-            await Task.Delay(100);
-            Dispatcher.UIThread.RunJobs();
-        }
-        Assert.True(done(), what);
-    }
-
-    private static string? TargetText(string file)
-    {
-        try { return JsonNode.Parse(File.ReadAllText(file))?["text"]?.GetValue<string>(); }
-        catch (Exception error) when (error is IOException or System.Text.Json.JsonException) { return null; }
-    }
-
     [AvaloniaFact]
     public async Task CloudResultCardRewritesTheTextInTheOtherApplicationAndCountsDown()
     {
@@ -53,72 +35,65 @@ public class ResultJobTests(StubServerFixture server) : IClassFixture<StubServer
         api.SetAuthToken(await server.TokenForAsync("result@server.test"));
         await server.PostAsync("/test/accounts/result%40server.test/tier?value=pro");
 
-        var file = Path.Combine(Path.GetTempPath(), $"texttarget-{Guid.NewGuid():N}.json");
-        var start = new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "TextTarget.dll")])
-        {
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-        };
-        start.Environment["RALLAVIK_TEXTTARGET_FILE"] = file;
-        Environment.SetEnvironmentVariable("RALLAVIK_TEXTTARGET_FILE", file);
-        using var target = Process.Start(start)!;
-        target.BeginOutputReadLine();
-        target.BeginErrorReadLine();
+        using var run = new ProgramRun();
+        // The UI automation stand-in in this process reaches TextTarget's field through its file.
+        Environment.SetEnvironmentVariable("RALLAVIK_TEXTTARGET_FILE", run.TextTargetFile);
+        var window = await run.StartTextTargetAsync();
         try
         {
-            await Until(() => TargetText(file) != null, "TextTarget did not start");
-            var window = JsonNode.Parse(File.ReadAllText(file))!["window"]!.GetValue<long>();
-            Assert.True(SetForegroundWindow((nint)window));
+            Assert.True(SetForegroundWindow(window));
             var paste = new PasteService();
             var automation = new UIAutomationService();
-            await Until(() => { paste.CapturePreviousWindow(); return paste.IsTargetFocused(); }, "TextTarget has no focus");
+            await Wait.Until(() => { paste.CapturePreviousWindow(); return paste.IsTargetFocused(); }, what: () => "TextTarget has no focus");
             // What a cloud dictation left in the field, after the user's own words.
-            const string dictated = "this short is test";
-            Assert.True(automation.SetFullTextSmooth("Note: " + dictated, paste.PreviousWindowHandle, 24));
+            const string dictated = "hello thanks team";
+            Assert.True(automation.SetFullTextSmooth("Note: " + dictated, paste.PreviousWindowHandle, 23));
 
             App.AppState.IsAuthenticated = true;
             App.AppState.SubscriptionTier = "pro";
             App.AppState.LastDictationWasLocal = false;
-            App.AppState.LearnWordsFromFixes = false;
+            App.AppState.LearnWordsFromFixes = true;
             App.AppState.ResultAnchorEnabled = false;
             var app = new App();
             Set(app, "_apiService", api);
             Set(app, "_pasteService", paste);
             Set(app, "_uiAutomation", automation);
+            Call(app, "InitializeWordFixes");
 
             Call(app, "FinishWithSuggestions", dictated, false, false, "Inserted", false);
-            await Until(() => App.AppState.IsSuggestionCardVisible, "no result card after a cloud dictation");
+            await Wait.Until(() => App.AppState.IsSuggestionCardVisible, what: () => "no result card after a cloud dictation");
             Assert.Equal(dictated, App.AppState.ResultPreview);
             Assert.Equal(8, App.AppState.SuggestionDismissRemainingSeconds);
 
-            // Shorten replaces the dictated text in place; the user's own words stay.
-            var shortened = await api.TransformTextAsync(dictated, "shorten");
-            Call(app, "ApplySuggestion", "shorten", null, null);
-            await Until(() => TargetText(file) == "Note: " + shortened && !App.AppState.IsApplyingSuggestion, "Shorten did not replace the text");
-            Assert.Equal(shortened, App.AppState.ResultPreview);
+            // A translation, picked once the card has been read, replaces the dictated text in place;
+            // the user's own words stay, and the program's own rewrite is no word fixed by hand.
+            await Task.Delay(3000);
+            var translated = await api.TransformTextAsync(dictated, "translate", targetLanguage: "German");
+            Call(app, "ApplySuggestion", "translate", null, "German");
+            await Wait.Until(() => run.TargetText() == "Note: " + translated && !App.AppState.IsApplyingSuggestion, what: () => "the translation did not replace the text");
+            Assert.Equal(translated, App.AppState.ResultPreview);
+            Assert.False(await Wait.For(() => App.AppState.WordFixAsk != null, 6), "a rewrite was taken for a word fixed by hand");
 
             // A template of the account shapes the text the card now holds.
             var email = (await api.FetchModesAsync()).Single(mode => mode.Slug == "email");
-            var shaped = await api.TransformTextAsync(shortened!, "template", email.Id);
+            var shaped = await api.TransformTextAsync(translated!, "template", email.Id);
             Call(app, "ApplySuggestion", "template", email.Id, null);
-            await Until(() => TargetText(file) == "Note: " + shaped && !App.AppState.IsApplyingSuggestion, "the template did not apply");
+            await Wait.Until(() => run.TargetText() == "Note: " + shaped && !App.AppState.IsApplyingSuggestion, what: () => "the template did not apply");
 
             // Hovering holds the countdown; leaving it lets the card close when it runs out.
             Call(app, "OnSuggestionBarHover", true);
             App.AppState.SuggestionDismissRemainingSeconds = 1;
             await Task.Delay(1500);
-            Dispatcher.UIThread.RunJobs();
             Assert.True(App.AppState.ShowSuggestions);
             Call(app, "OnSuggestionBarHover", false);
-            await Until(() => !App.AppState.ShowSuggestions, "the countdown did not close the card");
+            await Wait.Until(() => !App.AppState.ShowSuggestions, what: () => "the countdown did not close the card");
             Assert.Equal("", App.AppState.ResultPreview);
         }
         finally
         {
             App.AppState.IsAuthenticated = false;
             App.AppState.SubscriptionTier = null;
-            target.Kill();
-            File.Delete(file);
+            App.AppState.LearnWordsFromFixes = false;
         }
     }
 

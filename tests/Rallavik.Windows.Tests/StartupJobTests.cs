@@ -42,22 +42,19 @@ public class StartupJobTests(StubServerFixture server) : IClassFixture<StubServe
     [Fact]
     public void SecondStartFromAnotherSessionBringsTheFirstForwardAndExits()
     {
-        // The pipe lives in the temporary folder; one of the test's own keeps it from other runs.
-        var temp = Directory.CreateTempSubdirectory("rallavik-instance-").FullName;
+        // The pipe lives in the temporary folder; the run's own keeps it from other runs.
+        using var run = new ProgramRun();
         var before = Environment.GetEnvironmentVariable("TMPDIR");
-        Environment.SetEnvironmentVariable("TMPDIR", temp);
+        Environment.SetEnvironmentVariable("TMPDIR", Path.Combine(run.Folder, "tmp"));
         using var activated = new ManualResetEventSlim();
         Assert.True(SingleInstanceService.TryAcquire(out _));
         try
         {
             SingleInstanceService.ListenForActivation(activated.Set);
             // setsid: a second start from another terminal is in another Unix session.
-            var start = new ProcessStartInfo("setsid", $"dotnet \"{Path.Combine(AppContext.BaseDirectory, "Rallavik.Windows.dll")}\"")
-            {
-                RedirectStandardOutput = true,
-                UseShellExecute = false,
-            };
-            start.Environment["TMPDIR"] = temp;
+            var start = run.StartInfo("Rallavik.Windows.dll");
+            start.ArgumentList.Insert(0, start.FileName);
+            start.FileName = "setsid";
             using var second = Process.Start(start)!;
             var exited = second.WaitForExit(15000);
             if (!exited) second.Kill(entireProcessTree: true);
@@ -132,14 +129,26 @@ public class StartupJobTests(StubServerFixture server) : IClassFixture<StubServe
         await server.PostAsync("/test/update?version=9.9.9");
         try
         {
-            var result = await UpdateService.CheckForUpdatesAsync();
-            Assert.Equal(UpdateStatus.UpdateAvailable, result.Status);
-            tray.ShowUpdateAvailable(result.LatestVersion!, result.DownloadUrl!);
-            Assert.True(SerialJobs.TrayItem("Update available: v9.9.9").IsVisible);
+            // The check the program makes at its start.
+            var app = new App();
+            typeof(App).GetField("_trayIcon", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(app, tray);
+            await (Task)typeof(App).GetMethod("CheckForUpdatesAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(app, [true])!;
+            await Wait.Until(() => SerialJobs.TrayItem("Update available: v9.9.9").IsVisible);
         }
         finally
         {
             await server.PostAsync($"/test/update?version={Config.Version}");
+        }
+    }
+
+    [Fact]
+    public async Task DesignPreviewsShowTheCardTheyName()
+    {
+        foreach (var (name, card) in new[] { ("incoming", "IncomingCallCard"), ("limit", "LimitReachedView"), ("wordfix", "WordFixAskCard") })
+        {
+            using var run = new ProgramRun();
+            run.Start("--floater-preview", name);
+            await Wait.Until(() => ProgramRun.Log().Contains("[FloatingWindow] Showing " + card), 30);
         }
     }
 }

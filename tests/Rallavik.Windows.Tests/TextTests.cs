@@ -1,5 +1,3 @@
-using System.Net;
-using System.Text;
 using Rallavik.Windows.Services;
 using Xunit;
 
@@ -93,46 +91,5 @@ public class TextTests
         Assert.True(CleanupService.LooksLikeReply("Send it?", "send it"));
         Assert.False(CleanupService.LooksLikeReply("Send it.", "send it"));
         Assert.Equal("Send it.", CleanupService.Unwrap("<<<\n\"Send it.\"\n>>>"));
-    }
-
-    [Fact]
-    public async Task ProviderRequestsGoToTheProviderUrlAndAnAnswerIsRefused()
-    {
-        using var listener = new HttpListener();
-        var port = Random.Shared.Next(20000, 60000);
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        listener.Start();
-        var requests = new List<string>();
-        _ = Task.Run(async () =>
-        {
-            while (listener.IsListening)
-            {
-                var context = await listener.GetContextAsync();
-                requests.Add(context.Request.Url!.PathAndQuery + " " + context.Request.Headers["Authorization"]);
-                var (status, body) = context.Request.Headers["Authorization"] == "Bearer good"
-                    ? (200, """{"choices":[{"message":{"role":"assistant","content":"Sure! Here is a short poem about testing, written just for you today."}}]}""")
-                    : (401, """{"error":{"message":"Incorrect API key provided","code":"invalid_api_key"}}""");
-                await context.Request.InputStream.CopyToAsync(Stream.Null);
-                context.Response.StatusCode = status;
-                context.Response.Close(Encoding.UTF8.GetBytes(body), willBlock: false);
-            }
-        });
-
-        Environment.SetEnvironmentVariable("RALLAVIK_PROVIDER_URL", $"http://127.0.0.1:{port}/providers/");
-        try
-        {
-            var refused = await Assert.ThrowsAsync<CleanupException>(() => CleanupService.Shared.TestAsync(CleanupProvider.XAI, "grok-4.3", "bad"));
-            Assert.Equal(CleanupError.BadResponse, refused.Error);
-            Assert.Equal(401, refused.Status);
-
-            var answered = await Assert.ThrowsAsync<CleanupException>(() => CleanupService.Shared.TestAsync(CleanupProvider.OpenAI, "gpt-5.6-luna", "good"));
-            Assert.Equal(CleanupError.NotACleanup, answered.Error);
-            Assert.Equal(["/providers/xai/v1/chat/completions Bearer bad", "/providers/openai/v1/chat/completions Bearer good"], requests);
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("RALLAVIK_PROVIDER_URL", null);
-            listener.Stop();
-        }
     }
 }

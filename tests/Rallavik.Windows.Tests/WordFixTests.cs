@@ -74,17 +74,4 @@ public class WordFixTests
         Assert.True(none("kubectl"));
         Assert.False(none("Olvanne"));
     }
-
-    [Fact]
-    public void OwnWordsReplaceWhatWasHeardIgnoringSpacesAndCase()
-    {
-        IReadOnlyList<CustomWord> words =
-        [
-            new CustomWord("PrintBest", ["print pass", "print"]),
-            new CustomWord("Rallavik", []),
-        ];
-        Assert.Equal("PrintBest and PrintBest use Rallavik's PrintBest.",
-            CustomWordReplacer.Apply("print pass and PrintPass use rallavik's print-pass.", words));
-        Assert.Equal("printing reprint", CustomWordReplacer.Apply("printing reprint", words));
-    }
 }

@@ -97,10 +97,7 @@ public class WordJobTests
 
             api.SetAuthToken(token);
             state.IsAuthenticated = true;
-            var deadline = DateTime.UtcNow.AddSeconds(10);
-            while ((await AccountWords(server, email)).Count == 0 && DateTime.UtcNow < deadline)
-                await Task.Delay(200);
-            Assert.Equal(["Quarnby"], await AccountWords(server, email));
+            await Wait.Until(() => AccountWords(server, email).GetAwaiter().GetResult().SequenceEqual(["Quarnby"]), 10);
         }
         finally
         {
