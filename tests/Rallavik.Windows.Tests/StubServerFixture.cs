@@ -87,9 +87,13 @@ public sealed class StubServerFixture
             try { server.Kill(entireProcessTree: true); } catch (InvalidOperationException) { }
         };
 
-        // Off the calling thread: a UI thread blocked here could not run the wait's continuations.
-        if (!Task.Run(() => Wait.For(() => server.HasExited || Healthy(baseUrl), 30)).GetAwaiter().GetResult() || server.HasExited)
-            throw new InvalidOperationException("The stub server did not come up at " + baseUrl);
+        var deadline = DateTime.UtcNow.AddSeconds(30);
+        while (!Healthy(baseUrl))
+        {
+            if (server.HasExited || DateTime.UtcNow > deadline)
+                throw new InvalidOperationException("The stub server did not come up at " + baseUrl);
+            Thread.Sleep(200);
+        }
 
         PointEnvironment(baseUrl, root, addPath: true);
         return (baseUrl, root);
