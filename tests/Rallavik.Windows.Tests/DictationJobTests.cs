@@ -27,6 +27,7 @@ public sealed class DictationJobTests : IClassFixture<DictationJobTests.Desktop>
         // Held while the floater's live transcript gets to the words, as a person would.
         await desktop.Until(() => desktop.Log().Split("received: this short").Length > heard);
         desktop.Keys(false, KeyCode.VcSpace, KeyCode.VcLeftShift, KeyCode.VcLeftControl);
+        // The server's final transcript, cased and ended, not the last partial ("this short").
         await desktop.Until(() => desktop.Added(before) == "This short.");
     }
 
