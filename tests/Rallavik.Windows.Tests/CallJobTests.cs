@@ -217,13 +217,15 @@ public sealed class CallJobTests(StubServerFixture server, CallJobTests.Panel pa
         public string Bus { get; }
 
         /// <summary>Whether the program of that process has put its icon in the tray.</summary>
-        public bool HasIcon(int program) => Send("org.freedesktop.DBus", "/", "org.freedesktop.DBus.ListNames")
-            .Contains($"org.kde.StatusNotifierItem-{program}-");
+        public bool HasIcon(int program) => Item(program).Length > 0;
+
+        /// <summary>The bus name of the program's tray icon; empty while it has none.</summary>
+        private string Item(int program) => Regex.Match(Send("org.freedesktop.DBus", "/", "org.freedesktop.DBus.ListNames"),
+            $@"org\.kde\.StatusNotifierItem-{program}-\d+").Value;
 
         public void Click(int program, string label)
         {
-            var item = Regex.Match(Send("org.freedesktop.DBus", "/", "org.freedesktop.DBus.ListNames"),
-                $@"org\.kde\.StatusNotifierItem-{program}-\d+").Value;
+            var item = Item(program);
             var menu = Regex.Match(Send(item, "/StatusNotifierItem", "org.freedesktop.DBus.Properties.Get",
                 "string:org.kde.StatusNotifierItem", "string:Menu"), "\"(/[^\"]*)\"").Groups[1].Value;
             var layout = Send(item, menu, "com.canonical.dbusmenu.GetLayout", "int32:0", "int32:-1", "array:string:label");

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using NAudio.Wave;
@@ -26,6 +27,16 @@ internal static class Wait
         try { return condition(); }
         catch (Exception error) when (error is IOException or JsonException or NullReferenceException or InvalidOperationException) { return false; }
     }
+}
+
+/// <summary>The App's private handlers and fields, reached as its buttons and its start reach them.</summary>
+internal static class AppInternals
+{
+    public static object? Call(App app, string method, params object?[] args) =>
+        typeof(App).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(app, args);
+
+    public static void Set(App app, string field, object value) =>
+        typeof(App).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(app, value);
 }
 
 /// <summary>Tones and silence at 16 kHz, the recognizer stand-in's words.</summary>

@@ -1,4 +1,3 @@
-using System.Reflection;
 using System.Runtime.InteropServices;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
@@ -20,13 +19,6 @@ public class ResultJobTests(StubServerFixture server) : IClassFixture<StubServer
 {
     [DllImport("user32.dll")]
     private static extern bool SetForegroundWindow(nint window);
-
-    // The card's handlers are the App's private methods, called here as its buttons call them.
-    private static object? Call(App app, string name, params object?[] args) =>
-        typeof(App).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(app, args);
-
-    private static void Set(App app, string field, object value) =>
-        typeof(App).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(app, value);
 
     [AvaloniaFact]
     public async Task CloudResultCardRewritesTheTextInTheOtherApplicationAndCountsDown()
@@ -55,12 +47,12 @@ public class ResultJobTests(StubServerFixture server) : IClassFixture<StubServer
             App.AppState.LearnWordsFromFixes = true;
             App.AppState.ResultAnchorEnabled = false;
             var app = new App();
-            Set(app, "_apiService", api);
-            Set(app, "_pasteService", paste);
-            Set(app, "_uiAutomation", automation);
-            Call(app, "InitializeWordFixes");
+            AppInternals.Set(app, "_apiService", api);
+            AppInternals.Set(app, "_pasteService", paste);
+            AppInternals.Set(app, "_uiAutomation", automation);
+            AppInternals.Call(app, "InitializeWordFixes");
 
-            Call(app, "FinishWithSuggestions", dictated, false, false, "Inserted", false);
+            AppInternals.Call(app, "FinishWithSuggestions", dictated, false, false, "Inserted", false);
             await Wait.Until(() => App.AppState.IsSuggestionCardVisible, what: () => "no result card after a cloud dictation");
             Assert.Equal(dictated, App.AppState.ResultPreview);
             Assert.Equal(8, App.AppState.SuggestionDismissRemainingSeconds);
@@ -69,7 +61,7 @@ public class ResultJobTests(StubServerFixture server) : IClassFixture<StubServer
             // the user's own words stay, and the program's own rewrite is no word fixed by hand.
             await Task.Delay(3000);
             var translated = await api.TransformTextAsync(dictated, "translate", targetLanguage: "German");
-            Call(app, "ApplySuggestion", "translate", null, "German");
+            AppInternals.Call(app, "ApplySuggestion", "translate", null, "German");
             await Wait.Until(() => run.TargetText() == "Note: " + translated && !App.AppState.IsApplyingSuggestion, what: () => "the translation did not replace the text");
             Assert.Equal(translated, App.AppState.ResultPreview);
             Assert.False(await Wait.For(() => App.AppState.WordFixAsk != null, 6), "a rewrite was taken for a word fixed by hand");
@@ -77,15 +69,15 @@ public class ResultJobTests(StubServerFixture server) : IClassFixture<StubServer
             // A template of the account shapes the text the card now holds.
             var email = (await api.FetchModesAsync()).Single(mode => mode.Slug == "email");
             var shaped = await api.TransformTextAsync(translated!, "template", email.Id);
-            Call(app, "ApplySuggestion", "template", email.Id, null);
+            AppInternals.Call(app, "ApplySuggestion", "template", email.Id, null);
             await Wait.Until(() => run.TargetText() == "Note: " + shaped && !App.AppState.IsApplyingSuggestion, what: () => "the template did not apply");
 
             // Hovering holds the countdown; leaving it lets the card close when it runs out.
-            Call(app, "OnSuggestionBarHover", true);
+            AppInternals.Call(app, "OnSuggestionBarHover", true);
             App.AppState.SuggestionDismissRemainingSeconds = 1;
             await Task.Delay(1500);
             Assert.True(App.AppState.ShowSuggestions);
-            Call(app, "OnSuggestionBarHover", false);
+            AppInternals.Call(app, "OnSuggestionBarHover", false);
             await Wait.Until(() => !App.AppState.ShowSuggestions, what: () => "the countdown did not close the card");
             Assert.Equal("", App.AppState.ResultPreview);
         }

@@ -131,8 +131,8 @@ public class StartupJobTests(StubServerFixture server) : IClassFixture<StubServe
         {
             // The check the program makes at its start.
             var app = new App();
-            typeof(App).GetField("_trayIcon", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(app, tray);
-            await (Task)typeof(App).GetMethod("CheckForUpdatesAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(app, [true])!;
+            AppInternals.Set(app, "_trayIcon", tray);
+            await (Task)AppInternals.Call(app, "CheckForUpdatesAsync", true)!;
             await Wait.Until(() => SerialJobs.TrayItem("Update available: v9.9.9").IsVisible);
         }
         finally

@@ -1,4 +1,3 @@
-using System.Reflection;
 using System.Runtime.Loader;
 using System.Text.Json;
 using Avalonia;
@@ -25,9 +24,9 @@ public class WordJobTests
     {
         var app = new App();
         var state = App.AppState;
-        Call(app, "InitializeWordFixes");
+        AppInternals.Call(app, "InitializeWordFixes");
 
-        Call(app, "OfferWordFix", new WordFix("Olvanne", "all van"), null);
+        AppInternals.Call(app, "OfferWordFix", new WordFix("Olvanne", "all van"), null);
         Assert.Equal(20, state.WordFixAskRemainingSeconds);
         state.WordFixAskRemainingSeconds = 2; // the end of its countdown
         state.NotifyWordFixAskHover(true);
@@ -38,8 +37,8 @@ public class WordJobTests
         Pump(TimeSpan.FromSeconds(3));
         Assert.Null(state.WordFixAsk);
 
-        Call(app, "OfferWordFix", new WordFix("Olvanne", "all van"), null);
-        Call(app, "EscapePressed");
+        AppInternals.Call(app, "OfferWordFix", new WordFix("Olvanne", "all van"), null);
+        AppInternals.Call(app, "EscapePressed");
         Assert.Null(state.WordFixAsk);
     }
 
@@ -133,9 +132,6 @@ public class WordJobTests
             ? words.EnumerateArray().Select(w => w.GetProperty("word").GetString()!).ToList()
             : [];
     }
-
-    private static void Call(App app, string method, params object?[] args) =>
-        typeof(App).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(app, args);
 
     // Runs the UI thread, its timers included, for a time.
     private static void Pump(TimeSpan time) => Dispatcher.UIThread.MainLoop(new CancellationTokenSource(time).Token);
