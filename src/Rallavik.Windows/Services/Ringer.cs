@@ -30,10 +30,11 @@ public sealed class Ringer
             return;
         }
 
+        WaveOutEvent? output = null;
         try
         {
             var (format, data) = _tone.Sound();
-            var output = new WaveOutEvent();
+            output = new WaveOutEvent();
             output.Init(new RingSound(format, data, loop: true));
             output.Play();
             _output = output;
@@ -41,6 +42,7 @@ public sealed class Ringer
         }
         catch (Exception ex)
         {
+            output?.Dispose();
             _failed = true;
             Console.WriteLine($"[Ringer] Cannot ring with {_tone.Name}: {ex.Message}");
         }
@@ -96,10 +98,11 @@ public sealed class RingtonePreview
             return;
         }
 
+        WaveOutEvent? output = null;
         try
         {
             var (format, data) = tone.Sound();
-            var output = new WaveOutEvent();
+            output = new WaveOutEvent();
             output.Init(new RingSound(format, data, loop: false));
             output.PlaybackStopped += (_, _) => Finished(output);
             _output = output;
@@ -111,6 +114,7 @@ public sealed class RingtonePreview
             Console.WriteLine($"[RingtonePreview] Cannot play {tone.Name}: {ex.Message}");
             _output = null;
             PlayingId = null;
+            output?.Dispose();
         }
 
         Changed?.Invoke(this, EventArgs.Empty);

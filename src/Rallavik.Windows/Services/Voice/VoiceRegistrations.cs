@@ -162,7 +162,7 @@ public static class VoiceRegistrations
                         message = m.GetString();
                     }
                 }
-                if (root.TryGetProperty("code", out var c) && c.TryGetInt32(out var code))
+                if (root.TryGetProperty("code", out var c) && c.ValueKind == JsonValueKind.Number && c.TryGetInt32(out var code))
                 {
                     serverCode = code;
                 }

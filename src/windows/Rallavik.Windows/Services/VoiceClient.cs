@@ -709,7 +709,7 @@ public sealed class VoiceClient
                 Path.Combine(pageDir, "index.html"),
                 _pageKind == VoicePageKind.Rallavik
                     ? "<!doctype html><html><head><meta charset=\"utf-8\">\n" +
-                      "<script src=\"https://cdn.jsdelivr.net/npm/@twilio/voice-sdk@2/dist/twilio.min.js\"></script>\n" +
+                      "<script src=\"https://cdn.jsdelivr.net/npm/@twilio/voice-sdk@2.18.5/dist/twilio.min.js\" integrity=\"sha384-LUG7DmzDPWNKRYoqyGpV4d/IByMLiya/oUhMSc/4/6hi0wbzO/8PffM4lzeFEYS8\" crossorigin=\"anonymous\"></script>\n" +
                       "<script src=\"rallavik-voice.js\"></script>\n" +
                       "</head><body><script>\n" +
                       "const post = (event, detail) => window.chrome.webview.postMessage({ event, detail: detail || '' });\n" +
@@ -807,8 +807,8 @@ public sealed class VoiceClient
                       "  device.on('unregistered', () => post('status', 'device unregistered'));\n" +
                       "  device.on('tokenWillExpire', () => post('tokenWillExpire'));\n" +
                       "  device.on('incoming', (c) => {\n" +
-                      "    // A second call while one is up: let the phone take it.\n" +
-                      "    if (call) { try { c.reject(); } catch (e) {} return; }\n" +
+                      "    // A second call while one is up or a Twilio call rings: let the phone take it.\n" +
+                      "    if (call || (incoming && !fromSsv.has(incoming))) { try { c.reject(); } catch (e) {} return; }\n" +
                       "    // A Rallavik call rings here already: one call on screen at a\n" +
                       "    // time, and the phone still rings for this one.\n" +
                       "    if (incoming && fromSsv.has(incoming)) { letGo(c, 'twilio invite let go: a rallavik call rings'); return; }\n" +
@@ -1014,7 +1014,7 @@ public sealed class VoiceClient
                       "});\n" +
                       "</script></body></html>"
                     : "<!doctype html><html><head><meta charset=\"utf-8\">\n" +
-                      "<script src=\"https://cdn.jsdelivr.net/npm/@twilio/voice-sdk@2/dist/twilio.min.js\"></script>\n" +
+                      "<script src=\"https://cdn.jsdelivr.net/npm/@twilio/voice-sdk@2.18.5/dist/twilio.min.js\" integrity=\"sha384-LUG7DmzDPWNKRYoqyGpV4d/IByMLiya/oUhMSc/4/6hi0wbzO/8PffM4lzeFEYS8\" crossorigin=\"anonymous\"></script>\n" +
                       "</head><body><script>\n" +
                       "const post = (event, detail) => window.chrome.webview.postMessage({ event, detail: detail || '' });\n" +
                       "let device = null, call = null, incoming = null;\n" +
@@ -1057,8 +1057,8 @@ public sealed class VoiceClient
                       "  device.on('unregistered', () => post('status', 'device unregistered'));\n" +
                       "  device.on('tokenWillExpire', () => post('tokenWillExpire'));\n" +
                       "  device.on('incoming', (c) => {\n" +
-                      "    // A second call while one is up: let the phone take it.\n" +
-                      "    if (call) { try { c.reject(); } catch (e) {} return; }\n" +
+                      "    // A second call while one is up or rings: let the phone take it.\n" +
+                      "    if (call || incoming) { try { c.reject(); } catch (e) {} return; }\n" +
                       "    incoming = c;\n" +
                       "    wireCall(c);\n" +
                       "    post('status', 'incoming ring: ' + (nativeRing ? 'app' : 'sdk') + ', sdk audio context ' + ringContextState());\n" +
@@ -1180,7 +1180,7 @@ public sealed class VoiceClient
         catch (Exception e)
         {
             Console.WriteLine($"[VoiceClient] Could not start: {e.Message}");
-            _loading = false;
+            ClosePage();
             Set(Phase.Failed,
                 "Calls need the Microsoft Edge WebView2 Runtime, which Windows 11 and Microsoft Edge install. " +
                 e.Message);

@@ -15,7 +15,7 @@ public static class VoicePages
     /// </summary>
     public const string Twilio = """
                                  <!doctype html><html><head><meta charset="utf-8">
-                                 <script src="https://cdn.jsdelivr.net/npm/@twilio/voice-sdk@2/dist/twilio.min.js"></script>
+                                 <script src="https://cdn.jsdelivr.net/npm/@twilio/voice-sdk@2.18.5/dist/twilio.min.js" integrity="sha384-LUG7DmzDPWNKRYoqyGpV4d/IByMLiya/oUhMSc/4/6hi0wbzO/8PffM4lzeFEYS8" crossorigin="anonymous"></script>
                                  </head><body><script>
                                  const post = (event, detail) => window.chrome.webview.postMessage({ event, detail: detail || '' });
                                  let device = null, call = null, incoming = null;
@@ -58,8 +58,8 @@ public static class VoicePages
                                    device.on('unregistered', () => post('status', 'device unregistered'));
                                    device.on('tokenWillExpire', () => post('tokenWillExpire'));
                                    device.on('incoming', (c) => {
-                                     // A second call while one is up: let the phone take it.
-                                     if (call) { try { c.reject(); } catch (e) {} return; }
+                                     // A second call while one is up or rings: let the phone take it.
+                                     if (call || incoming) { try { c.reject(); } catch (e) {} return; }
                                      incoming = c;
                                      wireCall(c);
                                      post('status', 'incoming ring: ' + (nativeRing ? 'app' : 'sdk') + ', sdk audio context ' + ringContextState());
@@ -156,7 +156,7 @@ public static class VoicePages
     /// to the app and waiting for its answer.
     /// </summary>
     public const string Rallavik = "<!doctype html><html><head><meta charset=\"utf-8\">\n"
-        + "<script src=\"https://cdn.jsdelivr.net/npm/@twilio/voice-sdk@2/dist/twilio.min.js\"></script>\n"
+        + "<script src=\"https://cdn.jsdelivr.net/npm/@twilio/voice-sdk@2.18.5/dist/twilio.min.js\" integrity=\"sha384-LUG7DmzDPWNKRYoqyGpV4d/IByMLiya/oUhMSc/4/6hi0wbzO/8PffM4lzeFEYS8\" crossorigin=\"anonymous\"></script>\n"
         + "<script src=\"rallavik-voice.js\"></script>\n"
         + "</head><body><script>\n"
         + "const post = (event, detail) => window.chrome.webview.postMessage({ event, detail: detail || '' });\n"
@@ -254,8 +254,8 @@ public static class VoicePages
         + "  device.on('unregistered', () => post('status', 'device unregistered'));\n"
         + "  device.on('tokenWillExpire', () => post('tokenWillExpire'));\n"
         + "  device.on('incoming', (c) => {\n"
-        + "    // A second call while one is up: let the phone take it.\n"
-        + "    if (call) { try { c.reject(); } catch (e) {} return; }\n"
+        + "    // A second call while one is up or a Twilio call rings: let the phone take it.\n"
+        + "    if (call || (incoming && !fromSsv.has(incoming))) { try { c.reject(); } catch (e) {} return; }\n"
         + "    // A Rallavik call rings here already: one call on screen at a\n"
         + "    // time, and the phone still rings for this one.\n"
         + "    if (incoming && fromSsv.has(incoming)) { letGo(c, 'twilio invite let go: a rallavik call rings'); return; }\n"
