@@ -38,12 +38,14 @@ namespace NAudio.CoreAudioApi
             return new MMDeviceCollection(devices);
         }
 
-        /// <summary>The stand-in has one default device for every role.</summary>
+        /// <summary>The stand-in has one default device for every role but a microphone's for calls.</summary>
         public MMDevice GetDefaultAudioEndpoint(DataFlow dataFlow, Role role)
         {
             return dataFlow == DataFlow.Render
                 ? new MMDevice(StandIn.OutputDevice(), DataFlow.Render, isDefault: true)
-                : new MMDevice(StandIn.InputDevices()[0], DataFlow.Capture, isDefault: true);
+                : role == Role.Communications
+                    ? new MMDevice(StandIn.CommunicationsInput(), DataFlow.Capture, isDefault: StandIn.CommunicationsInput() == StandIn.InputDevices()[0])
+                    : new MMDevice(StandIn.InputDevices()[0], DataFlow.Capture, isDefault: true);
         }
 
         public void Dispose() => GC.SuppressFinalize(this);

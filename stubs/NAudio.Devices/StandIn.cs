@@ -9,6 +9,8 @@
 //                            nothing while nothing plays: after the file's end, or at all when unset.
 //   RALLAVIK_INPUT_DEVICES   microphone names separated by ';' (default "Microphone (Stand-in Audio)");
 //                            the first one is the system default.
+//   RALLAVIK_COMMUNICATIONS_INPUT  the microphone Windows keeps as the default for calls (the
+//                            communications role); unset: the system default.
 //   RALLAVIK_OUTPUT_DEVICE   name of the default playback device (default "Speakers (Stand-in Audio)").
 //   RALLAVIK_AUDIO_SESSIONS  process ids holding an active audio session, separated by ',': "1234" holds
 //                            one on the default microphone and one on the default speakers,
@@ -31,6 +33,12 @@ internal static class StandIn
         var names = Environment.GetEnvironmentVariable("RALLAVIK_INPUT_DEVICES")?
             .Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         return names is { Length: > 0 } ? names : [DefaultMicrophone];
+    }
+
+    public static string CommunicationsInput()
+    {
+        var name = Environment.GetEnvironmentVariable("RALLAVIK_COMMUNICATIONS_INPUT");
+        return string.IsNullOrWhiteSpace(name) ? InputDevices()[0] : name.Trim();
     }
 
     public static string OutputDevice()

@@ -71,6 +71,8 @@ public class CloudDictationTests(StubServerFixture server) : IClassFixture<StubS
         var api = new ApiService();
         api.SetAuthToken(token);
         await api.UpdateUserSettingsAsync(filterFillerWords: true, cleanRumbles: true, structuredOutputModeId: "66a0c0de00000000000000d3");
+        // A mode the account does not have is refused, and the caller hears of it instead of taking it as saved.
+        await Assert.ThrowsAsync<InvalidOperationException>(() => api.UpdateUserSettingsAsync(true, true, "66a0c0de00000000000000ff"));
 
         using var cloud = new TranscriptionService(Config.TranscriptionWebSocketUrl);
         var partials = new System.Collections.Concurrent.ConcurrentQueue<DictationPartial>();

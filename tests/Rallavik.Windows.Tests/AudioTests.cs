@@ -155,12 +155,19 @@ public class MeetingRecordingTests
             Assert.Equal(-1, selection.ResolvedDeviceNumber);
             Assert.Equal("Microphone (Webcam C920)", selection.CurrentName);
             Assert.Equal(1, changes);
+
+            // Unpicked, a capture records from the system default even where calls default to the headset.
+            selection.PreferredName = null;
+            Environment.SetEnvironmentVariable("RALLAVIK_INPUT_DEVICES", "Microphone (Webcam C920);Headset (Jabra Evolve2 Hands-Free)");
+            Environment.SetEnvironmentVariable("RALLAVIK_COMMUNICATIONS_INPUT", "Headset (Jabra Evolve2 Hands-Free)");
+            Assert.Equal("Webcam C920", selection.ShortName);
         }
         finally
         {
             selection.PreferredName = null;
             selection.Changed -= changed;
             Environment.SetEnvironmentVariable("RALLAVIK_INPUT_DEVICES", null);
+            Environment.SetEnvironmentVariable("RALLAVIK_COMMUNICATIONS_INPUT", null);
         }
     }
 

@@ -94,7 +94,7 @@ namespace Rallavik.Windows.Services
                 }",
                 variables = new { filterFillerWords, cleanRumbles, structuredOutputModeId }
             };
-            await SendQueryAsync<object>(query);
+            (await SendRawAsync(query)).Dispose();
         }
 
         public async Task UploadLocalRecordingAsync(
@@ -638,6 +638,7 @@ namespace Rallavik.Windows.Services
             if (document.RootElement.TryGetProperty("errors", out var errors) && errors.ValueKind == JsonValueKind.Array && errors.GetArrayLength() > 0)
             {
                 var message = errors[0].TryGetProperty("message", out var m) ? m.GetString() : null;
+                document.Dispose();
                 throw new InvalidOperationException(message ?? "The request was refused");
             }
             return document;
@@ -648,8 +649,8 @@ namespace Rallavik.Windows.Services
             try
             {
                 var json = JsonSerializer.Serialize(query);
-                var content = new StringContent(json, Encoding.UTF8, "application/json");
-                var response = await _httpClient.PostAsync("", content);
+                using var content = new StringContent(json, Encoding.UTF8, "application/json");
+                using var response = await _httpClient.PostAsync("", content);
 
                 if (!response.IsSuccessStatusCode)
                 {

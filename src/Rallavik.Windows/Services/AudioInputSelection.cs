@@ -47,7 +47,7 @@ public sealed class AudioInputSelection
             try
             {
                 using var enumerator = new MMDeviceEnumerator();
-                using var device = enumerator.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Communications);
+                using var device = enumerator.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Multimedia);
                 return device.FriendlyName;
             }
             catch (Exception ex)

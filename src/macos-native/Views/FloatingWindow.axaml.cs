@@ -368,7 +368,13 @@ namespace Rallavik.Windows.Views
         {
             if (allowed == _keyboardAllowed) return;
             _keyboardAllowed = allowed;
-            if (_hwnd == IntPtr.Zero) return;
+            if (_hwnd == IntPtr.Zero)
+            {
+                // No window style to flip where the handle is not taken (off Windows), but the
+                // floater still has to take the keys.
+                if (allowed) Activate();
+                return;
+            }
             try
             {
                 int style = GetWindowLong(_hwnd, GWL_EXSTYLE);

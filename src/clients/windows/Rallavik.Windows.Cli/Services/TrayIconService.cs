@@ -86,10 +86,8 @@ namespace Rallavik.Windows.Services
             ShortcutStore.Shared.Changed += OnShortcutsChanged;
             // Download/unload state changes what "Recognise on this PC" does -
             // and arrives from another thread, so the handlers hop to the UI.
-            ModelManager.Shared.InstalledChanged += (_, _) =>
-                Dispatcher.UIThread.Post(UpdateEngineDisplay);
-            ModelManager.Shared.CatalogChanged += (_, _) =>
-                Dispatcher.UIThread.Post(UpdateEngineDisplay);
+            ModelManager.Shared.InstalledChanged += OnModelsChanged;
+            ModelManager.Shared.CatalogChanged += OnModelsChanged;
 
             // Build context menu
             _contextMenu = new NativeMenu();
@@ -533,9 +531,14 @@ namespace Rallavik.Windows.Services
             _trayIcon.ToolTipText = CurrentToolTip();
         }
 
+        private void OnModelsChanged(object? sender, EventArgs e) => Dispatcher.UIThread.Post(UpdateEngineDisplay);
+
         public void Dispose()
         {
             CleanupSettings.Shared.PropertyChanged -= OnCleanupSettingsChanged;
+            ShortcutStore.Shared.Changed -= OnShortcutsChanged;
+            ModelManager.Shared.InstalledChanged -= OnModelsChanged;
+            ModelManager.Shared.CatalogChanged -= OnModelsChanged;
             if (_appState != null) _appState.PropertyChanged -= OnAppStateChanged;
             _themeTimer?.Stop();
             _themeTimer = null;

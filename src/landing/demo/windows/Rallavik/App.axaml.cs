@@ -561,7 +561,7 @@ namespace Rallavik.Windows
                             // floater is hidden behind it, so the card is shown once the result is in.
                             _ = PresentSuggestionAsync(
                                 "Upgrade for more transformation minutes and longer templates.",
-                                null, false).ContinueWith(_ => ShowFloaterAtCaret());
+                                null, false).ContinueWith(_ => ShowFloaterAtCaret(), TaskScheduler.FromCurrentSynchronizationContext());
                             break;
                         case "wordfix":
                         case "wordfixadded":
