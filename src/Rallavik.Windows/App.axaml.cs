@@ -47,6 +47,7 @@ namespace Rallavik.Windows
                 if (path == null || duration < 3)
                 {
                     error = path == null ? "The meeting could not be encoded on this PC." : "That was too short to keep.";
+                    if (path != null) { try { System.IO.File.Delete(path); } catch { } }
                 }
                 else
                 {

@@ -268,7 +268,7 @@ public partial class App : Application
 	{
 		var args = Program.Args;
 		var index = Array.IndexOf(args, "--meeting-test");
-		if (index < 0 || index + 1 >= args.Length || !double.TryParse(args[index + 1], out var seconds)) return;
+		if (index < 0 || index + 1 >= args.Length || !double.TryParse(args[index + 1], NumberStyles.Float, CultureInfo.InvariantCulture, out var seconds)) return;
 
 		Console.WriteLine($"[MeetingTest] starting in 3 s, recording {seconds:0} s");
 		Task.Run(async () =>
