@@ -157,7 +157,7 @@ public partial class App : Avalonia.Application
                 else
                 {
                     // Template failed, just put raw text in clipboard
-                    _ = _pasteService.CopyToClipboardAsync(rawTrimmed);
+                    await _pasteService.CopyToClipboardAsync(rawTrimmed);
                     Console.WriteLine("[App] Streaming mode - copied to clipboard");
                 }
             }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -287,7 +288,8 @@ namespace Rallavik.Windows
             var clean = new string(newText.Where(c => !char.IsControl(c) || c == ' ').ToArray());
             foreach (var c in clean)
             {
-                if (c == ' ' || char.IsAscii(c) || char.IsLetter(c) || char.IsDigit(c) || char.IsPunctuation(c) || char.IsSymbol(c) || char.IsWhiteSpace(c))
+                if (c == ' ' || char.IsAscii(c) || char.IsLetter(c) || char.IsDigit(c) || char.IsPunctuation(c) || char.IsSymbol(c) || char.IsWhiteSpace(c)
+                    || char.IsSurrogate(c) || char.GetUnicodeCategory(c) is UnicodeCategory.NonSpacingMark or UnicodeCategory.SpacingCombiningMark or UnicodeCategory.EnclosingMark)
                     continue;
                 Console.WriteLine($"[App] Skipping text with invalid character U+{(int)c:X4}: {newText[..Math.Min(40, newText.Length)]}");
                 System.IO.File.AppendAllText(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Rallavik", "stream.log"), $"{DateTime.Now:HH:mm:ss.fff} REJECTED: U+{(int)c:X4} in '{newText[..Math.Min(40, newText.Length)]}'\n");

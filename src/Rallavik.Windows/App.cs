@@ -486,8 +486,11 @@ public partial class App : Application
 		owner ??= _floatingWindow;
 		if (owner == null)
 		{
+			var closed = new TaskCompletionSource();
+			dialog.Closed += (_, _) => closed.TrySetResult();
 			dialog.Show();
-			return false;
+			await closed.Task;
+			return dialog.Confirmed;
 		}
 		return await dialog.ShowDialog<bool>(owner);
 	}

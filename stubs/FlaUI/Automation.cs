@@ -1,6 +1,7 @@
 // Stand-in for FlaUI.Core's automation entry point and FlaUI.UIA3's UIA3Automation: the focused
 // element is the focused X11 top-level window, or TextTarget's text field when that window is
-// TextTarget's (known from TextTarget's file).
+// TextTarget's (known from TextTarget's file). As in UI Automation, the top-level window's parent is
+// the desktop, here the X root window.
 using FlaUI.Core.AutomationElements;
 
 namespace FlaUI.Core
@@ -17,7 +18,7 @@ namespace FlaUI.Core
         {
             var window = X11.ForegroundWindow();
             if (window == 0) return null;
-            var top = new AutomationElement(window, null, null);
+            var top = new AutomationElement(window, new AutomationElement(X11.RootWindow(), null, null), null);
             return TextTargetFile.Read() is { } state && state.Window == window
                 ? new AutomationElement(0, top, new TextTargetField(window))
                 : top;

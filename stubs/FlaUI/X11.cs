@@ -67,6 +67,11 @@ internal static class X11
         }
     }
 
+    public static nint RootWindow()
+    {
+        lock (Gate) return Display() is var display and not 0 ? XDefaultRootWindow(display) : 0;
+    }
+
     public static string Title(nint window)
     {
         lock (Gate)

@@ -7,6 +7,8 @@
 //       joiner-epoch-99-avg-1.int8.onnx (placeholders: the recognizer stand-in does not read them)
 //       and tokens.txt, the model's vocabulary, one word a line: the tone recognizer picks word n
 //       for a tone of 200 + 50·n Hz (see stubs/Recognition/ToneRecognizer.cs).
+//   POST /test/models/drop?id=ID   test hook: the next download of ID's archive breaks off half-way,
+//       as a dropped connection does.
 // English, German and French (the last published by a third party); no other language has a model.
 using System.Formats.Tar;
 using System.IO.Compression;
@@ -33,6 +35,8 @@ public static class ModelsArea
 
     private static readonly Dictionary<string, byte[]> Archives = Models.ToDictionary(m => m.Id, Archive);
 
+    private static readonly HashSet<string> Dropping = new();
+
     public static void Map(WebApplication app)
     {
         app.MapGet("/api/desktop/models", (HttpRequest request) => Results.Json(new
@@ -51,15 +55,32 @@ public static class ModelsArea
             }),
         }, Gql.Json));
 
-        app.MapGet("/models/{file}", (string file) =>
+        app.MapGet("/models/{file}", async (string file, HttpContext http) =>
         {
             var id = file.EndsWith(".tar.gz", StringComparison.Ordinal) ? file[..^".tar.gz".Length] : file;
             var model = Models.FirstOrDefault(m => m.Id == id);
             if (model == null) return Results.NotFound();
             if (id == file)
                 return Results.Text($"{model.Name}: {model.Attribution} Licence: {model.License}.\n");
+            bool drop;
+            lock (Dropping) drop = Dropping.Remove(id);
+            if (drop)
+            {
+                Console.WriteLine($"[Models] Dropping the connection half-way through {file}");
+                http.Response.ContentLength = Archives[id].Length;
+                await http.Response.Body.WriteAsync(Archives[id].AsMemory(0, Archives[id].Length / 2));
+                await http.Response.Body.FlushAsync();
+                http.Abort();
+                return Results.Empty;
+            }
             Console.WriteLine($"[Models] Serving {file}");
             return Results.File(Archives[id], "application/gzip", file);
+        });
+
+        app.MapPost("/test/models/drop", (string id) =>
+        {
+            lock (Dropping) Dropping.Add(id);
+            return Results.Json(new { dropping = id });
         });
     }
 

@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using Rallavik.Windows.Services;
 using SharpHook;
 using SharpHook.Native;
 using Xunit;
@@ -7,9 +8,10 @@ namespace Rallavik.Windows.Tests;
 
 /// <summary>
 /// Cloud dictation as a person does it: the built program started with the stand-ins (the cloud,
-/// TextTarget focused, a microphone playing two tones the recognizer stand-in hears as "this short"),
-/// the hotkeys pressed through XTest, and what landed read off TextTarget's file. Signed out, a
-/// dictation is the demo's; the cards that end the demo and a free account's minutes come after one.
+/// TextTarget focused, a microphone playing two tones the recognizer stand-in hears as "this short",
+/// and the on-device English model as "three six"), the hotkeys pressed through XTest, and what landed
+/// read off TextTarget's file. Signed out, a dictation is the demo's; the cards that end the demo and a
+/// free account's minutes come after one.
 /// </summary>
 [Collection(nameof(DictationJobTests))]
 public sealed class DictationJobTests : IClassFixture<DictationJobTests.Desktop>
@@ -52,6 +54,23 @@ public sealed class DictationJobTests : IClassFixture<DictationJobTests.Desktop>
         // Typed live: the first word is in the field while the recording still runs.
         await desktop.Until(() => desktop.Text() == before + "this");
         await desktop.Until(() => desktop.Text() == before + "this short");
+        desktop.Tap(KeyCode.VcLeftControl, KeyCode.VcLeftAlt, KeyCode.VcSpace);
+    }
+
+    [Fact]
+    public async Task OnDeviceTheStreamHotkeyTypesOwnWordsWrittenWithVowelSigns()
+    {
+        var server = StubServerFixture.Shared;
+        var before = await desktop.Begin(await server.TokenForAsync("stream-local@dictation.test"), """{"ShowWelcomeOnStartup": false, "Engine": "Local"}""", async data =>
+        {
+            // The user's own word for what the English model hears as "three", in Devanagari: its vowel sign is a combining mark.
+            File.WriteAllText(Path.Combine(data, "custom-words.json"), """[{ "word": "तीन", "heardAs": ["three"] }]""");
+            var models = new ModelManager(Path.Combine(data, "Models"), server.BaseUrl + "/api/desktop/models");
+            await models.RefreshManifestAsync();
+            await models.DownloadAsync(models.ModelForLanguage("eng")!);
+        });
+        desktop.Tap(KeyCode.VcLeftControl, KeyCode.VcLeftAlt, KeyCode.VcSpace);
+        await desktop.Until(() => desktop.Text() == before + "तीन six");
         desktop.Tap(KeyCode.VcLeftControl, KeyCode.VcLeftAlt, KeyCode.VcSpace);
     }
 
@@ -114,9 +133,9 @@ public sealed class DictationJobTests : IClassFixture<DictationJobTests.Desktop>
         }
 
         /// <summary>The field's text once the program runs signed in with <paramref name="token"/> (signed out
-        /// when null) and with <paramref name="settings"/>, the previous test's dictation has ended and the
-        /// hotkey's debounce passed.</summary>
-        public async Task<string> Begin(string? token = null, string? settings = null)
+        /// when null) and with <paramref name="settings"/> (and its data folder as <paramref name="prepareData"/>
+        /// leaves it before the start), the previous test's dictation has ended and the hotkey's debounce passed.</summary>
+        public async Task<string> Begin(string? token = null, string? settings = null, Func<string, Task>? prepareData = null)
         {
             if (program == null || programSetUp != (token, settings))
             {
@@ -125,6 +144,7 @@ public sealed class DictationJobTests : IClassFixture<DictationJobTests.Desktop>
                 programSetUp = (token, settings);
                 program.Environment["RALLAVIK_TEXTTARGET_FILE"] = target.TextTargetFile;
                 program.Environment["RALLAVIK_MIC_WAV"] = wav;
+                if (prepareData != null) await prepareData(program.Data);
                 program.Start();
                 await Until(() => Log().Contains("Hook started"), 30);
             }

@@ -108,6 +108,9 @@ public class ResultJobTests(StubServerFixture server) : IClassFixture<StubServer
 
             settings.SetApiKey("sk-own-good");
             Assert.Equal("One two three.", await Cleaned());
+
+            // A rewrite of dictation that itself asks something is the user's text, not the model asking.
+            Assert.Equal("Could you send it.", await CleanupService.Shared.TransformAsync("could you send it", "improve", null, "en", settings));
         }
         finally
         {

@@ -12,7 +12,7 @@ using Xunit;
 namespace Rallavik.Windows.Tests;
 
 [Collection(SerialJobs.Name)]
-public class SettingsJobTests
+public class SettingsJobTests(StubServerFixture server) : IClassFixture<StubServerFixture>
 {
     private static T Control<T>(Window window, Func<T, bool> match) where T : Control =>
         window.GetLogicalDescendants().OfType<T>().First(match);
@@ -81,6 +81,18 @@ public class SettingsJobTests
             Settings.ShowWelcomeOnStartup = true;
             LaunchAtLogin.Set(false);
         }
+    }
+
+    [AvaloniaFact]
+    public async Task AModelDownloadThatBreaksOffSaysSoInItsRow()
+    {
+        // The connection drops half-way through the German model's archive.
+        await server.PostAsync("/test/models/drop?id=streaming-zipformer-de");
+        await ModelManager.Shared.RefreshManifestAsync();
+        var window = new SettingsWindow();
+        var name = Control<TextBlock>(window, t => t.Text == "Deutsch (streaming)");
+        Click(((Grid)((StackPanel)name.Parent!).Parent!).Children.OfType<Button>().Single());
+        await Wait.Until(() => Control<TextBlock>(window, t => t.Text?.StartsWith("Download failed") == true) != null);
     }
 
     [AvaloniaFact]

@@ -156,6 +156,7 @@ public class TranscriptionService : IDictationEngine, IDisposable
         {
             var sw = Stopwatch.StartNew();
 
+            _socket?.Dispose();
             _socket = new ClientWebSocket();
 
             // Set authorization header
@@ -242,6 +243,7 @@ public class TranscriptionService : IDictationEngine, IDisposable
         {
             var sw = Stopwatch.StartNew();
 
+            _socket?.Dispose();
             _socket = new ClientWebSocket();
 
             // Set install ID header for demo auth
@@ -411,6 +413,7 @@ public class TranscriptionService : IDictationEngine, IDisposable
         if (!IsConnected || _endedForLimit) return;
 
         // Create NEW TCS for this commit cycle
+        _finalArrived = false;
         _finalReceivedTcs = new TaskCompletionSource<bool>();
 
         try

@@ -53,7 +53,7 @@ public static class CustomWordReplacer
         foreach (var c in text)
         {
             if (char.IsLetterOrDigit(c)) key.Append(char.ToLowerInvariant(c));
-            else if (c is not (' ' or '-' or '\t')) key.Append(c);
+            else if (c != '-' && !char.IsWhiteSpace(c)) key.Append(c);
         }
         return key.ToString();
     }

@@ -201,7 +201,7 @@ public sealed class LocalStreamingEngine : IDictationEngine, IDisposable
 
         if (oldWorker is not null)
         {
-            try { await Task.WhenAny(oldWorker, Task.Delay(3000)); }
+            try { await oldWorker; }
             catch { /* the worker's own exceptions are caught inside it */ }
         }
 

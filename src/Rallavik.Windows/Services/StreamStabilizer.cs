@@ -19,14 +19,14 @@ public sealed class StreamStabilizer
 
     public void Reset() => _previous = "";
 
-    // The longest common beginning of both texts that ends on a word boundary of the new text.
+    // The longest common beginning of both texts that ends on a word boundary of both.
     private static string AgreedWords(string text, string previous)
     {
         var length = 0;
         var max = Math.Min(text.Length, previous.Length);
         while (length < max && text[length] == previous[length]) length++;
-        if (length == text.Length) return text;
-        var endsOnBoundary = char.IsWhiteSpace(text[length])
+        if (length == text.Length && (length == previous.Length || char.IsWhiteSpace(previous[length]))) return text;
+        var endsOnBoundary = length < text.Length && char.IsWhiteSpace(text[length])
             && (length == previous.Length || char.IsWhiteSpace(previous[length]));
         if (!endsOnBoundary)
         {

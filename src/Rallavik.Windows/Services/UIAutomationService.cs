@@ -134,8 +134,9 @@ public sealed class UIAutomationService
 
     private static string Title(AutomationElement element)
     {
+        // The window is the element right below the desktop, the root of every element's parents.
         var e = element;
-        while (e.Parent != null) e = e.Parent;
+        while (e.Parent is { Parent: not null } parent) e = parent;
         return e.Name;
     }
 

@@ -10,9 +10,12 @@ namespace Rallavik.Windows.Views;
 /// A small question window. <c>ShowDialog&lt;bool&gt;</c> answers true for the confirm button
 /// and false for Cancel or closing the window. The optional secondary button runs its
 /// action and leaves the question open, so a page it opens can be read before deciding.
+/// Shown without an owner, <see cref="Confirmed"/> holds the same answer once it has closed.
 /// </summary>
 public class ConfirmWindow : Window
 {
+    public bool Confirmed { get; private set; }
+
     public ConfirmWindow(string title, string detail, string confirmLabel, string? secondaryLabel, Action? secondaryAction)
     {
         Title = title;
@@ -37,7 +40,7 @@ public class ConfirmWindow : Window
         cancel.Click += (_, _) => Close(false);
         var confirm = new Button { Content = confirmLabel, IsDefault = true };
         confirm.Classes.Add("accent");
-        confirm.Click += (_, _) => Close(true);
+        confirm.Click += (_, _) => { Confirmed = true; Close(true); };
         buttons.Children.Add(cancel);
         buttons.Children.Add(confirm);
 

@@ -479,6 +479,9 @@ public partial class SettingsWindow : Window
         private readonly TextBlock _status;
         private readonly Button _action;
         private readonly ProgressBar _progress;
+        // Why the last download failed, kept until the next one: the refresh that follows a
+        // download's end would otherwise put the plain status over it.
+        private string? _failure;
         public Border Root { get; }
 
         public ModelRow(ModelDescriptor model)
@@ -550,7 +553,7 @@ public partial class SettingsWindow : Window
                 _action.Content = "Download";
                 _action.IsEnabled = true;
                 _progress.IsVisible = false;
-                _status.Text = "Not downloaded";
+                _status.Text = _failure ?? "Not downloaded";
             }
         }
 
@@ -587,6 +590,7 @@ public partial class SettingsWindow : Window
             var manager = ModelManager.Shared;
             if (manager.IsInstalled(_model.Id)) { manager.Remove(_model.Id); Refresh(); return; }
             if (_model.IsThirdParty && !await ConfirmThirdPartyAsync()) return;
+            _failure = null;
             Refresh();
             _action.IsEnabled = false;
             _progress.IsVisible = true;
@@ -596,7 +600,7 @@ public partial class SettingsWindow : Window
             }
             catch (Exception ex)
             {
-                _status.Text = "Download failed: " + ex.Message;
+                _failure = "Download failed: " + ex.Message;
             }
             Refresh();
         }

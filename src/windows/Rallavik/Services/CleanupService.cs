@@ -332,7 +332,8 @@ public sealed class CleanupService
     {
         var lower = output.ToLowerInvariant();
         string[] boilerplate = { "could you", "please provide", "i'm ready", "i am ready", "i can help", "here is the", "here's the", "i cannot", "i can't", "as an ai" };
-        if (boilerplate.Any(lower.Contains)) return true;
+        var spoken = input.ToLowerInvariant();
+        if (boilerplate.Any(phrase => lower.Contains(phrase) && !spoken.Contains(phrase))) return true;
         if (output.EndsWith('?') && !input.EndsWith('?')) return true;
         return output.Length > input.Length * 3 + 200;
     }
