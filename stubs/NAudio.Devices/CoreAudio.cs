@@ -41,11 +41,9 @@ namespace NAudio.CoreAudioApi
         /// <summary>The stand-in has one default device for every role but a microphone's for calls.</summary>
         public MMDevice GetDefaultAudioEndpoint(DataFlow dataFlow, Role role)
         {
-            return dataFlow == DataFlow.Render
-                ? new MMDevice(StandIn.OutputDevice(), DataFlow.Render, isDefault: true)
-                : role == Role.Communications
-                    ? new MMDevice(StandIn.CommunicationsInput(), DataFlow.Capture, isDefault: StandIn.CommunicationsInput() == StandIn.InputDevices()[0])
-                    : new MMDevice(StandIn.InputDevices()[0], DataFlow.Capture, isDefault: true);
+            if (dataFlow == DataFlow.Render) return new MMDevice(StandIn.OutputDevice(), DataFlow.Render, isDefault: true);
+            var microphone = role == Role.Communications ? StandIn.CommunicationsInput() : StandIn.InputDevices()[0];
+            return new MMDevice(microphone, DataFlow.Capture, isDefault: microphone == StandIn.InputDevices()[0]);
         }
 
         public void Dispose() => GC.SuppressFinalize(this);
