@@ -33,6 +33,8 @@ public sealed class CallJobTests(StubServerFixture server, CallJobTests.Panel pa
         await Wait.Until(() => Calls(Caller).Any(c => c.Status == "in-progress") && Log().Contains("Showing CallPill"));
         var sid = Calls(Caller).Single().Sid;
 
+        // The pill's add button opens the add field once the pill is on the screen.
+        await Task.Delay(1500);
         Click(150, 17);
         await TypeUntil(210, 92, "+447700900333", () => Participants(token, sid).Contains("+447700900333"));
         await Wait.Until(() => Participants(token, sid).Contains("+447700900333 in-progress"));
