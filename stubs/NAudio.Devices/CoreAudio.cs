@@ -42,8 +42,9 @@ namespace NAudio.CoreAudioApi
         public MMDevice GetDefaultAudioEndpoint(DataFlow dataFlow, Role role)
         {
             if (dataFlow == DataFlow.Render) return new MMDevice(StandIn.OutputDevice(), DataFlow.Render, isDefault: true);
-            var microphone = role == Role.Communications ? StandIn.CommunicationsInput() : StandIn.InputDevices()[0];
-            return new MMDevice(microphone, DataFlow.Capture, isDefault: microphone == StandIn.InputDevices()[0]);
+            var systemDefault = StandIn.InputDevices()[0];
+            var microphone = role == Role.Communications ? StandIn.CommunicationsInput() : systemDefault;
+            return new MMDevice(microphone, DataFlow.Capture, isDefault: microphone == systemDefault);
         }
 
         public void Dispose() => GC.SuppressFinalize(this);
