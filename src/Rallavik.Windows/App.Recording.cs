@@ -18,7 +18,6 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Timers;
-using AppDispatcher = Avalonia.Threading.Dispatcher;
 
 namespace Rallavik.Windows;
 
@@ -71,7 +70,7 @@ public partial class App : Application
 			try
 			{
 				await _localEngine!.StartAsync(model);
-				AppDispatcher.UIThread.Post(() =>
+				Dispatcher.UIThread.Post(() =>
 				{
 					AppState.IsConnecting = false;
 					AppState.StartRecordingCommand.Execute(null);
@@ -89,7 +88,7 @@ public partial class App : Application
 			{
 				Console.WriteLine($"[App] Local engine failed to start: {ex.Message}");
 				_recordingEngine = null;
-				AppDispatcher.UIThread.Post(() =>
+				Dispatcher.UIThread.Post(() =>
 				{
 					AppState.IsConnecting = false;
 					AppState.StopRecordingCommand.Execute(null);
@@ -153,7 +152,7 @@ public partial class App : Application
 			try
 			{
 				await _transcriptionService!.ConnectDemoAsync(installId, AppState.PreferredLanguageCode);
-				AppDispatcher.UIThread.Post(() =>
+				Dispatcher.UIThread.Post(() =>
 				{
 					AppState.IsConnecting = false;
 					AppState.StartRecordingCommand.Execute(null);
@@ -167,7 +166,7 @@ public partial class App : Application
 			catch (Exception ex)
 			{
 				Console.WriteLine($"[App] Demo connection failed: {ex.Message}");
-				AppDispatcher.UIThread.Post(() =>
+				Dispatcher.UIThread.Post(() =>
 				{
 					AppState.IsConnecting = false;
 					AppState.IsDemoMode = false;
@@ -185,7 +184,7 @@ public partial class App : Application
 		_demoTimer = new System.Timers.Timer(1000);
 		_demoTimer.Elapsed += (_, _) =>
 		{
-			AppDispatcher.UIThread.Post(() =>
+			Dispatcher.UIThread.Post(() =>
 			{
 				if (!AppState.IsDemoMode || !AppState.IsRecording) return;
 
@@ -274,9 +273,9 @@ public partial class App : Application
 		Task.Run(async () =>
 		{
 			await Task.Delay(3000);
-			AppDispatcher.UIThread.Post(StartMeeting);
+			Dispatcher.UIThread.Post(StartMeeting);
 			await Task.Delay(TimeSpan.FromSeconds(seconds));
-			AppDispatcher.UIThread.Post(EndMeeting);
+			Dispatcher.UIThread.Post(EndMeeting);
 			for (var i = 0; i < 600; i++)
 			{
 				await Task.Delay(500);
@@ -300,7 +299,7 @@ public partial class App : Application
 				}
 			}
 			Console.Out.Flush();
-			AppDispatcher.UIThread.Post(Shutdown);
+			Dispatcher.UIThread.Post(Shutdown);
 		});
 	}
 
@@ -371,7 +370,7 @@ public partial class App : Application
 			var samples = WavFile.ReadMono16k(path);
 			const int chunkSamples = 1600;
 			if (Program.Args.Contains("--floater-expanded"))
-				AppDispatcher.UIThread.Post(() => { AppState.FloaterExpanded = true; });
+				Dispatcher.UIThread.Post(() => { AppState.FloaterExpanded = true; });
 
 			foreach (var chunk in WavFile.Chunks(samples, chunkSamples))
 			{
@@ -379,11 +378,11 @@ public partial class App : Application
 				var engine = _recordingEngine;
 				if (engine != null) await engine.SendAudioAsync(chunk);
 				var level = RmsLevel(chunk);
-				AppDispatcher.UIThread.Post(() => AppState.AddAudioLevel(level));
+				Dispatcher.UIThread.Post(() => AppState.AddAudioLevel(level));
 				await Task.Delay(100);
 			}
 			Console.WriteLine("[App] Debug feed finished");
-			if (!DebugManualTrigger) AppDispatcher.UIThread.Post(StopRecording);
+			if (!DebugManualTrigger) Dispatcher.UIThread.Post(StopRecording);
 		}
 		catch (Exception ex)
 		{
@@ -456,7 +455,7 @@ public partial class App : Application
 
 			if (generation != Volatile.Read(ref _languageRequestGeneration)) return;
 
-			await AppDispatcher.UIThread.InvokeAsync(() =>
+			await Dispatcher.UIThread.InvokeAsync(() =>
 			{
 				AppState.PreferredLanguageCode = code;
 				AppState.PendingLanguageCode = null;
@@ -467,7 +466,7 @@ public partial class App : Application
 		{
 			Console.WriteLine("[App] Language switch failed: " + ex.Message);
 			if (generation == Volatile.Read(ref _languageRequestGeneration))
-				await AppDispatcher.UIThread.InvokeAsync(() => { AppState.PendingLanguageCode = null; });
+				await Dispatcher.UIThread.InvokeAsync(() => { AppState.PendingLanguageCode = null; });
 		}
 	}
 
@@ -554,7 +553,7 @@ public partial class App : Application
 	{
 		if (_missingModel == null || e.Id != _missingModel.Id) return;
 
-		AppDispatcher.UIThread.Post(() =>
+		Dispatcher.UIThread.Post(() =>
 		{
 			if (AppState.ShowModelMissing && AppState.ModelMissingDownloading)
 				AppState.ModelMissingDetail = $"{(int)(e.Progress * 100)}% of {_missingModel.SizeLabel}";
@@ -600,7 +599,7 @@ public partial class App : Application
 
 		var recorder = new MeetingRecorder();
 		recorder.LevelChanged += (_, level) =>
-			AppDispatcher.UIThread.Post(() => { AppState.MeetingLevel = level; });
+			Dispatcher.UIThread.Post(() => { AppState.MeetingLevel = level; });
 		try
 		{
 			recorder.Start();
