@@ -22,7 +22,6 @@ using Rallavik.Windows.ViewModels;
 using Rallavik.Windows.Views;
 using System.Threading.Channels;
 using System.Threading.Tasks;
-using AvFloater = Avalonia.Controls.Window;
 
 namespace Rallavik.Windows;
 
