@@ -76,7 +76,7 @@ public partial class App : Avalonia.Application
                 return Dashes.ReplacingDashes(await CleanupService.Shared.CleanUpAsync(
                     rawText, AppState.PreferredLanguageCode, cfg));
             });
-            var pasteDelta = cleaned != rawText;
+            var cleanedUp = cleaned != rawText;
             await Dispatcher.UIThread.InvokeAsync(() =>
             {
                 AppState.IsProcessingTemplate = false;
@@ -87,7 +87,7 @@ public partial class App : Avalonia.Application
                 SyncLocalDictation(rawText, cleaned);
                 Console.WriteLine($"[App] DRY RUN, not inserting: {cleaned}");
                 FinishWithSuggestions(cleaned, usedTemplate: false, wasDemoMode: false,
-                    title: pasteDelta ? "Inserted, cleaned up" : "Inserted",
+                    title: cleanedUp ? "Inserted, cleaned up" : "Inserted",
                     cleanupAttempted: cleanupAttempted);
                 return;
             }
@@ -100,7 +100,7 @@ public partial class App : Avalonia.Application
                 if (!await ReplaceInsertedTextAsync(insertedTrimmed, cleaned))
                 {
                     cleaned = insertedTrimmed;
-                    pasteDelta = false;
+                    cleanedUp = false;
                 }
             }
             else
@@ -112,7 +112,7 @@ public partial class App : Avalonia.Application
                 cleaned,
                 usedTemplate: false,
                 wasDemoMode: false,
-                title: pasteDelta ? "Inserted, cleaned up" : "Inserted",
+                title: cleanedUp ? "Inserted, cleaned up" : "Inserted",
                 cleanupAttempted: cleanupAttempted);
         }
         catch (Exception ex)
