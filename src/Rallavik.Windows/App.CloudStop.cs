@@ -24,7 +24,7 @@ public partial class App : Avalonia.Application
     /// come back, which is the slow path. A streamed stop reconciles the text that is already
     /// on screen and puts it on the clipboard at once.
     /// </summary>
-    private async Task FinishOnCloudMode(ViewModels.InputMode inputMode, bool wasDemoMode)
+    private async Task FinishOnCloudMode(InputMode inputMode, bool wasDemoMode)
     {
         try
         {
@@ -39,7 +39,7 @@ public partial class App : Avalonia.Application
 
             // A streamed stop takes what is already on screen, so the user need not wait
             // for the final transcript
-            if (inputMode == ViewModels.InputMode.Streaming && !templateActive)
+            if (inputMode == InputMode.Streaming && !templateActive)
             {
                 await ReconcileStreamedTextAsync();
                 var closeText = string.IsNullOrEmpty(_lastStreamedText)
@@ -125,13 +125,13 @@ public partial class App : Avalonia.Application
             textToInsert = templateSucceeded ? templateContent : rawTrimmed;
 
             // Paste-only mode + text should be pasted
-            if (inputMode == ViewModels.InputMode.Paste && !string.IsNullOrEmpty(textToInsert))
+            if (inputMode == InputMode.Paste && !string.IsNullOrEmpty(textToInsert))
             {
                 Console.WriteLine($"[App] Pasting text...");
                 await _pasteService.PasteTextAsync(textToInsert);
             }
             // Streaming mode + text should be pasted
-            else if (inputMode == ViewModels.InputMode.Streaming && !string.IsNullOrEmpty(rawTrimmed))
+            else if (inputMode == InputMode.Streaming && !string.IsNullOrEmpty(rawTrimmed))
             {
                 if (templateSucceeded && _userActedAfterDictation)
                 {

@@ -27,7 +27,7 @@ namespace Rallavik.Windows;
 
 public partial class App : Avalonia.Application
 {
-    private async System.Threading.Tasks.Task HandleStopLocalAsync(InputMode inputMode)
+    private async Task HandleStopLocalAsync(InputMode inputMode)
     {
         try
         {
@@ -139,7 +139,7 @@ public partial class App : Avalonia.Application
 
     private static bool IsMeetingFileTestStepInRange((double At, bool Mute) step, double seconds) => step.At < seconds;
 
-    internal async System.Threading.Tasks.Task RunMeetingFileTestAsync(
+    internal async Task RunMeetingFileTestAsync(
         string[] args, double seconds, System.Collections.Generic.List<(double At, bool Mute)> steps)
     {
         await Task.Delay(TimeSpan.FromSeconds(3));
@@ -204,7 +204,7 @@ public partial class App : Avalonia.Application
         Dispatcher.UIThread.Post(Shutdown);
     }
 
-    private async System.Threading.Tasks.Task DownloadMissingModelAsync(
+    private async Task DownloadMissingModelAsync(
         ModelDescriptor descriptor)
     {
         try
