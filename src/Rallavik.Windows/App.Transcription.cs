@@ -40,7 +40,7 @@ namespace Rallavik.Windows
                 // Stopped first: the stop writes the microphone chunks still held back, which the length includes.
                 var path = recorder.Stop();
                 var duration = recorder.DurationSeconds;
-                var mic = recorder.HeardSystemAudio;
+                var heardSystemAudio = recorder.HeardSystemAudio;
                 recorder.Dispose();
 
                 string? error = null;
@@ -54,7 +54,7 @@ namespace Rallavik.Windows
                 {
                     // The call itself no longer needs anything: the microphone went in as its
                     // own track.
-                    if (!mic)
+                    if (!heardSystemAudio)
                         Console.WriteLine("[App] Meeting had no system audio; uploading the microphone track alone");
                     try
                     {
