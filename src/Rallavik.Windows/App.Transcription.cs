@@ -194,7 +194,7 @@ namespace Rallavik.Windows
             {
                 lock (_localSyncLock) { _localSyncAudio.Write(audioData, 0, audioData.Length); }
             }
-            (_recordingEngine ?? (IDictationEngine?)_transcriptionService)!.SendAudioAsync(audioData);
+            (_recordingEngine ?? _transcriptionService)!.SendAudioAsync(audioData);
         }
 
         private void OnAudioLevelChanged(object? sender, float level)
