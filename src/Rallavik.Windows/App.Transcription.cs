@@ -339,23 +339,23 @@ namespace Rallavik.Windows
 
                 if (target != null) _typewriter.Aim(target);
 
-                string? open;
+                string? toWrite;
                 if (_typeOut)
                 {
-                    open = _typewriter.Step(_lastStreamedText);
+                    toWrite = _typewriter.Step(_lastStreamedText);
                 }
                 else
                 {
                     // Typing out is off: the whole target goes in at once.
-                    open = _typewriter.Target;
+                    toWrite = _typewriter.Target;
                     _typewriter = new Typewriter();
                 }
-                if (open == null) return; // nothing to type
+                if (toWrite == null) return; // nothing to type
 
-                if (open != _lastStreamedText)
+                if (toWrite != _lastStreamedText)
                 {
                     var tickAt = DateTime.UtcNow;
-                    if (!WriteStreamText(open))
+                    if (!WriteStreamText(toWrite))
                     {
                         var abandoned = _typewriter.Target;
                         if (abandoned != null)
