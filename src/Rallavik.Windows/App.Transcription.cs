@@ -396,8 +396,8 @@ namespace Rallavik.Windows
                 var around = _uiAutomation?.GetTextAroundCursor();
                 if (around.HasValue)
                 {
-                    _streamingPrefixText = around.Value.Item1;
-                    _streamingSuffixText = around.Value.Item2;
+                    _streamingPrefixText = around.Value.Before;
+                    _streamingSuffixText = around.Value.After;
                 }
                 else
                 {
@@ -662,7 +662,7 @@ namespace Rallavik.Windows
                     _uiAutomation.GetCurrentText(), _streamingPrefixText, text, _streamingSuffixText))
                 return true;
             var around = _uiAutomation.GetTextAroundCursor();
-            return around.HasValue && around.Value.Item1.EndsWith(text);
+            return around.HasValue && around.Value.Before.EndsWith(text);
         }
 
         private void FinishWithSuggestions(
