@@ -731,7 +731,7 @@ namespace Rallavik.Windows
 
         private void ShowMeetingAsk(DetectedMeeting meeting, bool end)
         {
-            AppState.MeetingAskRemainingSeconds = 20;
+            AppState.MeetingAskRemainingSeconds = AppState.MeetingAskSeconds;
             AppState.MeetingAsk = new AppState.MeetingQuestion(meeting, end);
             _meetingAskHovered = false;
             RestartMeetingAskTimer();

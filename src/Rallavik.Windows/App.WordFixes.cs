@@ -139,7 +139,7 @@ public partial class App : Application
         if (AppState.ShowSuggestions) ResetSuggestionState();
         AppState.DictationNotice = null;
         AppState.FloaterExpanded = false;
-        AppState.WordFixAskRemainingSeconds = 20;
+        AppState.WordFixAskRemainingSeconds = AppState.WordFixAskSeconds;
         AppState.WordFixAsk = fix;
         _wordFixAskHovered = false;
         RestartWordFixAskTimer();
