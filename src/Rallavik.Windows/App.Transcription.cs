@@ -40,7 +40,7 @@ namespace Rallavik.Windows
                 // Stopped first: the stop writes the microphone chunks still held back, which the length includes.
                 var path = recorder.Stop();
                 var duration = recorder.DurationSeconds;
-                var mic = recorder.HeardSystemAudio;
+                var heardSystemAudio = recorder.HeardSystemAudio;
                 recorder.Dispose();
 
                 string? error = null;
@@ -54,7 +54,7 @@ namespace Rallavik.Windows
                 {
                     // The call itself no longer needs anything: the microphone went in as its
                     // own track.
-                    if (!mic)
+                    if (!heardSystemAudio)
                         Console.WriteLine("[App] Meeting had no system audio; uploading the microphone track alone");
                     try
                     {
@@ -194,7 +194,7 @@ namespace Rallavik.Windows
             {
                 lock (_localSyncLock) { _localSyncAudio.Write(audioData, 0, audioData.Length); }
             }
-            (_recordingEngine ?? (IDictationEngine?)_transcriptionService)!.SendAudioAsync(audioData);
+            (_recordingEngine ?? _transcriptionService)!.SendAudioAsync(audioData);
         }
 
         private void OnAudioLevelChanged(object? sender, float level)
@@ -339,23 +339,23 @@ namespace Rallavik.Windows
 
                 if (target != null) _typewriter.Aim(target);
 
-                string? open;
+                string? toWrite;
                 if (_typeOut)
                 {
-                    open = _typewriter.Step(_lastStreamedText);
+                    toWrite = _typewriter.Step(_lastStreamedText);
                 }
                 else
                 {
                     // Typing out is off: the whole target goes in at once.
-                    open = _typewriter.Target;
+                    toWrite = _typewriter.Target;
                     _typewriter = new Typewriter();
                 }
-                if (open == null) return; // nothing to type
+                if (toWrite == null) return; // nothing to type
 
-                if (open != _lastStreamedText)
+                if (toWrite != _lastStreamedText)
                 {
                     var tickAt = DateTime.UtcNow;
-                    if (!WriteStreamText(open))
+                    if (!WriteStreamText(toWrite))
                     {
                         var abandoned = _typewriter.Target;
                         if (abandoned != null)
@@ -396,8 +396,8 @@ namespace Rallavik.Windows
                 var around = _uiAutomation?.GetTextAroundCursor();
                 if (around.HasValue)
                 {
-                    _streamingPrefixText = around.Value.Item1;
-                    _streamingSuffixText = around.Value.Item2;
+                    _streamingPrefixText = around.Value.Before;
+                    _streamingSuffixText = around.Value.After;
                 }
                 else
                 {
@@ -662,7 +662,7 @@ namespace Rallavik.Windows
                     _uiAutomation.GetCurrentText(), _streamingPrefixText, text, _streamingSuffixText))
                 return true;
             var around = _uiAutomation.GetTextAroundCursor();
-            return around.HasValue && around.Value.Item1.EndsWith(text);
+            return around.HasValue && around.Value.Before.EndsWith(text);
         }
 
         private void FinishWithSuggestions(
