@@ -103,7 +103,7 @@ public sealed class VoiceClient
     public IPresenceRegistrar? PresenceRegistrar { get; set; }
 
     /// <summary>Asked for when the engines reply with another dial target: the app re-dials the token
-    /// endpoint, and a changed reply comes back through UseEngines (plan B.1 F7).</summary>
+    /// endpoint, and a changed reply comes back through UseEngines.</summary>
     public event EventHandler<string>? EnginesRecheckRequested;
 
     /// <summary>Whether this PC is attached to Rallavik Voice right now (the page's register()
@@ -122,8 +122,7 @@ public sealed class VoiceClient
 
     /// <summary>The dial targets the token endpoint returned at sign-in time (CONTRACTS.md t.5). The
     /// page they belong to may not be loaded yet: a backend whose bundle failed to load waits for the
-    /// swap to Twilio, and a swap already under way waits for the call; the swap replays them
-    /// (plan B.1 F7 slice 2).</summary>
+    /// swap to Twilio, and a swap already under way waits for the call; the swap replays them.</summary>
     public void UseEngines(VoiceEngines engines, string? token)
     {
         bool changed = !_engines.SameAs(engines);
@@ -169,7 +168,7 @@ public sealed class VoiceClient
 
         if (engines.HasRallavik && WantsRegistration)
         {
-            // The token endpoint may answer a refresh differently from sign-in (D7): start presence
+            // The token endpoint may answer a refresh differently from sign-in: start presence
             // from the engines actually granted here, not from the sign-in moment.
             StartPresence();
         }
@@ -348,7 +347,7 @@ public sealed class VoiceClient
         if (_engines.HasRallavik)
         {
             // Rallavik Voice rides the same sign-in (CONTRACTS.md t.1); the grant arrives with the
-            // engines reply already in Unity. /register alone never gives it (the slice 1 gap).
+            // engines reply already in Unity. /register alone never gives it.
             StartPresence();
         }
 
@@ -1275,7 +1274,7 @@ public sealed class VoiceClient
                 }
 
                 // Muted before the page dials takes effect then, instead of being carried in
-                // _pendingParams: this is an UI preference, not a call's business (plan B.1 I1).
+                // _pendingParams: this is an UI preference, not a call's business.
                 if (_mutedWanted)
                 {
                     SetMuted(true);
@@ -1322,7 +1321,7 @@ public sealed class VoiceClient
 
             case "tokenWillExpire":
                 // With the call helper's dummy token this is the ordinary event: the registration is
-                // held by hand (plan B.1 F4). A genuine failure is the
+                // held by hand. A genuine failure is the
                 // registration lapsing, and gets its own path.
                 if (IsRegistered || !WantsRegistration)
                 {

@@ -3,7 +3,7 @@ using System.Reflection;
 namespace Rallavik.Windows.Services.Voice;
 
 /// <summary>
-/// The embedded voice engine pages (plan B.3) and the Rallavik Voice
+/// The embedded voice engine pages and the Rallavik Voice
 /// bundle the engine page imports, which the build stamps from the Voice
 /// SDK's own output (ADR-008).
 /// </summary>
