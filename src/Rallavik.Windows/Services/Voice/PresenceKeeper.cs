@@ -249,10 +249,10 @@ public sealed class PresenceKeeper
             using var doc = JsonDocument.Parse(detail);
             if (doc.RootElement.ValueKind == JsonValueKind.Object)
             {
-                if (doc.RootElement.TryGetProperty("id", out var i) && i.ValueKind == JsonValueKind.String)
-                    id = i.GetString();
-                if (doc.RootElement.TryGetProperty("op", out var o) && o.ValueKind == JsonValueKind.String)
-                    op = o.GetString();
+                if (doc.RootElement.TryGetProperty("id", out var idProp) && idProp.ValueKind == JsonValueKind.String)
+                    id = idProp.GetString();
+                if (doc.RootElement.TryGetProperty("op", out var opProp) && opProp.ValueKind == JsonValueKind.String)
+                    op = opProp.GetString();
                 if (doc.RootElement.TryGetProperty("on", out var onProp) &&
                     onProp.ValueKind is JsonValueKind.True or JsonValueKind.False)
                     on = onProp.GetBoolean();
@@ -285,9 +285,9 @@ public sealed class PresenceKeeper
                 case "receiveCalls":
                     if (on.HasValue)
                     {
-                        var receivePosted = await _registrar.SetReceiveCallsAsync(on.Value, CancellationToken.None);
+                        var receiveCallsReply = await _registrar.SetReceiveCallsAsync(on.Value, CancellationToken.None);
                         if (generation != _generation) return;
-                        _page.RegistrarDone(id, ResultJson(receivePosted));
+                        _page.RegistrarDone(id, ResultJson(receiveCallsReply));
                     }
                     else
                     {
