@@ -393,12 +393,12 @@ namespace Rallavik.Windows.Services
                     or MeetingPhase.Setup or MeetingPhase.Recording &&
                 !_appState.CallIsActive;
 
-            var canContinue = signedIn && _appState.CanAddParticipants == true;
-            _callItem.IsVisible = canContinue;
+            var callsAvailable = signedIn && _appState.CanAddParticipants == true;
+            _callItem.IsVisible = callsAvailable;
             _callItem.Header = _appState.CallIsActive ? "Hang up" : "Call";
             _callItem.IsEnabled = _appState.CallIsActive || _appState.CanCall;
 
-            _ringItem.IsVisible = canContinue;
+            _ringItem.IsVisible = callsAvailable;
             _ringItem.IsChecked = _appState.RingForIncomingCalls;
         }
 
