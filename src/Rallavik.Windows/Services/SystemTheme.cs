@@ -23,10 +23,10 @@ public static class SystemTheme
 
             var theme = Environment.GetEnvironmentVariable("GTK_THEME");
             var preferDark = false;
-            var home = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME") is { Length: > 0 } config
-                ? config
+            var config = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME") is { Length: > 0 } home
+                ? home
                 : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".config");
-            var ini = Path.Combine(home, "gtk-3.0", "settings.ini");
+            var ini = Path.Combine(config, "gtk-3.0", "settings.ini");
             if (File.Exists(ini))
             {
                 foreach (var line in File.ReadAllLines(ini))
