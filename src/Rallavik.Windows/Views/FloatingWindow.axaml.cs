@@ -141,7 +141,7 @@ namespace Rallavik.Windows.Views
                 var glass = GlassOrigin(e.Point, dragScale);
                 // In the dictation layout the pin tracks the pill's top edge.
                 double pillOffset = _isDictationLayout
-                    ? Math.Max(0, GlassSize.Height - 44) * dragScale
+                    ? Math.Max(0, GlassSize.Height - FloaterPlacement.StripHeight) * dragScale
                     : 0;
                 _pinned = new PixelPoint(glass.X, glass.Y + (int)Math.Round(pillOffset));
                 // Keep the strip origin in step with the live drag.
@@ -453,10 +453,10 @@ namespace Rallavik.Windows.Views
                 && (_appState.IsRecording || _appState.IsConnecting
                     || _appState.IsProcessingTemplate || _appState.IsSuggestionCardVisible);
             int panelWidth = isDictationStrip
-                ? (int)(340 * scale)
+                ? (int)(FloaterPlacement.StripWidth * scale)
                 : (int)(CardWidth * scale);
             int panelHeight = isDictationStrip
-                ? (int)(44 * scale)
+                ? (int)(FloaterPlacement.StripHeight * scale)
                 : (int)(Math.Max(GlassSize.Height, 36) * scale);
 
             // With a caret: just below it. Without: centered near the bottom.
