@@ -346,10 +346,10 @@ namespace Rallavik.Windows.Views
         {
             base.OnPropertyChanged(change);
             if (change.Property == TopLevel.ActualTransparencyLevelProperty)
-                UpdateGlassTint();
+                UpdateShadowMargin();
         }
 
-        private void UpdateGlassTint()
+        private void UpdateShadowMargin()
         {
             if (_glassTint is null || _surface is null) return;
             // Without composition there is no shadow to make room for.
