@@ -675,7 +675,6 @@ namespace Rallavik.Windows.Views
                 var handle = TryGetPlatformHandle();
                 if (handle is not null && handle.Handle != IntPtr.Zero)
                 {
-                    _ = handle.Handle;
                     _hwnd = handle.Handle;
                     int exStyle = GetWindowLong(_hwnd, GWL_EXSTYLE);
                     SetWindowLong(_hwnd, GWL_EXSTYLE,
