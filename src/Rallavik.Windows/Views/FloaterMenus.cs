@@ -38,10 +38,9 @@ public static class FloaterMenus
             {
                 var item = new MenuItem
                 {
-                    Header = appState.PreferredLanguageCode == language.Code ? language.Name + " · Current" : (object)language.Name
+                    Header = appState.PreferredLanguageCode == language.Code ? language.Name + " · Current" : language.Name
                 };
-                var choice = language;
-                item.Click += (_, _) => appState.RequestLanguage(choice);
+                item.Click += (_, _) => appState.RequestLanguage(language);
                 menu.Items.Add(item);
             }
 
@@ -69,10 +68,9 @@ public static class FloaterMenus
                 var language = item.language;
                 var menuItem = new MenuItem
                 {
-                    Header = current == language.Code ? language.Name + " · Current" : (object)language.Name
+                    Header = current == language.Code ? language.Name + " · Current" : language.Name
                 };
-                var choice = language;
-                menuItem.Click += (_, _) => appState.RequestLanguage(choice);
+                menuItem.Click += (_, _) => appState.RequestLanguage(language);
                 menu.Items.Add(menuItem);
             }
         }
@@ -90,17 +88,16 @@ public static class FloaterMenus
             {
                 var language = item.language;
                 var model = item.model;
-                var state = manager.IsDownloading(model.Id);
-                var label = state
+                var downloading = manager.IsDownloading(model.Id);
+                var label = downloading
                     ? $"{language.Name} · Downloading {(int)(manager.Progress(model.Id) * 100)}%"
                     : $"{language.Name} · Download {model.SizeLabel}";
                 var menuItem = new MenuItem
                 {
                     Header = label,
-                    IsEnabled = !state
+                    IsEnabled = !downloading
                 };
-                var choice = language;
-                menuItem.Click += (_, _) => appState.RequestLanguage(choice);
+                menuItem.Click += (_, _) => appState.RequestLanguage(language);
                 menu.Items.Add(menuItem);
             }
         }
