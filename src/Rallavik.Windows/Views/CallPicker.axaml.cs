@@ -8,11 +8,11 @@ namespace Rallavik.Windows.Views
         public CallPicker()
         {
             InitializeComponent();
-            var s = this.FindControl<ContactSearch>("Search");
-            if (s != null)
-                s.Picked += (number, name) =>
+            var search = this.FindControl<ContactSearch>("Search");
+            if (search != null)
+                search.Picked += (number, name) =>
                 {
-                    if (DataContext is AppState a) a.RequestCall(number, name);
+                    if (DataContext is AppState appState) appState.RequestCall(number, name);
                 };
         }
     }

@@ -50,16 +50,16 @@ public partial class ResultCard : UserControl
 
     private void ShowTranslateMenu(Button anchor)
     {
-        if (DataContext is not AppState s)
+        if (DataContext is not AppState appState)
             return;
         _menu?.Hide();
-        var menu = _menu = FloaterMenus.CreateMenu(s);
+        var menu = _menu = FloaterMenus.CreateMenu(appState);
         foreach (var language in AppState.TranscriptionLanguages)
         {
             var item = new MenuItem
             {
                 Header = language.Name,
-                Command = s.ApplyTranslateCommand,
+                Command = appState.ApplyTranslateCommand,
                 CommandParameter = language.Name,
             };
             menu.Items.Add(item);
@@ -70,16 +70,16 @@ public partial class ResultCard : UserControl
 
     private void ShowTemplateMenu(Button anchor)
     {
-        if (DataContext is not AppState s)
+        if (DataContext is not AppState appState)
             return;
         _menu?.Hide();
-        var menu = _menu = FloaterMenus.CreateMenu(s);
-        foreach (var mode in s.RefineTemplateModes)
+        var menu = _menu = FloaterMenus.CreateMenu(appState);
+        foreach (var mode in appState.RefineTemplateModes)
         {
             var item = new MenuItem
             {
                 Header = mode.Name,
-                Command = s.ApplyTemplateCommand,
+                Command = appState.ApplyTemplateCommand,
                 CommandParameter = mode,
             };
             menu.Items.Add(item);
