@@ -9,7 +9,7 @@ using Rallavik.Windows.ViewModels;
 namespace Rallavik.Windows.Views;
 
 /// <summary>
-/// The compact recording pill (#34): a slim capsule carrying the waveform,
+/// The compact recording pill: a slim capsule carrying the waveform,
 /// the elapsed time, two inline pickers (microphone, language) and stop,
 /// then an expand control that toggles the full floater.
 /// </summary>
