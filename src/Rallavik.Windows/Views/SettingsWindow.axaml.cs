@@ -693,8 +693,8 @@ public partial class SettingsWindow : Window
         var testResult = new TextBlock { VerticalAlignment = VerticalAlignment.Center, TextWrapping = TextWrapping.Wrap, MaxWidth = 380 };
         test.Click += async (_, _) =>
         {
-            var api = string.IsNullOrWhiteSpace(key.Text) ? settings.ApiKey : key.Text.Trim();
-            if (string.IsNullOrEmpty(api)) { testResult.Text = "No key to test."; return; }
+            var apiKey = string.IsNullOrWhiteSpace(key.Text) ? settings.ApiKey : key.Text.Trim();
+            if (string.IsNullOrEmpty(apiKey)) { testResult.Text = "No key to test."; return; }
             test.IsEnabled = false;
             testResult.Text = "Testing…";
             try
@@ -702,7 +702,7 @@ public partial class SettingsWindow : Window
                 var sample = await CleanupService.Shared.TestAsync(
                     settings.Provider,
                     string.IsNullOrWhiteSpace(model.Text) ? CleanupProviders.DefaultModel(settings.Provider) : model.Text.Trim(),
-                    api);
+                    apiKey);
                 testResult.Text = "Works: \"" + sample + "\"";
             }
             catch (Exception ex)
