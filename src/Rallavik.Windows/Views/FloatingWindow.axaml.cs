@@ -141,7 +141,7 @@ namespace Rallavik.Windows.Views
                 var glass = GlassOrigin(e.Point, dragScale);
                 // In the dictation layout the pin tracks the pill's top edge.
                 double pillOffset = _isDictationLayout
-                    ? Math.Max(0, GlassSize.Height - 44) * dragScale
+                    ? Math.Max(0, GlassSize.Height - FloaterPlacement.StripHeight) * dragScale
                     : 0;
                 _pinned = new PixelPoint(glass.X, glass.Y + (int)Math.Round(pillOffset));
                 // Keep the strip origin in step with the live drag.
@@ -346,10 +346,10 @@ namespace Rallavik.Windows.Views
         {
             base.OnPropertyChanged(change);
             if (change.Property == TopLevel.ActualTransparencyLevelProperty)
-                UpdateGlassTint();
+                UpdateShadowMargin();
         }
 
-        private void UpdateGlassTint()
+        private void UpdateShadowMargin()
         {
             if (_glassTint is null || _surface is null) return;
             // Without composition there is no shadow to make room for.
@@ -453,10 +453,10 @@ namespace Rallavik.Windows.Views
                 && (_appState.IsRecording || _appState.IsConnecting
                     || _appState.IsProcessingTemplate || _appState.IsSuggestionCardVisible);
             int panelWidth = isDictationStrip
-                ? (int)(340 * scale)
+                ? (int)(FloaterPlacement.StripWidth * scale)
                 : (int)(CardWidth * scale);
             int panelHeight = isDictationStrip
-                ? (int)(44 * scale)
+                ? (int)(FloaterPlacement.StripHeight * scale)
                 : (int)(Math.Max(GlassSize.Height, 36) * scale);
 
             // With a caret: just below it. Without: centered near the bottom.
@@ -675,7 +675,6 @@ namespace Rallavik.Windows.Views
                 var handle = TryGetPlatformHandle();
                 if (handle is not null && handle.Handle != IntPtr.Zero)
                 {
-                    _ = handle.Handle;
                     _hwnd = handle.Handle;
                     int exStyle = GetWindowLong(_hwnd, GWL_EXSTYLE);
                     SetWindowLong(_hwnd, GWL_EXSTYLE,
