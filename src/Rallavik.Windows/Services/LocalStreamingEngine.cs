@@ -261,27 +261,27 @@ public sealed class LocalStreamingEngine : IDictationEngine, IDisposable
     {
         if (_recognizer is not null && _loadedModelId == model.Id) return;
 
-        var modelConfig = new OnlineRecognizerConfig();
-        modelConfig.FeatConfig.SampleRate = SampleRate;
-        modelConfig.FeatConfig.FeatureDim = 80;
+        var config = new OnlineRecognizerConfig();
+        config.FeatConfig.SampleRate = SampleRate;
+        config.FeatConfig.FeatureDim = 80;
 
-        modelConfig.ModelConfig.Transducer.Encoder = model.Files.Encoder;
-        modelConfig.ModelConfig.Transducer.Decoder = model.Files.Decoder;
-        modelConfig.ModelConfig.Transducer.Joiner  = model.Files.Joiner;
-        modelConfig.ModelConfig.Tokens    = model.Files.Tokens;
-        modelConfig.ModelConfig.NumThreads = 2;
-        modelConfig.ModelConfig.Provider   = "cpu";
-        modelConfig.ModelConfig.Debug      = 0;
+        config.ModelConfig.Transducer.Encoder = model.Files.Encoder;
+        config.ModelConfig.Transducer.Decoder = model.Files.Decoder;
+        config.ModelConfig.Transducer.Joiner  = model.Files.Joiner;
+        config.ModelConfig.Tokens    = model.Files.Tokens;
+        config.ModelConfig.NumThreads = 2;
+        config.ModelConfig.Provider   = "cpu";
+        config.ModelConfig.Debug      = 0;
 
-        modelConfig.DecodingMethod = "greedy_search";
-        modelConfig.MaxActivePaths = 4;
-        modelConfig.EnableEndpoint = 1;
-        modelConfig.Rule1MinTrailingSilence = 2.4f;
-        modelConfig.Rule2MinTrailingSilence = 1.2f;
-        modelConfig.Rule3MinUtteranceLength = 30.0f;
+        config.DecodingMethod = "greedy_search";
+        config.MaxActivePaths = 4;
+        config.EnableEndpoint = 1;
+        config.Rule1MinTrailingSilence = 2.4f;
+        config.Rule2MinTrailingSilence = 1.2f;
+        config.Rule3MinUtteranceLength = 30.0f;
 
         var stopwatch = Stopwatch.StartNew();
-        var recognizer = new OnlineRecognizer(modelConfig);
+        var recognizer = new OnlineRecognizer(config);
         var previous = _recognizer;
         _recognizer = recognizer;
         _loadedModelId = model.Id;
