@@ -65,7 +65,7 @@ public sealed class CleanupService
         "- Never return empty — if unsure, return the original";
 
     /// <summary>
-    /// Pass 1 of dictation: the cleaned text, or the original text when anything goes
+    /// The cleanup pass of dictation: the cleaned text, or the original text when anything goes
     /// wrong. Dictation must never fail because the cleanup call did.
     /// </summary>
     internal static async Task<string> WithFallbackAsync(string originalText, Func<Task<string>> cleanUp)
