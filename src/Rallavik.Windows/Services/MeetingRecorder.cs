@@ -23,7 +23,7 @@ public sealed class MeetingRecorder : IDisposable
     private WasapiLoopbackCapture? _loopback;
     private WaveFileWriter? _writer;
     private readonly object _lock = new();
-    private StreamAligner _aligner = new StreamAligner(sampleRate: 16000);
+    private StreamAligner _aligner = new StreamAligner(sampleRate: SampleRate);
 
     private readonly MicrophoneFeed _feed = new(HoldBack);
     // Resampler and write-position state, reset together with the rest of the capture side.
@@ -63,7 +63,7 @@ public sealed class MeetingRecorder : IDisposable
         _deviceChanged = (_, _) =>
         {
             if (_writer == null) return;     // not recording
-            var number = _openedDevice;
+            var previousDevice = _openedDevice;
             CloseMicrophone();
             try
             {
@@ -77,7 +77,7 @@ public sealed class MeetingRecorder : IDisposable
                 // still be listed as current) so a bad switch does not cost the whole
                 // meeting.
                 Console.WriteLine($"[MeetingRecorder] Microphone switch failed: {exception.Message}; reopening the previous input");
-                try { OpenMicrophone(number); }
+                try { OpenMicrophone(previousDevice); }
                 catch (Exception second) { Console.WriteLine($"[MeetingRecorder] Previous input failed too: {second.Message}"); }
             }
         };
