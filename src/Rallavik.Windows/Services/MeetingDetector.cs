@@ -112,9 +112,9 @@ public sealed class MeetingDetector : IDisposable
         // the microphone. The mic half is what rules out owners still playing a
         // tab the call was left in — YouTube keeps a playback session, and
         // nothing of its own.
-        var sessions = new HashSet<string>();
+        var playingApps = new HashSet<string>();
         foreach (var pid in playback)
-            if (Owner(pid, processes) is { } owner) sessions.Add(owner.AppId);
+            if (Owner(pid, processes) is { } owner) playingApps.Add(owner.AppId);
 
         var holders = new List<Holder>();
         foreach (var pid in capture)
@@ -122,7 +122,7 @@ public sealed class MeetingDetector : IDisposable
             if (Owner(pid, processes) is not { } owner) continue;
             if (holders.Any(h => h.AppId == owner.AppId)) continue;
 
-            holders.Add(owner with { Playing = sessions.Contains(owner.AppId) });
+            holders.Add(owner with { Playing = playingApps.Contains(owner.AppId) });
         }
 
         return holders;
