@@ -93,18 +93,18 @@ public sealed class WordFixWatcher
                 await Task.Delay(WordFixWatch.Poll);
                 if (!IsCurrent(generation)) return;
 
-                string? now;
+                string? reading;
                 try
                 {
-                    now = field.ReadText(WordFixWatch.MaxFieldLength);
+                    reading = field.ReadText(WordFixWatch.MaxFieldLength);
                 }
                 catch
                 {
                     // The field went away; a missing reading stops the watch.
-                    now = null;
+                    reading = null;
                 }
 
-                var (step, editedRegion) = watch.Observe(now, DateTime.UtcNow);
+                var (step, editedRegion) = watch.Observe(reading, DateTime.UtcNow);
                 if (step == WordFixWatch.Step.Stop)
                 {
                     Log("Stopped watching (time up, or the field is gone or too long)");
