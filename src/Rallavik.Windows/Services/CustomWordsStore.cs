@@ -71,7 +71,7 @@ public sealed class CustomWordsStore
     {
         lock (_gate)
             _words = _words.Where(w => !SameWord(w.Word, entry.Word)).ToList();
-        Saved();
+        SaveAndSync();
     }
 
     private void Put(string word, IEnumerable<string> heardAs)
@@ -80,7 +80,7 @@ public sealed class CustomWordsStore
         if (word.Length == 0) return;
         lock (_gate) _words = Merge(_words, [new CustomWord(word, heardAs.ToList())]);
         Console.WriteLine($"[CustomWords] Added \"{word}\"");
-        Saved();
+        SaveAndSync();
     }
 
     /// <summary>
@@ -106,7 +106,7 @@ public sealed class CustomWordsStore
 
     private static bool SameWord(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
 
-    private void Saved()
+    private void SaveAndSync()
     {
         Save();
         Changed?.Invoke(this, EventArgs.Empty);
