@@ -16,14 +16,14 @@ namespace Rallavik.Windows.Services;
 /// <summary>
 /// The voice the desktop app talks through, owned by the UI process: a hidden WebView2 pointed at the
 /// one page product/web-voice.js also works through in a browser. The webview is the cross-platform
-/// choice of the same SDK, not a policy that it is always used: per docs/voice-resilience.md S5, when a
+/// choice of the same SDK, not a policy that it is always used: when a
 /// native engine ships on a platform it replaces this one, and until then the webview is this platform's
 /// engine. The SDK stays the fallback, and an
-/// engine that cannot be made to work is excluded rather than patched around (see CONTRACTS.md l).
+/// engine that cannot be made to work is excluded rather than patched around.
 ///
 /// Exactly one page ever uses the microphone, so exactly one device holds the identity: both hosts
 /// answer to the same Client, and two would cancel each other's invites. Meetings run on
-/// Twilio (CONTRACTS.md t) and nothing else, so the presence page is the targeted page for every
+/// Twilio and nothing else, so the presence page is the targeted page for every
 /// backend plus the Twilio page while a meeting line might share the process.
 /// </summary>
 public sealed class VoiceClient
@@ -72,7 +72,7 @@ public sealed class VoiceClient
     public bool IsOnCall => Current.Phase is Phase.Connecting or Phase.Live;
 
     /// <summary>When the current call connected. Not the page's CallStatusWriter clock: that one is
-    /// Chromium-side and stuck at zero in a hidden WebView2 (see docs/voice-resilience.md L1), so the
+    /// Chromium-side and stuck at zero in a hidden WebView2, so the
     /// call timer runs off this instead.</summary>
     public DateTime? LiveSince { get; private set; }
 
@@ -86,7 +86,7 @@ public sealed class VoiceClient
     public event EventHandler<State>? StateChanged;
 
     /// <summary>A fresh dial token, fetched when the loaded page expires. Twilio keeps the host's own
-    /// connection registered across a token swap (docs/voice-contract.md), so keeping the registration
+    /// connection registered across a token swap, so keeping the registration
     /// going is just a matter of never letting the token run out.</summary>
     public Func<Task<string>>? TokenProvider { get; set; }
 
@@ -98,7 +98,7 @@ public sealed class VoiceClient
     /// <summary>Whether this PC's number is registered right now, as the page last reported.</summary>
     public bool IsRegistered { get; private set; }
 
-    /// <summary>This PC's live device in the presence grant's shape (CONTRACTS.md t.1 step 2). Null
+    /// <summary>This PC's live device in the presence grant's shape. Null
     /// keeps the Rallavik Voice page off entirely: the client then stays Twilio-only, as before.</summary>
     public IPresenceRegistrar? PresenceRegistrar { get; set; }
 
@@ -107,20 +107,20 @@ public sealed class VoiceClient
     public event EventHandler<string>? EnginesRecheckRequested;
 
     /// <summary>Whether this PC is attached to Rallavik Voice right now (the page's register()
-    /// resolved, CONTRACTS.md t.6). Twilio registration says nothing about this flag.</summary>
+    /// resolved). Twilio registration says nothing about this flag.</summary>
     public bool PresenceRegistered => _presence?.Registered ?? false;
 
     /// <summary>The page the current engines reply asks for; the page runs and keeps the microphone
     /// only while this is its kind.</summary>
     private VoicePageKind WantedPageKind => VoicePagePolicy.Wanted(_engines, VoicePages.HasRallavikBundle, _rallavikUnavailable);
 
-    /// <summary>Whether the Twilio page may register, dial, or take calls right now. A stop (CONTRACTS.md
-    /// t.2) only counts once the Rallavik page is up: a Twilio-only reply says stop too, and at boot
+    /// <summary>Whether the Twilio page may register, dial, or take calls right now. A stop
+    /// only counts once the Rallavik page is up: a Twilio-only reply says stop too, and at boot
     /// the app dials-and-registers Twilio in one pass, so pausing here before Rallavik Voice arrives
     /// would leave the identity registered nowhere.</summary>
     private bool KeepsTwilio => VoicePagePolicy.KeepsTwilio(_engines, WantedPageKind);
 
-    /// <summary>The dial targets the token endpoint returned at sign-in time (CONTRACTS.md t.5). The
+    /// <summary>The dial targets the token endpoint returned at sign-in time. The
     /// page they belong to may not be loaded yet: a backend whose bundle failed to load waits for the
     /// swap to Twilio, and a swap already under way waits for the call; the swap replays them.</summary>
     public void UseEngines(VoiceEngines engines, string? token)
@@ -141,9 +141,9 @@ public sealed class VoiceClient
 
         if (!KeepsTwilio)
         {
-            // Dialling, registering and taking calls on Twilio are over (CONTRACTS.md t.2). The
-            // registration goes through the identity provider for the same reason as dialling
-            // (docs/voice-resilience.md T1): this line never wants the webview's microphone.
+            // Dialling, registering and taking calls on Twilio are over. The
+            // registration goes through the identity provider for the same reason as dialling:
+            // this line never wants the webview's microphone.
             if (IsRegistered)
             {
                 Eval("window.ssUnregister && window.ssUnregister()");
@@ -174,9 +174,9 @@ public sealed class VoiceClient
         }
     }
 
-    /// <summary>Starts this PC's presence grant (CONTRACTS.md t.1): registrar, presence token, the
+    /// <summary>Starts this PC's presence grant: registrar, presence token, the
     /// page's connection. A voice-disabled grant leaves Twilio as the only route; so does a page that
-    /// cannot come up this launch (t.4).</summary>
+    /// cannot come up this launch.</summary>
     private void StartPresence()
     {
         if (WantedPageKind != VoicePageKind.Rallavik)
@@ -205,7 +205,7 @@ public sealed class VoiceClient
     private void StopPresence(string reason) => _presence?.Stop(reason);
 
     /// <summary>Loads the page the engines reply wants when the one on screen is another kind and a swap
-    /// is safe (docs/voice-resilience.md S5). This is also the first-load path: a backend whose bundle
+    /// is safe. This is also the first-load path: a backend whose bundle
     /// failed to load waits for the swap to Twilio here, carrying the Twilio token. A load already under
     /// way is left alone, so nothing loads twice.</summary>
     private void SwapPageIfNeeded()
@@ -254,7 +254,7 @@ public sealed class VoiceClient
     }
 
     /// <summary>Registers (or unregisters) the wake hooks a presence keeper attaches to: sleep and
-    /// network changes (CONTRACTS.md t.6) and the keeper's own 1 minute tick.</summary>
+    /// network changes and the keeper's own 1 minute tick.</summary>
     private void HookWake(bool on)
     {
         if (on == _wakeHooked)
@@ -321,7 +321,7 @@ public sealed class VoiceClient
 
     private void Wake(string reason) => _presence?.OnWake(reason);
 
-    /// <summary>The meeting's own line: product/voice.md, CONTRACTS.md §F.</summary>
+    /// <summary>The meeting's own line.</summary>
     public void Join(string room, string token)
     {
         Connect(token, new Dictionary<string, string> { ["meetingConference"] = room });
@@ -334,8 +334,8 @@ public sealed class VoiceClient
     }
 
     /// <summary>Registers for incoming calls and keeps it: registration happens on the host too, loaded
-    /// with the call helper's dummy token (CONTRACTS.md §B), and Twilio lets a registration survive a
-    /// token swap only because the host is the one connection doing it (docs/voice-contract.md). A
+    /// with the call helper's dummy token, and Twilio lets a registration survive a
+    /// token swap only because the host is the one connection doing it. A
     /// recycled page is loaded with the same kept credentials when the app prepares the next PC.</summary>
     public void Register(string token)
     {
@@ -346,7 +346,7 @@ public sealed class VoiceClient
         StartKeepingRegistration();
         if (_engines.HasRallavik)
         {
-            // Rallavik Voice rides the same sign-in (CONTRACTS.md t.1); the grant arrives with the
+            // Rallavik Voice rides the same sign-in; the grant arrives with the
             // engines reply already in Unity. /register alone never gives it.
             StartPresence();
         }
@@ -497,7 +497,7 @@ public sealed class VoiceClient
     }
 
     /// <summary>The app's own ringer when it can tell this PC's own audio route apart from another
-    /// device's, the page's Twilio one otherwise (UNITY-DESKTOP-LAYOUT.md S3; the decision lives in
+    /// device's, the page's Twilio one otherwise (the decision lives in
     /// VoiceRegistrationPolicy for the tests). Made when the call comes in: attaching it earlier would
     /// play another app's present tone if that fails.</summary>
     private Ringer? _ringer;
@@ -580,7 +580,7 @@ public sealed class VoiceClient
         Eval("window.ssHangUp && window.ssHangUp()");
     }
 
-    /// <summary>The capture device a new call starts on, by the name Windows shows (CONTRACTS.md I12).
+    /// <summary>The capture device a new call starts on, by the name Windows shows.
     /// The browser's device ids are its own, so the page matches by label instead, allowing the cut short
     /// one Windows puts in the setting; when no label matches, the system default is used, as before. A
     /// switch during a call moves the track live; null follows the default again.</summary>
@@ -590,7 +590,7 @@ public sealed class VoiceClient
         Eval("window.ssSetMic && window.ssSetMic(" + JsonSerializer.Serialize(name ?? "") + ")");
     }
 
-    /// <summary>The meeting's Mute button (CONTRACTS.md I7): the line this PC has with the room stops
+    /// <summary>The meeting's Mute button: the line this PC has with the room stops
     /// sending this PC's microphone out, so the room of a meeting hears nothing of what is said here. On
     /// the line the SDK's own mute; before one is up it is wanted the moment one connects. A plain or
     /// answered call always starts heard.</summary>
@@ -833,7 +833,7 @@ public sealed class VoiceClient
                       "  }\n" +
                       "};\n" +
                       "window.ssUnregister = async () => { try { if (device) await device.unregister(); } catch (e) {} };\n" +
-                      "// ── Rallavik Voice: this PC's presence (CONTRACTS.md t) ──\n" +
+                      "// ── Rallavik Voice: this PC's presence ──\n" +
                       "// The SDK keeps the presence socket; the app runs its registrar and\n" +
                       "// tells it about a wake.\n" +
                       "const SSV_TOKEN = 'app-registrar';\n" +
@@ -892,14 +892,14 @@ public sealed class VoiceClient
                       "  ssv.on('unregistered', () => post('presence', 'unregistered'));\n" +
                       "  ssv.on('error', e => {\n" +
                       "    // Retired by the server (revoked) or taken over (4409): the ticket\n" +
-                      "    // it holds must not bring it back, the API decides again (t.5).\n" +
+                      "    // it holds must not bring it back, the API decides again.\n" +
                       "    if (e && e.code === 53001) ssvRetired = true;\n" +
                       "    post('presenceError', (e && e.code && errText(e).indexOf(String(e.code)) < 0 ? e.code + ' ' : '') + errText(e));\n" +
                       "  });\n" +
                       "  ssv.on('incoming', (c) => {\n" +
                       "    // Busy with a call or another invite: let go of without a reply, so\n" +
                       "    // a busy PC never attaches and never declines a call another\n" +
-                      "    // device can take (t.4, plan B.7 C6).\n" +
+                      "    // device can take.\n" +
                       "    if (call || incoming) { fromSsv.add(c); letGo(c, 'rallavik invite dropped: busy'); return; }\n" +
                       "    incoming = c;\n" +
                       "    wireSsvCall(c);\n" +
@@ -929,7 +929,7 @@ public sealed class VoiceClient
                       "  try { await d.register(); } catch (e) {}\n" +
                       "};\n" +
                       "// After sleep or a network change: the SDK drops its socket without a\n" +
-                      "// handshake and registers again (t.6).\n" +
+                      "// handshake and registers again.\n" +
                       "window.ssPresenceWake = () => {\n" +
                       "  if (!ssv) { if (presenceConfig) window.ssPresenceRegister(presenceConfig); return; }\n" +
                       "  try {\n" +
@@ -1186,7 +1186,7 @@ public sealed class VoiceClient
         }
     }
 
-    /// <summary>Copies the vendored Rallavik Voice page next to its host page (CONTRACTS.md t.1).
+    /// <summary>Copies the vendored Rallavik Voice page next to its host page.
     /// False when the bundle is not in this build, so the caller keeps the client Twilio-only.</summary>
     private bool WriteRallavikBundle(string pageDir)
     {
@@ -1218,7 +1218,7 @@ public sealed class VoiceClient
         }
     }
 
-    /// <summary>Grants microphone requests made by the embedded page and nothing else (check.md P1).</summary>
+    /// <summary>Grants microphone requests made by the embedded page and nothing else.</summary>
     private void OnPermissionRequested(object? sender, CoreWebView2PermissionRequestedEventArgs e)
     {
         e.State = e.PermissionKind == CoreWebView2PermissionKind.Microphone
@@ -1304,7 +1304,7 @@ public sealed class VoiceClient
                     _presence?.OnPageReady();
                 }
 
-                // A swap that waited for this page can happen now (the Twilio page after a t.2 stop).
+                // A swap that waited for this page can happen now (the Twilio page after a stop).
                 // A connect was replayed just above, before this, so it meets the page first.
                 if (_pageSwapPending)
                 {
@@ -1350,7 +1350,7 @@ public sealed class VoiceClient
                 // page is still loading.
                 if (IsOnCall || Current.Phase is Phase.Incoming)
                 {
-                    // The page keeps its registration across a call (docs/voice-contract.md), so ending
+                    // The page keeps its registration across a call, so ending
                     // one lands back at Ready rather than Idle: this PC is callable again.
                     Set(_pageReady ? Phase.Ready : Phase.Idle);
                 }
@@ -1372,7 +1372,7 @@ public sealed class VoiceClient
                 break;
 
             case "registrar":
-                // A request from the registrar the app gave the engine (CONTRACTS.md t.1 step 3).
+                // A request from the registrar the app gave the engine.
                 if (_presence is not null && _pageKind == VoicePageKind.Rallavik)
                 {
                     _ = _presence.OnRegistrarRequestAsync(detail);
@@ -1383,7 +1383,7 @@ public sealed class VoiceClient
             case "error":
                 if (!_pageReady && _pageKind == VoicePageKind.Rallavik && detail == "Rallavik Voice did not load")
                 {
-                    // One page per run (t.4): the bundle is absent, so Twilio is what this PC gets for
+                    // One page per run: the bundle is absent, so Twilio is what this PC gets for
                     // good this launch. The dial, registration and calls go to the page that starts now.
                     _rallavikUnavailable = true;
                     StopPresence("bundle did not load");
@@ -1546,7 +1546,7 @@ public sealed class VoiceClient
         StateChanged?.Invoke(this, state);
     }
 
-    /// <summary>This PC's presence grant surface (CONTRACTS.md t.5), driven on the UI thread; every
+    /// <summary>This PC's presence grant surface, driven on the UI thread; every
     /// persisted-record and backoff decision is the PresenceKeeper's, which the tests cover.</summary>
     private sealed class PresencePage : IPresencePage
     {

@@ -3,13 +3,13 @@ using System.Text.Json;
 namespace Rallavik.Windows.Services.Voice;
 
 /// <summary>
-/// A fetched Rallavik Voice presence grant (CONTRACTS.md t, §4): the
+/// A fetched Rallavik Voice presence grant: the
 /// app-registrar ticket and signal keys the registrar answers the bundle
 /// with, and the grant's own bounds.
 /// </summary>
 public sealed record PresenceGrant(string Ticket, string Signal, long ExpiresAt, long RefreshAt)
 {
-    /// <summary>The one registrar payload shape (CONTRACTS.md t.5); keys in that order.</summary>
+    /// <summary>The one registrar payload shape; keys in that order.</summary>
     public string ToJson() => JsonSerializer.Serialize(new Dictionary<string, object?>
     {
         ["ticket"] = Ticket,
@@ -18,6 +18,6 @@ public sealed record PresenceGrant(string Ticket, string Signal, long ExpiresAt,
         ["refreshAt"] = RefreshAt,
     });
 
-    /// <summary>Seconds until the ticket stops working (CONTRACTS.md u), against the given time.</summary>
+    /// <summary>Seconds until the ticket stops working, against the given time.</summary>
     public long SecondsLeft(long nowUnix) => ExpiresAt - nowUnix;
 }

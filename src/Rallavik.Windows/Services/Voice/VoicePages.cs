@@ -145,7 +145,7 @@ public static class VoicePages
                                  """;
 
     /// <summary>
-    /// The engine page for Rallavik Voice (CONTRACTS.md t): the
+    /// The engine page for Rallavik Voice: the
     /// bundle and its SDK vendor chunk travel as separate files and are
     /// imported here, with a relative specifier the vendor chunk's own
     /// internal import statements rely on too. Presence and an
@@ -281,7 +281,7 @@ public static class VoicePages
         + "  }\n"
         + "};\n"
         + "window.ssUnregister = async () => { try { if (device) await device.unregister(); } catch (e) {} };\n"
-        + "// ── Rallavik Voice: this PC's presence (CONTRACTS.md t) ──\n"
+        + "// ── Rallavik Voice: this PC's presence ──\n"
         + "// The SDK keeps the presence socket; the app runs its registrar and\n"
         + "// tells it about a wake.\n"
         + "const SSV_TOKEN = 'app-registrar';\n"
@@ -340,14 +340,14 @@ public static class VoicePages
         + "  ssv.on('unregistered', () => post('presence', 'unregistered'));\n"
         + "  ssv.on('error', e => {\n"
         + "    // Retired by the server (revoked) or taken over (4409): the ticket\n"
-        + "    // it holds must not bring it back, the API decides again (t.5).\n"
+        + "    // it holds must not bring it back, the API decides again.\n"
         + "    if (e && e.code === 53001) ssvRetired = true;\n"
         + "    post('presenceError', (e && e.code && errText(e).indexOf(String(e.code)) < 0 ? e.code + ' ' : '') + errText(e));\n"
         + "  });\n"
         + "  ssv.on('incoming', (c) => {\n"
         + "    // Busy with a call or another invite: let go of without a reply, so\n"
         + "    // a busy PC never attaches and never declines a call another\n"
-        + "    // device can take (t.4, plan B.7 C6).\n"
+        + "    // device can take.\n"
         + "    if (call || incoming) { fromSsv.add(c); letGo(c, 'rallavik invite dropped: busy'); return; }\n"
         + "    incoming = c;\n"
         + "    wireSsvCall(c);\n"
@@ -377,7 +377,7 @@ public static class VoicePages
         + "  try { await d.register(); } catch (e) {}\n"
         + "};\n"
         + "// After sleep or a network change: the SDK drops its socket without a\n"
-        + "// handshake and registers again (t.6).\n"
+        + "// handshake and registers again.\n"
         + "window.ssPresenceWake = () => {\n"
         + "  if (!ssv) { if (presenceConfig) window.ssPresenceRegister(presenceConfig); return; }\n"
         + "  try {\n"
@@ -465,7 +465,7 @@ public static class VoicePages
 
     /// <summary>
     /// Prefix of the bundle's embedded resources; the stamp records the
-    /// names (CONTRACTS.md u).
+    /// names.
     /// </summary>
     public const string ResourcePrefix = "Rallavik.Voice.";
 
@@ -478,7 +478,7 @@ public static class VoicePages
 
     /// <summary>
     /// The bundle resources of an assembly by served relative path, for
-    /// the embedded-asset handler: the stamped names (CONTRACTS.md u),
+    /// the embedded-asset handler: the stamped names,
     /// the vendor chunk keeping its build name.
     /// </summary>
     public static IReadOnlyDictionary<string, string> BundleResources(Assembly assembly) =>
