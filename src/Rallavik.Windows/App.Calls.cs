@@ -29,7 +29,7 @@ public partial class App
     }
 
     /// <summary>This PC's id for the voice registration, kept across starts.</summary>
-    private string VoiceDeviceIdValue
+    private string VoiceDeviceId
     {
         get
         {

@@ -923,7 +923,7 @@ namespace Rallavik.Windows
             var probe = await Task.Run(() =>
             {
                 var target = paste.GetCurrentPasteTarget();
-                var caret = target != IntPtr.Zero && automation is { IsCaretTrackingSupportedWindow: true }
+                var caret = target != IntPtr.Zero && automation is { IsCaretTrackingSupported: true }
                     ? automation.GetCaretProbe(target)
                     : new CaretProbe(null, CaretObservation.Unavailable);
                 return (target, caret);

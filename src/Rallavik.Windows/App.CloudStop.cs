@@ -24,7 +24,7 @@ public partial class App : Avalonia.Application
     /// come back, which is the slow path. A streamed stop reconciles the text that is already
     /// on screen and puts it on the clipboard at once.
     /// </summary>
-    private async Task FinishOnCloudMode(InputMode inputMode, bool wasDemoMode)
+    private async Task HandleStopCloudAsync(InputMode inputMode, bool wasDemoMode)
     {
         try
         {

@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Threading;
 using Rallavik.Windows.Services;
 using Rallavik.Windows.ViewModels;
+using Rallavik.Windows.Views;
 
 namespace Rallavik.Windows;
 
@@ -39,8 +40,8 @@ public partial class App
         var window = _floatingWindow;
         var area = window?.Screens.Primary?.WorkingArea ?? new PixelRect(0, 0, 1280, 800);
         var scale = window?.Screens.Primary?.Scaling ?? 1;
-        var width = (int)((window?.Width is double w && !double.IsNaN(w) ? w : 340) * scale);
-        var height = (int)((window?.Height is double h && !double.IsNaN(h) ? h : 44) * scale);
+        var width = (int)((window?.Width is double w && !double.IsNaN(w) ? w : FloaterPlacement.StripWidth) * scale);
+        var height = (int)((window?.Height is double h && !double.IsNaN(h) ? h : FloaterPlacement.StripHeight) * scale);
         return new PixelPoint(area.X + (area.Width - width) / 2, area.Y + (area.Height - height) / 2);
     }
 

@@ -233,7 +233,7 @@ public partial class App : Application
 		AppState.LastDictationWasLocal = false;
 		AppState.IsDemoMode = false;
 		_cloudStopRunning = true;
-		Task.Run(() => FinishOnCloudMode(inputMode, wasDemoMode));
+		Task.Run(() => HandleStopCloudAsync(inputMode, wasDemoMode));
 	}
 
 	private void CancelRecording()

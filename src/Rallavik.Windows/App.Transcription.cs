@@ -678,8 +678,8 @@ namespace Rallavik.Windows
             var cloudAvailable = route != CleanupRoute.Disabled;
             // The user acted and the dictated text is gone from the field: there is
             // nothing left to suggest for.
-            var hotwordMoved = _userActedAfterDictation && !DictatedTextStillThere(insertedText ?? "");
-            if (!usedTemplate && !wasDemoMode && cloudAvailable && !hotwordMoved && !string.IsNullOrEmpty(insertedText))
+            var dictatedTextGone = _userActedAfterDictation && !DictatedTextStillThere(insertedText ?? "");
+            if (!usedTemplate && !wasDemoMode && cloudAvailable && !dictatedTextGone && !string.IsNullOrEmpty(insertedText))
             {
                 Dispatcher.UIThread.Post(() =>
                 {
@@ -711,7 +711,7 @@ namespace Rallavik.Windows
             {
                 // The card never appears: the window hide lives on it, so whatever was
                 // raised on the way here has to come off on its own.
-                if (hotwordMoved)
+                if (dictatedTextGone)
                     Console.WriteLine("[App] The dictated text went on without the app (sent or edited); no result card");
                 if (!FloaterHasOtherWork) HideFloater();
                 Dispatcher.UIThread.Post(() => StopWatchingUserActions());

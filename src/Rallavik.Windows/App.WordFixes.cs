@@ -260,7 +260,7 @@ public partial class App : Application
             _app = app;
         }
 
-        public string DeviceId => _app.VoiceDeviceIdValue;
+        public string DeviceId => _app.VoiceDeviceId;
 
         public string OsVersion => VoiceRegistrations.OsVersion(Environment.OSVersion.Version);
 

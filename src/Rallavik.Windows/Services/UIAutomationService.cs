@@ -49,7 +49,7 @@ public sealed class UIAutomationService
     }
 
     /// <summary>Whether carets can be followed at all on this system.</summary>
-    public bool IsCaretTrackingSupportedWindow => _automation != null;
+    public bool IsCaretTrackingSupported => _automation != null;
 
     /// <summary>Whether the last <see cref="TryGetFocusedCaretScreenBounds"/> found no caret in another application's field.</summary>
     public bool LastFocusReadFailed { get; private set; }
