@@ -15,6 +15,7 @@ public sealed class LocalJobTests(StubServerFixture server) : IClassFixture<Stub
         var program = run.Start(args);
         await Wait.For(() => program.HasExited || ProgramRun.Log().Contains(until), 40);
         program.Kill(true);
+        program.WaitForExit();
         return ProgramRun.Log();
     }
 
